@@ -343,7 +343,7 @@ namespace SelvoVio
 
         // Точка стоит на проходимой клетке и со всех сторон от неё до радиуса r
         // те же условия. Когда respectWalls == false, клетки Wall считаются проходимыми.
-        public static bool CanStand(float wx, float wz, float r, bool respectWalls)
+        public static bool CanStand(float wx, float wz, float r, bool respectWalls = true)
         {
             if (!IsRoad(wx, wz, respectWalls)) return false;
             // Below 5 cm only the centre is tested.
@@ -366,7 +366,7 @@ namespace SelvoVio
         }
 
         // Есть ли прямая линия между точками по проходимым клеткам с отступом margin.
-        public static bool LineClear(float ax, float az, float bx, float bz, float margin, bool respectWalls)
+        public static bool LineClear(float ax, float az, float bx, float bz, float margin = 0f, bool respectWalls = true)
         {
             float dx = bx - ax, dz = bz - az;
             float len = (float)System.Math.Sqrt(dx * dx + dz * dz);
@@ -436,7 +436,7 @@ namespace SelvoVio
 
         // Поиск пути по улицам, аллеям и полу туннелей. Дощатая стена со штрафом wallCost:
         // клетки-стены проходимы, если allowWalls. Возвращает null если пути нет.
-        public static List<Pt> FindPath(Pt from, Pt to, bool allowWalls, float wallCost)
+        public static List<Pt> FindPath(Pt from, Pt to, bool allowWalls = false, float wallCost = 0f)
         {
             int sx, sz, ex, ez;
             if (!NearestRoad(from.X, from.Z, out sx, out sz)) return null;

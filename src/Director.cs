@@ -307,7 +307,7 @@ namespace SelvoVio
             // respawning.
             spawnTimer = 8f; snufferTimer = 14f;
 
-            pl.Hero.ResetFor(GameConfig.RespawnLight, restoreRadius: true);
+            pl.Hero.ResetFor(GameConfig.RespawnLight, respawn: true);
             pl.TeleportTo(CheckpointPos, 0f);
             GuideWisp.CancelActive();
         }

@@ -434,7 +434,7 @@ namespace SelvoVio
                 int left = Mathf.CeilToInt(Mathf.Max(0, bus.FinalLeft));
                 return "Держи круг! До отправления: " + (left / 60) + ":" + (left % 60).ToString("00");
             }
-            if (bus != null && bus.State == Bus.Mode.Stalled && Player != null &&
+            if (bus != null && bus.State == Bus.Mode.Idle && Player != null &&
                 bus.DistanceTo(Player.transform.position) < 34f)
             {
                 int p = Mathf.RoundToInt(bus.ChargeFrac * 100f);

@@ -289,14 +289,14 @@ namespace SelvoVio
             Physics.SyncTransforms();
             int insideLamps = 0;
             int cramped = 0;
-            foreach (Lamp lamp in Lamp.All)
+            foreach (Lamp street in Lamp.All)
             {
                 // Hearth lamps are skipped. Each street lamp is counted at most once: inside
                 // first, otherwise cramped.
-                if (lamp.IsHearth) continue;
-                if (lamp.SolidContact(0) != null) insideLamps++;
+                if (street.IsHearth) continue;
+                if (street.SolidContact(0) != null) insideLamps++;
                 else if (!LevelBuilder.LampHasRoom(
-                              lamp.BasePos, lamp.ArmDir)) cramped++;
+                              street.BasePos, street.ArmDir)) cramped++;
             }
             Check(insideLamps == 0 && cramped == 0,
                 "street lamps stand clear of buildings: inside " +

@@ -230,7 +230,7 @@ namespace SelvoVio
             GUI.color = Color.white;
 
             // These states show only the overlays above. Notes and the death screen are skipped.
-            if (gm.State == GameState.Menu || gm.State == GameState.Intro || gm.State == GameState.Ending ||
+            if (gm.State == GameState.Title || gm.State == GameState.Intro || gm.State == GameState.Ending ||
                 (gm.State == GameState.Playing && gm.Paused)) { labels.Clear(); return; }
 
             if (gm.State == GameState.Playing)

@@ -185,7 +185,7 @@ namespace SelvoVio
         /// <summary>
         /// Not cached: every call returns a new material owned by the caller.
         /// </summary>
-        public static Material Unlit(Color c, Texture2D tex, bool additive, bool alpha, float fog)
+        public static Material Unlit(Color c, Texture2D tex = null, bool additive = false, bool alpha = false, float fog = 0f)
         {
             var m = new Material(UnlitShader);
             m.SetColor("_Color", c);
@@ -237,7 +237,7 @@ namespace SelvoVio
 
         // ---------- примитивы / фабрики ----------
         public static GameObject Prim(PrimitiveType type, Transform parent, Vector3 localPos, Vector3 localScale,
-                                      Material mat, bool keepCollider)
+                                      Material mat, bool keepCollider = false)
         {
             GameObject go;
             // A sphere without a collider uses the shared mesh, which avoids creating and then
@@ -273,7 +273,7 @@ namespace SelvoVio
             return go;
         }
 
-        public static GameObject Sprite(Transform parent, Vector3 localPos, Vector2 size, Material mat, bool yawOnly)
+        public static GameObject Sprite(Transform parent, Vector3 localPos, Vector2 size, Material mat, bool yawOnly = false)
         {
             // A Quad is 1×1 units, so the scale makes it size.x by size.y.
             GameObject go = Prim(PrimitiveType.Quad, parent, localPos, new Vector3(size.x, size.y, 1f), mat, false);

@@ -4,33 +4,6 @@ using System.Text;
 
 namespace SelvoVio
 {
-    /// <summary>Причины начисления и траты света для полного дневного учёта.</summary>
-    public enum LightReason
-    {
-        Lamp,
-        Orb,
-        Resonance,
-        Pizza,
-        Hearth,
-        Rescue,
-        Respawn,
-        Smolder,
-        Aura,
-        Shot,
-        Beam,
-        Flash,
-        Guide,
-        Wake,
-        Heal,
-        FeedLamp,
-        FeedBus,
-        FeedGenerator,
-        Enemy,
-        Decoy,
-        Debug,
-        Other
-    }
-
     /// <summary>
     /// Дневной учёт прихода и расхода света по причинам. Итоги копятся за весь день,
     /// последние шестьдесят секунд хранятся в круговом массиве фиксированного размера.
@@ -117,7 +90,7 @@ namespace SelvoVio
             }
         }
 
-        public double Amount(LightReason reason, bool incoming, bool recent)
+        public double Amount(LightReason reason, bool incoming, bool recent = false)
         {
             // Amount does not tick, so recent values describe the window as of the last Record,
             // Tick or Csv.

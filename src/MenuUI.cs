@@ -428,13 +428,6 @@ namespace SelvoVio
             var gm = GameManager.Instance;
             if (gm == null || mode == Mode.None) return;
             if (!Ready(gm)) return;
-            if (page == Page.Settings && GameInput.Down(GKey.Tab))
-            {
-                settingsTab = (settingsTab + 1) % SettingTabs.Length;
-                sel = 0;
-                Click(0.8f);
-            }
-            if (page == Page.Report && GameInput.Down(GKey.Tab)) recentReport = !recentReport;
             EnsureStyles();
             // The lower depth draws over OnGUI scripts that have a higher depth.
             GUI.depth = -10;

@@ -110,7 +110,7 @@ namespace SelvoVio
                 g[2] = Mathf.SmoothStep(0f, 0.9f, Mathf.InverseLerp(0.12f, 0.85f, Intensity));
                 g[3] = Mathf.SmoothStep(0f, 0.85f, Mathf.InverseLerp(0.42f, 1f, Intensity));
             }
-            else if (gm.State == GameState.MainMenu)
+            else if (gm.State == GameState.Title)
             {
                 baseVol = 0.42f;
                 g[1] = 0.32f;

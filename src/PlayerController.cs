@@ -168,7 +168,7 @@ namespace SelvoVio
             float dt = Mathf.Min(Time.deltaTime, 0.05f);
             bool play = gm != null && gm.State == GameState.Playing && !gm.Paused;
 
-            if (gm != null && gm.State == GameState.MainMenu) MenuSway();
+            if (gm != null && gm.State == GameState.Title) MenuSway();
 
             if (!play)
             {

@@ -39,8 +39,8 @@ namespace SelvoVio
         /// <summary>
         /// Each call adds a new AudioSource to the object. Only looping sources start playing here.
         /// </summary>
-        public static AudioSource Source(GameObject go, string key, bool loop, float volume,
-                                         bool spatial, AudioBus bus = AudioBus.Auto)
+        public static AudioSource Source(GameObject go, string key, bool loop = false, float volume = 1f,
+                                         bool spatial = false, AudioBus bus = AudioBus.Auto)
         {
             var s = go.AddComponent<AudioSource>();
             s.clip = Get(key);
@@ -60,7 +60,7 @@ namespace SelvoVio
             return s;
         }
 
-        public static void OneShot(AudioSource s, string key, float volume, float pitch)
+        public static void OneShot(AudioSource s, string key, float volume, float pitch = 1f)
         {
             if (s == null) return;
             // The pitch stays on the source, so it also affects later plays and anything already

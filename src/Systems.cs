@@ -113,6 +113,4 @@ namespace SelvoVio
             Save();
         }
     }
-
-    public enum GameState { Title, Intro, Playing, Dead, Victory, Ending }
 }
