@@ -55,20 +55,6 @@ namespace UnityEngine
             return new Color(a.r * b, a.g * b, a.b * b, a.a * b);
         }
 
-        public static implicit operator Color32(Color c)
-        {
-            return new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        }
-
-        public static implicit operator Color(Color32 c)
-        {
-            return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        }
-
-        static byte ToByte(float v)
-        {
-            return (byte)Math.Round(Mathf.Clamp01(v) * 255f);
-        }
     }
 
     public struct Color32

@@ -38,25 +38,9 @@ namespace UnityEngine
 
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size { get { return extents * 2f; } set { extents = value * 0.5f; } }
         public Vector3 min { get { return center - extents; } }
         public Vector3 max { get { return center + extents; } }
 
-        // Grows the box to take in the point.
-        public void Encapsulate(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            lo = new Vector3(Math.Min(lo.x, point.x), Math.Min(lo.y, point.y), Math.Min(lo.z, point.z));
-            hi = new Vector3(Math.Max(hi.x, point.x), Math.Max(hi.y, point.y), Math.Max(hi.z, point.z));
-            center = (lo + hi) * 0.5f;
-            extents = (hi - lo) * 0.5f;
-        }
-
-        public void Encapsulate(Bounds bounds)
-        {
-            Encapsulate(bounds.min);
-            Encapsulate(bounds.max);
-        }
 
         // The point itself when inside, else the nearest point on the box.
         public Vector3 ClosestPoint(Vector3 point)

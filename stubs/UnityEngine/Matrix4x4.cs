@@ -39,12 +39,6 @@ namespace UnityEngine
                                m20 * p.x + m21 * p.y + m22 * p.z + m23);
         }
 
-        // With the projective divide by w.
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return MultiplyPoint3x4(p) / w;
-        }
 
         public Vector3 MultiplyVector(Vector3 v)
         {

@@ -140,21 +140,6 @@ namespace UnityEngine
         public static Vector3 operator *(float d, Vector3 a) { return new Vector3(a.x * d, a.y * d, a.z * d); }
         public static Vector3 operator /(Vector3 a, float d) { return new Vector3(a.x / d, a.y / d, a.z / d); }
 
-        // Equal when less than 1e-5 apart, as Unity compares vectors.
-        public static bool operator ==(Vector3 a, Vector3 b) { return (a - b).sqrMagnitude < 1e-10f; }
-        public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
-
-        public override bool Equals(object other)
-        {
-            if (!(other is Vector3)) return false;
-            Vector3 v = (Vector3)other;
-            return x == v.x && y == v.y && z == v.z;
-        }
-
-        public override int GetHashCode()
-        {
-            return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-        }
     }
 
     public struct Vector4
