@@ -67,7 +67,7 @@ namespace UnityEngine
         // in creation order, and takes them and its children with it.
         internal static void DestroyAll()
         {
-            foreach (Object o in new List<Object>(live)) o.DestroyNow();
+            while (live.Count > 0) live.First.Value.DestroyNow();
             doomed.Clear();
         }
 
