@@ -163,11 +163,10 @@ namespace UnityEngine
 
     public static class GUI
     {
-        internal static readonly Matrix4x4 identity = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, Vector3.one);
         private static readonly GUISkin defaultSkin = new GUISkin();
 
         public static Color color = Color.white;
-        public static Matrix4x4 matrix = identity;
+        public static Matrix4x4 matrix = Matrix4x4.identity;
         public static int depth;
         public static bool changed;
 
@@ -217,21 +216,17 @@ namespace UnityEngine
         {
         }
 
-        // The GUI.matrix is taken as a 2D affine map (scale, rotation in the plane, translation).
         internal static Vector2 FromScreen(Vector2 p)
         {
-            Matrix4x4 m = matrix;
-            float det = m.m00 * m.m11 - m.m01 * m.m10;
-            float dx = p.x - m.m03, dy = p.y - m.m13;
-            return new Vector2((m.m11 * dx - m.m01 * dy) / det, (m.m00 * dy - m.m10 * dx) / det);
+            Vector3 v = matrix.inverse.MultiplyPoint3x4(new Vector3(p.x, p.y, 0f));
+            return new Vector2(v.x, v.y);
         }
 
         internal static Rect ToScreen(Rect r)
         {
-            Matrix4x4 m = matrix;
-            float x0 = m.m00 * r.x + m.m01 * r.y + m.m03, y0 = m.m10 * r.x + m.m11 * r.y + m.m13;
-            float x1 = m.m00 * r.xMax + m.m01 * r.yMax + m.m03, y1 = m.m10 * r.xMax + m.m11 * r.yMax + m.m13;
-            return new Rect(Math.Min(x0, x1), Math.Min(y0, y1), Math.Abs(x1 - x0), Math.Abs(y1 - y0));
+            Vector3 a = matrix.MultiplyPoint3x4(new Vector3(r.x, r.y, 0f));
+            Vector3 b = matrix.MultiplyPoint3x4(new Vector3(r.xMax, r.yMax, 0f));
+            return new Rect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Abs(b.x - a.x), Math.Abs(b.y - a.y));
         }
     }
 
@@ -412,7 +407,7 @@ namespace UnityEngine
             {
                 Slot s = slots[b];
                 GUI.color = Color.white;
-                GUI.matrix = GUI.identity;
+                GUI.matrix = Matrix4x4.identity;
                 GUI.changed = false;
                 GUI.depth = s.Depth;
                 GUIUtility.lastId = s.IdBase;
