@@ -432,21 +432,22 @@ namespace SelvoVio
         {
             new Key(0f,   new Vector3(Kitchen.MugRest.x - 0.085f, 0.831f, Kitchen.MugRest.z), new Vector3(0f, 0.15f, 1f), new Vector3(-1f, 0f, 0f), 0.52f),
             new Key(1.4f, new Vector3(Kitchen.MugRest.x - 0.085f, 0.831f, Kitchen.MugRest.z), new Vector3(0f, 0.15f, 1f), new Vector3(-1f, 0f, 0f), 0.52f),
-            new Key(3.2f, new Vector3(-0.16f, 0.81f, 0.22f), new Vector3(0f, -0.05f, 1f), Vector3.up, 0.6f),
-            new Key(4f,   new Vector3(-0.16f, 0.81f, 0.22f), new Vector3(0f, -0.05f, 1f), Vector3.up, 0.6f),
+            new Key(3.2f, new Vector3(-0.2f, 0.81f, 0.18f), new Vector3(0f, -0.05f, 1f), Vector3.up, 0.6f),
+            new Key(4f,   new Vector3(-0.2f, 0.81f, 0.18f), new Vector3(0f, -0.05f, 1f), Vector3.up, 0.6f),
             new Key(5.5f, new Vector3(-0.17f, 1.06f, 0.05f), new Vector3(0f, 1f, -0.2f), new Vector3(0f, 0f, 1f), 0.95f),
             new Key(8.6f, new Vector3(-0.17f, 1.06f, 0.05f), new Vector3(0f, 1f, -0.2f), new Vector3(0f, 0f, 1f), 0.95f),
             new Key(10.6f, new Vector3(-0.13f, 0.64f, -0.08f), new Vector3(0f, -0.3f, 1f), new Vector3(0f, 1f, 0.3f), 0.6f),
             new Key(60f,  new Vector3(-0.13f, 0.64f, -0.08f), new Vector3(0f, -0.3f, 1f), new Vector3(0f, 1f, 0.3f), 0.6f)
         };
 
-        // Right hand: the same, on the handle side of the mug.
+        // Right hand: the same, on the handle side of the mug; it rests a little farther
+        // out, so the thumb stays clear of the handle.
         private static readonly Key[] HandR = new[]
         {
             new Key(0f,   new Vector3(Kitchen.MugRest.x + 0.125f, 0.831f, Kitchen.MugRest.z), new Vector3(0f, 0.15f, 1f), new Vector3(1f, 0f, 0f), 0.52f),
             new Key(1.4f, new Vector3(Kitchen.MugRest.x + 0.125f, 0.831f, Kitchen.MugRest.z), new Vector3(0f, 0.15f, 1f), new Vector3(1f, 0f, 0f), 0.52f),
-            new Key(3.2f, new Vector3(0.15f, 0.81f, 0.2f), new Vector3(0f, -0.05f, 1f), Vector3.up, 0.6f),
-            new Key(4f,   new Vector3(0.15f, 0.81f, 0.2f), new Vector3(0f, -0.05f, 1f), Vector3.up, 0.6f),
+            new Key(3.2f, new Vector3(0.24f, 0.81f, 0.14f), new Vector3(0f, -0.05f, 1f), Vector3.up, 0.6f),
+            new Key(4f,   new Vector3(0.24f, 0.81f, 0.14f), new Vector3(0f, -0.05f, 1f), Vector3.up, 0.6f),
             new Key(5.5f, new Vector3(0.15f, 1.08f, 0.06f), new Vector3(0f, 1f, -0.2f), new Vector3(0f, 0f, 1f), 0.95f),
             new Key(8.6f, new Vector3(0.15f, 1.08f, 0.06f), new Vector3(0f, 1f, -0.2f), new Vector3(0f, 0f, 1f), 0.95f),
             new Key(10.6f, new Vector3(0.13f, 0.64f, -0.08f), new Vector3(0f, -0.3f, 1f), new Vector3(0f, 1f, 0.3f), 0.6f),

@@ -9,6 +9,8 @@ namespace SelvoVio.Tests
     {
         static void ReachEnding(GameRun run)
         {
+            // The title menu takes keys after its first second, as in the smoke run.
+            run.Seconds(1.5f);
             run.Press(KeyCode.Return);
             run.Seconds(1.2f);
             run.Press(KeyCode.Space);
