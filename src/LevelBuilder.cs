@@ -105,10 +105,10 @@ namespace SelvoVio
             // Walls come before the seals, so Growth.All starts with the road walls.
             for (int i = 0; i < CityMap.Walls.Count; i++) Growth.Create(root, CityMap.Walls[i], i);
             for (int i = 0; i < VaultGates.Length; i++) BuildVault(i);
+            DressPlazas();
             Facades();
             Roofs();
             DressStreets();
-            DressPlazas();
             People();
             Station();
             Sky();
@@ -289,7 +289,7 @@ namespace SelvoVio
                 Decor.Tree(b, p, rng, 0, leaf, s, new Vector3(J(0.9f), 0f, J(0.9f)), 0.8f + 0.4f * (float)rng.NextDouble());
             else Decor.Tree(b, p, rng, kind, leaf, s);
             float r = kind < 0 ? 0.42f : (kind == 0 ? 0.36f : 0.16f) * s;
-            trunks.Add(new Spot(p, r, "Tree"));
+            trunks.Add(new Spot(p, r, kind < 0 ? "DeadTree" : "Tree"));
             Gfx.StaticBox(root, p + Vector3.up * 1.5f, new Vector3(r * 1.4f, 3f, r * 1.4f), "Trunk");
             return true;
         }

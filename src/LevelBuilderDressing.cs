@@ -138,7 +138,8 @@ namespace SelvoVio
             MeshBatch pb = Batch(Props, c), sb = Batch(Signs, c);
             double r = rng.NextDouble();
             float slot = rng.Next(2) == 0 ? -1.5f : 1.5f;
-            bool shop = k != CityMap.Alley && r < 0.2;
+            // Doors and shops keep clear of the plaza sets put up before them.
+            bool shop = k != CityMap.Alley && r < 0.2 && !Crowded(furniture, c + n * 0.4f, 2.3f);
             if (shop)
             {
                 int kind = rng.Next(ShopNames.Length);
@@ -149,7 +150,6 @@ namespace SelvoVio
                 Decor.WallSign(pb, sb, c + up * 3.2f, n, name, board, ink, 2, 0.55f, 4f);
                 // The shop's door is at its local x 1.5, that is -t.
                 Entrances.Add(c - t * 1.5f);
-                fronts.Add(new Spot(c + n * 0.4f, 2.3f, "ShopWindow"));
                 Vector3 blade = c + t * 2.75f;
                 if (!LampNear(blade + n, 2.5f)) Decor.BladeSign(pb, sb, blade + up * 3.6f, n, t, name, board, ink, 0.45f);
                 if (rng.Next(3) == 0)
@@ -157,8 +157,9 @@ namespace SelvoVio
                     Vector3 p = c + n * 1.35f + t * J(1.2f);
                     Put("SandwichBoard", p, yaw + 90f, 0.45f, Vector3.zero, b => Decor.SandwichBoard(b, Batch(Signs, p), p, yaw + 90f, name, board, ink));
                 }
+                fronts.Add(new Spot(c + n * 0.4f, 2.3f, "ShopWindow"));
             }
-            else if (r < 0.55)
+            else if (r < 0.55 && !Crowded(furniture, c + t * slot + n * 0.5f, 1.1f))
             {
                 Vector3 d = c + t * slot, o = c - t * slot;
                 Models.Door(pb, d, yaw, Pick(Trims));
@@ -426,7 +427,7 @@ namespace SelvoVio
         {
             // Home port: cargo along the south quay, cars and barriers by the east wall.
             for (int i = 0; i < 7; i++) Place(Piece.Crate, At(14.5f + i * 2.4f, 13.6f), J(10f));
-            for (int i = 0; i < 5; i++) Place(Piece.Barrel, At(34f + i * 0.8f, 13.2f), 0f);
+            for (int i = 0; i < 5; i++) Place(Piece.Barrel, At(34f + i * 1.05f, 13.2f), 0f);
             Place(Piece.Dumpster, At(46f, 13.4f), 0f);
             Place(Piece.Car, At(53f, 19f), 90f + J(8f));
             Place(Piece.Car, At(56.3f, 30f), J(6f));
@@ -436,12 +437,12 @@ namespace SelvoVio
             Place(Piece.Rubble, At(50f, 47f), 0f);
             Place(Piece.Bench, At(20.3f, 45f), 90f);
             Place(Piece.StreetSign, At(43.4f, 52.8f), 180f);
-            Place(Piece.Hydrant, At(45f, 52.8f), 0f);
+            Place(Piece.Hydrant, At(48f, 52.8f), 0f);
             Trees(13f, 16f, 24f, 52f, 5, new[] { 1, 1, 0 });
 
             // Pilot post: kiosk, cafe tables and a poster column around the hearth; vault 0 on
             // the north wall.
-            Place(Piece.Kiosk, At(64f, 153f), 0f);
+            Place(Piece.Kiosk, At(57f, 153f), 0f);
             Place(Piece.PhoneBooth, At(69.5f, 178.6f), 180f);
             for (int i = 0; i < 3; i++) Place(Piece.Cafe, At(55f + i * 4f, 171f - i * 2.5f), J(40f));
             Place(Piece.PosterColumn, At(30f, 166f), J(60f));
@@ -449,7 +450,7 @@ namespace SelvoVio
             Place(Piece.FlowerBed, At(58f, 158f), 0f);
             Place(Piece.Bench, At(21f, 166.5f), 180f);
             Place(Piece.BikeRack, At(70.8f, 158f), 270f);
-            Place(Piece.Mailbox, At(12.6f, 166f), 90f);
+            Place(Piece.Mailbox, At(12.6f, 170f), 90f);
             Place(Piece.TrafficLight, At(71.2f, 160.8f), 90f);
             Trees(14f, 152f, 70f, 178f, 6, new[] { 0, 0, 2 });
 
@@ -457,7 +458,7 @@ namespace SelvoVio
             // playground in the south-east.
             Place(Piece.Fountain, At(189.5f, 181f), 0f);
             Place(Piece.Gazebo, At(219f, 188.4f), 0f);
-            Place(Piece.Swing, At(219f, 148.2f), 0f);
+            Place(Piece.Swing, At(215f, 149f), 0f);
             Place(Piece.Slide, At(224.5f, 156f), 270f);
             Place(Piece.Sandbox, At(215f, 156.5f), 0f);
             Place(Piece.Carousel, At(224.2f, 148.5f), 0f);
@@ -466,7 +467,7 @@ namespace SelvoVio
             Place(Piece.Bench, At(210.8f, 188f), 270f);
             Place(Piece.FlowerBed, At(192f, 188.6f), 0f);
             Place(Piece.FlowerBed, At(214f, 168f), 90f);
-            Place(Piece.Hedge, At(181.2f, 187f), 90f);
+            Place(Piece.Hedge, At(182.2f, 187f), 90f);
             for (int i = 0; i < 6; i++)
                 Place(Piece.Shrub, new Vector3(Mathf.Lerp(181f, 227f, (float)rng.NextDouble()), 0f, Mathf.Lerp(145f, 191f, (float)rng.NextDouble())), 0f);
             Trees(181f, 145f, 227f, 191f, 18, new[] { 0, 0, 1, 2, 0 });
@@ -474,8 +475,8 @@ namespace SelvoVio
 
             // Airport: cars by the north wall, barriers on the apron, the shuttle stop; vault 2 on
             // the east wall.
-            for (int i = 0; i < 3; i++) Place(Piece.Car, At(184f + i * 5f, 320f), J(6f));
-            for (int i = 0; i < 3; i++) Place(Piece.Barrier, At(200f + i * 3.6f, 316f), 90f);
+            for (int i = 0; i < 3; i++) Place(Piece.Car, At(187.5f + i * 5f, 320f), J(6f));
+            for (int i = 0; i < 3; i++) Place(Piece.Barrier, At(200f + i * 3.8f, 316f), 90f);
             Place(Piece.Cone, At(198f, 313.5f), 0f);
             Place(Piece.Cone, At(211f, 313.8f), 0f);
             Place(Piece.Kiosk, At(216f, 291f), 0f);
@@ -511,7 +512,7 @@ namespace SelvoVio
             Place(Piece.Vending, At(30f, 394.8f), 180f);
             Place(Piece.PhoneBooth, At(25f, 394.6f), 180f);
             Place(Piece.Kiosk, At(102f, 393.4f), 180f);
-            Place(Piece.Bench, At(40f, 361.3f), 0f);
+            Place(Piece.Bench, At(45f, 361.3f), 0f);
             Place(Piece.Bench, At(92f, 361.3f), 0f);
             Place(Piece.PosterColumn, At(40f, 378f), J(60f));
             Place(Piece.PosterColumn, At(92f, 378f), J(60f));
