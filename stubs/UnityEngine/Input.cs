@@ -57,6 +57,7 @@ namespace UnityEngine
         {
             Array.Clear(nextKeys);
             Array.Clear(nextButtons);
+            // Twice, so that nothing is held now nor was the frame before.
             Apply();
             Apply();
             GuiMousePosition = Vector2.zero;

@@ -70,8 +70,6 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 localToWorldMatrix { get { Refresh(); return toWorld; } }
-
         public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
