@@ -136,17 +136,18 @@ namespace SelvoVio.Tests
             Assert.False(CityMap.LineClear(inWall.X - 9f, inWall.Z, inWall.X + 9f, inWall.Z));
             Assert.True(CityMap.LineClear(inWall.X - 9f, inWall.Z, inWall.X + 9f, inWall.Z, 0f, false));
 
-            // Across the first darkness wall: the default route goes round it, never through it.
-            Pt a = new Pt(inWall.X - 9f, inWall.Z), b = new Pt(inWall.X + 9f, inWall.Z);
-            List<Pt> route = CityMap.FindPath(a, b);
-            Assert.NotNull(route);
+            // A route keeps to the streets; the first darkness wall is the only way across, so the
+            // default search finds none there, and one that may break walls goes straight through.
+            Pt hearth = CityMap.CenterOf(CityMap.Hearths[1].X, CityMap.Hearths[1].Z);
+            List<Pt> route = CityMap.FindPath(start, hearth);
+            Assert.True(CityMap.PathLength(route) > 100f);
             for (int i = 1; i < route.Count; i++)
                 for (float t = 0f; t <= 1f; t += 0.05f)
                     Assert.True(CityMap.IsRoad(route[i - 1].X + (route[i].X - route[i - 1].X) * t,
                         route[i - 1].Z + (route[i].Z - route[i - 1].Z) * t, true));
-            Assert.True(CityMap.PathLength(route) > 30f);
-            List<Pt> through = CityMap.FindPath(a, b, true, 0f);
-            Assert.True(CityMap.PathLength(through) < 20f);
+            Pt a = new Pt(inWall.X - 9f, inWall.Z), b = new Pt(inWall.X + 9f, inWall.Z);
+            Assert.Null(CityMap.FindPath(a, b));
+            Assert.True(CityMap.PathLength(CityMap.FindPath(a, b, true, 80f)) < 20f);
             Assert.Null(CityMap.FindPath(start, new Pt(-500f, -500f)));
         }
     }
