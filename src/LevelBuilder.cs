@@ -62,26 +62,18 @@ namespace SelvoVio
         static readonly List<Rect> kept = new List<Rect>();
         static int hardKept;
         static readonly List<Vector3> survivorSpots = new List<Vector3>();
+        // x, z and yaw of each pizza that found its place.
+        static readonly List<Vector4> pizzaSpots = new List<Vector4>();
         static Vector3 generatorSpot;
         static Transform root;
         static System.Random rng;
         static bool building;
 
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
-        static void ResetStatics()
-        {
-            // Meshes of an earlier session are gone with it.
-            meshes.Clear();
-            beacons.Clear();
-            Culler = null;
-            building = false;
-        }
-
         public static void Build(Transform worldRoot)
         {
             for (int i = 0; i < meshes.Count; i++) if (meshes[i] != null) Object.Destroy(meshes[i]);
             meshes.Clear(); beacons.Clear(); Vaults.Clear(); Entrances.Clear();
-            trunks.Clear(); furniture.Clear(); fronts.Clear(); lamps.Clear(); kept.Clear(); survivorSpots.Clear();
+            trunks.Clear(); furniture.Clear(); fronts.Clear(); lamps.Clear(); kept.Clear(); survivorSpots.Clear(); pizzaSpots.Clear();
             System.Array.Clear(batches, 0, batches.Length);
             PizzasPlaced = PizzasMissed = 0;
             root = worldRoot;
@@ -116,9 +108,10 @@ namespace SelvoVio
             building = false;
         }
 
+        /// <summary>A mesh of this world, destroyed at the next build.</summary>
         public static void TrackMesh(Mesh m)
         {
-            if (m != null) meshes.Add(m);
+            meshes.Add(m);
         }
 
         /// <summary>Пачка реквизита квартала с этой точкой, пока идёт стройка; иначе null.</summary>
@@ -160,7 +153,7 @@ namespace SelvoVio
                     if (Dist(furniture[i].P, trunks[j].P) < furniture[i].R + trunks[j].R)
                     {
                         n++;
-                        if (report != null) report.Add(furniture[i].Name + " @ " + furniture[i].P);
+                        if (report != null) report.Add(furniture[i].Name + " at " + furniture[i].P.x.ToString("0.0") + ", " + furniture[i].P.z.ToString("0.0"));
                     }
             return n;
         }
@@ -262,14 +255,12 @@ namespace SelvoVio
             return !Crowded(trunks, p, r) && !Crowded(furniture, p, r) && !Crowded(fronts, p, r);
         }
 
-        /// <summary>Ставит предмет, если ему есть место; solid — размер коллайдера (ноль — без него).</summary>
-        static bool Put(string name, Vector3 p, float yaw, float r, Vector3 solid, System.Action<MeshBatch> draw)
+        /// <summary>Ставит предмет с радиусом следа r, если ему есть место.</summary>
+        static void Put(string name, Vector3 p, float r, System.Action<MeshBatch> draw)
         {
-            if (!Room(p, r)) return false;
+            if (!Room(p, r)) return;
             draw(Batch(Props, p));
             furniture.Add(new Spot(p, r, name));
-            if (solid.x > 0f) Gfx.StaticBox(root, p + Vector3.up * (solid.y * 0.5f), solid, name, yaw);
-            return true;
         }
 
         /// <summary>
@@ -358,6 +349,26 @@ namespace SelvoVio
                 kept.Add(Around(p, 4.5f));
             }
             kept.Add(Around(generatorSpot, 3f));
+
+            // A pizza leans on a house of its cell, 1.5 m off the wall, the open box toward the
+            // alley, away from the survivors.
+            for (int i = 0; i < CityMap.Pizzas.Count; i++)
+            {
+                CellPos c = CityMap.Pizzas[i];
+                for (int s = 0; s < 4; s++)
+                {
+                    if (CityMap.IsRoadCell(c.X + DX[s], c.Z + DZ[s])) continue;
+                    Vector3 n = new Vector3(DX[s], 0f, DZ[s]);
+                    Vector3 p = CellPoint(c) + n * 1.5f;
+                    bool free = CityMap.CanStand(p.x, p.z, 0.6f, true);
+                    for (int k = 0; k < survivorSpots.Count; k++) free &= Dist(survivorSpots[k], p) > 4.5f;
+                    if (!free) continue;
+                    pizzaSpots.Add(new Vector4(p.x, p.z, Yaw(-n), 0f));
+                    kept.Add(Around(p, 4.5f));
+                    break;
+                }
+            }
+            PizzasMissed = CityMap.Pizzas.Count - pizzaSpots.Count;
         }
 
         static void Ground()
@@ -519,28 +530,15 @@ namespace SelvoVio
                 }
         }
 
-        // Survivors in the map's order, a pizza per pizza cell and the generator.
+        // Survivors in the map's order, the pizzas and the generator.
         static void People()
         {
             for (int i = 0; i < survivorSpots.Count; i++) Survivor.Create(root, survivorSpots[i], i);
-            for (int i = 0; i < CityMap.Pizzas.Count; i++)
+            for (int i = 0; i < pizzaSpots.Count; i++)
             {
-                CellPos c = CityMap.Pizzas[i];
-                bool placed = false;
-                // Against a house: 1.5 m off the wall, the open box facing the alley.
-                for (int s = 0; s < 4 && !placed; s++)
-                {
-                    if (CityMap.IsRoadCell(c.X + DX[s], c.Z + DZ[s])) continue;
-                    Vector3 n = new Vector3(DX[s], 0f, DZ[s]);
-                    Vector3 p = CellPoint(c) + n * 1.5f;
-                    if (!CityMap.CanStand(p.x, p.z, 0.6f, true)) continue;
-                    bool free = true;
-                    for (int k = 0; k < survivorSpots.Count; k++) free &= Dist(survivorSpots[k], p) > 4.5f;
-                    if (!free) continue;
-                    Pizza.Create(root, p, Yaw(-n));
-                    placed = true;
-                }
-                if (placed) PizzasPlaced++; else PizzasMissed++;
+                Vector4 q = pizzaSpots[i];
+                Pizza.Create(root, new Vector3(q.x, 0f, q.y), q.z);
+                PizzasPlaced++;
             }
             if (CityMap.Generators.Count > 0) Generator.Create(root, generatorSpot);
         }

@@ -155,7 +155,7 @@ namespace SelvoVio
                 if (rng.Next(3) == 0)
                 {
                     Vector3 p = c + n * 1.35f + t * J(1.2f);
-                    Put("SandwichBoard", p, yaw + 90f, 0.45f, Vector3.zero, b => Decor.SandwichBoard(b, Batch(Signs, p), p, yaw + 90f, name, board, ink));
+                    Put("SandwichBoard", p, 0.45f, b => Decor.SandwichBoard(b, Batch(Signs, p), p, yaw + 90f, name, board, ink));
                 }
                 fronts.Add(new Spot(c + n * 0.4f, 2.3f, "ShopWindow"));
             }
@@ -254,8 +254,7 @@ namespace SelvoVio
                 case Piece.Hydrant: case Piece.Cone: case Piece.StreetSign: case Piece.TrafficLight: case Piece.Mannequin: r = 0.3f; break;
                 case Piece.Mailbox: r = 0.45f; break;
                 case Piece.Bench: case Piece.BikeRack: r = 1f; break;
-                case Piece.Planter: r = 0.95f; solid = new Vector3(1.7f, 0.72f, 1.7f); break;
-                case Piece.Topiary: r = 0.95f; solid = new Vector3(1.7f, 0.72f, 1.7f); break;
+                case Piece.Planter: case Piece.Topiary: r = 0.95f; solid = new Vector3(1.7f, 0.72f, 1.7f); break;
                 case Piece.PhoneBooth: r = 0.75f; solid = new Vector3(0.98f, 2.4f, 0.98f); break;
                 case Piece.Dumpster: r = 1.05f; solid = new Vector3(1.95f, 1.25f, 1.05f); break;
                 case Piece.Crate: r = 0.8f; break;
@@ -354,8 +353,8 @@ namespace SelvoVio
 
         /// <summary>
         /// Pavement pieces along the streets' houses, junk in the straight alleys and the dead ends,
-        /// laundry and wires high over the alleys. Everything stays within 1.9 m of the walls, off
-        /// the lines people walk.
+        /// laundry and wires high over the alleys. The pieces keep within 2 m of the walls, off the
+        /// lines people walk; only rubble fills a dead end.
         /// </summary>
         static void DressStreets()
         {
