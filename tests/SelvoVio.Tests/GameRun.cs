@@ -33,6 +33,28 @@ namespace SelvoVio.Tests
             Host.SetKey(k, false);
         }
 
+        // From the title menu: a classic run (Enter) with its intro skipped (Space), as a player starts one.
+        public void StartClassic()
+        {
+            Seconds(1.5f);
+            Press(KeyCode.Return);
+            Seconds(1.2f);
+            Press(KeyCode.Space);
+            Seconds(1f);
+        }
+
+        // Stands the hero at stand looking at aim: the yaw by a teleport, the pitch with the mouse.
+        public void Face(Vector3 stand, Vector3 aim)
+        {
+            stand.y = .1f;
+            Vector3 toward = aim - stand;
+            Gm.Player.TeleportTo(stand, Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg);
+            Vector3 offset = aim - Gm.Player.Cam.transform.position;
+            float pitch = -Mathf.Atan2(offset.y, new Vector2(offset.x, offset.z).magnitude) * Mathf.Rad2Deg;
+            Host.Look(0f, -pitch / Gm.Player.MouseSens * (GameSettings.InvertY ? -1f : 1f));
+            Frames(2);
+        }
+
         public void Dispose()
         {
             Host.Shutdown();
