@@ -481,7 +481,7 @@ namespace SelvoVio
             Place(Piece.Kiosk, At(216f, 291f), 0f);
             Place(Piece.Vending, At(222.5f, 289.5f), 0f);
             Place(Piece.Shelter, At(214f, 322.3f), 180f);
-            Place(Piece.TrafficLight, At(196.8f, 289f), 0f);
+            Place(Piece.TrafficLight, At(196.8f, 289f), 180f);
             Place(Piece.StreetSign, At(211.2f, 289f), 90f);
             Place(Piece.Rubble, At(186f, 310f), 0f);
             Place(Piece.Rubble, At(204f, 296f), 0f);
@@ -519,8 +519,8 @@ namespace SelvoVio
             Place(Piece.Topiary, At(24f, 386f), 0f);
             Place(Piece.Topiary, At(108f, 366f), 0f);
             Place(Piece.Topiary, At(108f, 386f), 0f);
-            Place(Piece.TrafficLight, At(55.6f, 394.6f), 0f);
-            Place(Piece.TrafficLight, At(76.4f, 394.6f), 0f);
+            Place(Piece.TrafficLight, At(55.6f, 394.6f), 180f);
+            Place(Piece.TrafficLight, At(76.4f, 394.6f), 180f);
             Place(Piece.StreetSign, At(74f, 361.6f), 90f);
             Place(Piece.Car, At(31f, 372f), 90f + J(5f));
             Place(Piece.Car, At(100f, 372f), 90f + J(5f));

@@ -55,7 +55,7 @@ namespace SelvoVio.Tests
                 Assert.Equal(4, hearths);
                 Assert.Empty(cramped);
                 var inTrees = new List<string>();
-                Assert.Equal(0, LevelBuilder.FurnitureInTrees(inTrees));
+                Assert.True(LevelBuilder.FurnitureInTrees(inTrees) == 0, string.Join("; ", inTrees));
 
                 // Three vaults, shut, their first mirror off the solution; the real beam opens each
                 // one, and the check turns the mirrors back.
