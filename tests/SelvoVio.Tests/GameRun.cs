@@ -7,11 +7,15 @@ namespace SelvoVio.Tests
     // Boots the game as the player does (Host.Boot, then frames) in a fresh config folder, and drives its input.
     public sealed class GameRun : IDisposable
     {
-        readonly string config = Path.Combine(Path.GetTempPath(), "selvovio-test-" + Guid.NewGuid().ToString("N"));
+        readonly string config;
+        readonly bool ownConfig;
         readonly string oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
-        public GameRun()
+        // configFolder: boot in this folder instead, as the game started again on the same machine; the caller removes it.
+        public GameRun(string configFolder = null)
         {
+            ownConfig = configFolder == null;
+            config = ownConfig ? Path.Combine(Path.GetTempPath(), "selvovio-test-" + Guid.NewGuid().ToString("N")) : configFolder;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
             RecordsStore.PathOverride = null;
             RecordsStore.Forget();
@@ -59,7 +63,7 @@ namespace SelvoVio.Tests
         {
             Host.Shutdown();
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig);
-            try { Directory.Delete(config, true); } catch (IOException) { }
+            if (ownConfig) try { Directory.Delete(config, true); } catch (IOException) { }
         }
     }
 }
