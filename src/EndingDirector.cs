@@ -176,7 +176,7 @@ namespace SelvoVio
             if (!active) return;
             t += dt;
             // Input is ignored for the first 0.8 s.
-            if (t > 0.8f && SkipPressed()) Skip();
+            if (t > 0.8f && IntroDirector.SkipPressed()) Skip();
             // Keeps animating while it fades to black over 0.45 s.
             if (skipping) { skipT += dt; Evaluate(t); fadeA = Mathf.Max(fadeA, Mathf.Clamp01(skipT / 0.45f)); if (skipT >= 0.45f) Finish(); return; }
             Evaluate(t);
@@ -187,11 +187,6 @@ namespace SelvoVio
         {
             if (!active || skipping) return;
             skipping = true; skipT = 0f;
-        }
-
-        private static bool SkipPressed()
-        {
-            return GameInput.Down(GKey.Space) || GameInput.Down(GKey.Enter) || GameInput.Down(GKey.Esc) || GameInput.MouseDown(0);
         }
 
         public void DebugSeek(float newT)
@@ -205,12 +200,6 @@ namespace SelvoVio
         private bool Crossed(float at, float x)
         {
             return lastT < at && x >= at;
-        }
-
-        private static float S(float a, float b, float x)
-        {
-            float c = Mathf.Clamp01((x - a) / (b - a));
-            return c * c * (3f - 2f * c);
         }
 
         private void Evaluate(float x)
@@ -281,7 +270,7 @@ namespace SelvoVio
             bus.transform.rotation = Quaternion.identity;
             pc.transform.position = bus.transform.position + RideStage.SeatEye - HeroBody.EyeLocal;
             pc.transform.rotation = Quaternion.identity;
-            float shake = 0.006f * Mathf.Sin(x * 21f) * S(0f, 3f, x);
+            float shake = 0.006f * Mathf.Sin(x * 21f) * IntroDirector.S(0f, 3f, x);
             pc.Head.localPosition = HeroBody.EyeLocal + new Vector3(0f, shake, 0f);
             pc.Head.localRotation = Quaternion.Euler(RideStage.Ease(RideT, RidePitch, x), RideStage.Ease(RideT, RideYaw, x), 0f);
 
@@ -297,7 +286,7 @@ namespace SelvoVio
             // The people: the driver keeps a steady glow, the others wake one after another;
             // all flare up when the dark reaches them.
             int first = stage.HasDriver ? 1 : 0;
-            float flare = S(13.9f, 15f, x);
+            float flare = IntroDirector.S(13.9f, 15f, x);
             for (int i = 0; i < stage.Passengers.Count; i++)
             {
                 float glow;
@@ -305,7 +294,7 @@ namespace SelvoVio
                 else
                 {
                     float j = (i - first) * 0.9f;
-                    glow = 0.5f * S(1.5f + j, 4f + j, x) + 0.4f * flare;
+                    glow = 0.5f * IntroDirector.S(1.5f + j, 4f + j, x) + 0.4f * flare;
                 }
                 stage.SetPassenger(i, glow, x);
                 var p = stage.Passengers[i];
@@ -320,9 +309,9 @@ namespace SelvoVio
             }
 
             // The road, the dawn ahead, and the dawn turning out to be the Darkness.
-            float violet = S(10f, 12f, x);
+            float violet = IntroDirector.S(10f, 12f, x);
             stage.SetRoadLamps(stage.FrontZ(x));
-            stage.SetDawn((0.3f + 0.55f * S(3f, 9.5f, x)) * (1f - 0.7f * S(12.5f, 15f, x)), violet);
+            stage.SetDawn((0.3f + 0.55f * IntroDirector.S(3f, 9.5f, x)) * (1f - 0.7f * IntroDirector.S(12.5f, 15f, x)), violet);
             bool dark = x >= 10f;
             if (dark != darkOn) { darkOn = dark; stage.SetDarknessVisible(dark); }
             Transform cam = pc.Cam.transform;
@@ -331,13 +320,13 @@ namespace SelvoVio
             ApplyRideSky(violet);
 
             // Sound: the engine under the floor until the dark swallows it.
-            if (engineSrc != null) AudioMix.SetVolume(engineSrc, 0.45f * S(0f, 1.5f, x) * (1f - S(14.6f, 15.6f, x)));
+            if (engineSrc != null) AudioMix.SetVolume(engineSrc, 0.45f * IntroDirector.S(0f, 1.5f, x) * (1f - IntroDirector.S(14.6f, 15.6f, x)));
             if (Crossed(10.4f, x)) ProcAudio.OneShot(sfx, "rumble", 0.6f, 0.85f);
             if (Crossed(13.6f, x)) ProcAudio.OneShot(sfx, "swell", 0.5f, 0.8f);
             if (Crossed(15.3f, x)) ProcAudio.OneShot(sfx, "powerdown", 0.7f, 0.9f);
 
             // Up from black at the departure, down to black as the cabin goes dark.
-            if (!skipping) fadeA = Mathf.Max(1f - S(0f, 1.2f, x), S(15.4f, 16.8f, x));
+            if (!skipping) fadeA = Mathf.Max(1f - IntroDirector.S(0f, 1.2f, x), IntroDirector.S(15.4f, 16.8f, x));
         }
 
         private static void ApplyRideSky(float violet)
@@ -405,7 +394,7 @@ namespace SelvoVio
         {
             int i = 0;
             while (i < k.Length - 2 && x >= k[i + 1].T) i++;
-            float s = S(k[i].T, k[i + 1].T, x);
+            float s = IntroDirector.S(k[i].T, k[i + 1].T, x);
             Quaternion a = Quaternion.LookRotation(k[i].F, k[i].U), b = Quaternion.LookRotation(k[i + 1].F, k[i + 1].U);
             p = Vector3.Lerp(k[i].P, k[i + 1].P, s);
             r = side == 0f ? Quaternion.Slerp(a, b, s) : HeroBody.HandSlerp(a, b, s, side);
@@ -473,14 +462,14 @@ namespace SelvoVio
             // The quiet minute: the golden light runs out of the lap and drips to the floor,
             // while the city beyond the window lights up again, left to right. A trace of
             // spread keeps the legs (WetRoot) shown from the cut on.
-            float spread = Mathf.Max(0.002f, S(TQuiet, TQuiet + 40f, x));
+            float spread = Mathf.Max(0.002f, IntroDirector.S(TQuiet, TQuiet + 40f, x));
             kitchen.SetWet(spread, x);
             spillLight.Radius = 2.2f * spread;
             spillLight.Intensity = 0.6f * spread;
-            dawnLight.Intensity = 0.35f + 0.3f * S(TKitchen, TEnd, x);
-            kitchen.SetCity(Mathf.Lerp(-200f, 200f, S(TQuiet + 5f, TEnd - 5f, x)), x);
+            dawnLight.Intensity = 0.35f + 0.3f * IntroDirector.S(TKitchen, TEnd, x);
+            kitchen.SetCity(Mathf.Lerp(-200f, 200f, IntroDirector.S(TQuiet + 5f, TEnd - 5f, x)), x);
             kitchen.SetClock(6f, 12f + k / 60f, k);
-            ApplyKitchenSky(S(TKitchen, TEnd, x));
+            ApplyKitchenSky(IntroDirector.S(TKitchen, TEnd, x));
 
             // Sound: a breath on waking, then each drop as it lands (SetWet's drop cycle).
             if (Crossed(TKitchen + 1.3f, x)) ProcAudio.OneShot(sfx, "inhale", 0.45f, 0.85f);
@@ -490,7 +479,7 @@ namespace SelvoVio
                         ProcAudio.OneShot(sfx, "drip", 0.35f * spread, 0.9f + 0.08f * i);
 
             // Up from black on waking, down to black at the end.
-            if (!skipping) fadeA = Mathf.Max(1f - S(TKitchen, TKitchen + 1.6f, x), S(TEnd - 2.5f, TEnd - 0.3f, x));
+            if (!skipping) fadeA = Mathf.Max(1f - IntroDirector.S(TKitchen, TKitchen + 1.6f, x), IntroDirector.S(TEnd - 2.5f, TEnd - 0.3f, x));
         }
 
         private static void ApplyKitchenSky(float day)

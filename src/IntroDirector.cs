@@ -299,7 +299,7 @@ namespace SelvoVio
             skipping = true; skipT = 0f;
         }
 
-        private static bool SkipPressed()
+        internal static bool SkipPressed()
         {
             return GameInput.Down(GKey.Space) || GameInput.Down(GKey.Enter) || GameInput.Down(GKey.Esc) || GameInput.MouseDown(0);
         }
@@ -320,7 +320,7 @@ namespace SelvoVio
 
         // ---- math helpers --------------------------------------------------------
 
-        private static float S(float a, float b, float x)
+        internal static float S(float a, float b, float x)
         {
             float c = Mathf.Clamp01((x - a) / (b - a));
             return c * c * (3f - 2f * c);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
+using static SelvoVio.Tests.MenuTests;
 using static SelvoVio.Tests.PlayTests;
 
 namespace SelvoVio.Tests
@@ -26,7 +27,7 @@ namespace SelvoVio.Tests
                 run.Face(at, ahead.transform.position);
                 Assert.Equal(FocusKind.Orb, pl.FocusType);
                 Assert.False(ahead.Collected);
-                Assert.True(Shown("[E] вдохнуть освобождённый свет"));
+                Assert.True(Shows("[E] вдохнуть освобождённый свет"));
                 run.Hold(KeyCode.E, 0.1f);
                 Assert.True(ahead.Collected);
                 run.Seconds(1f);
@@ -52,7 +53,7 @@ namespace SelvoVio.Tests
                 run.Hold(KeyCode.E, 1f);
                 Assert.True(gm.Dir.InHearth);
                 Assert.Equal(FocusKind.Orb, pl.FocusType);
-                Assert.True(Shown("Свет полон"));
+                Assert.True(Shows("Свет полон"));
                 Assert.False(full.Collected);
                 run.Seconds(38.5f);
                 Assert.Contains(full, LightOrb.All);
@@ -78,7 +79,7 @@ namespace SelvoVio.Tests
                 Approach(run, pizzas[1].FocusPoint, 2f);
                 Assert.Equal(FocusKind.Pizza, gm.Player.FocusType);
                 run.Press(KeyCode.E);
-                Assert.True(Shown("Свет полон: пицца подождёт"));
+                Assert.True(Shows("Свет полон: пицца подождёт"));
                 run.Seconds(0.5f);
                 Assert.False(pizzas[1].Taken);
 
@@ -86,7 +87,7 @@ namespace SelvoVio.Tests
                 gm.Hero.SetLife(40f, LightReason.Debug);
                 Approach(run, pizza.FocusPoint, 2f);
                 Assert.Equal(FocusKind.Pizza, gm.Player.FocusType);
-                Assert.True(Shown("[E] съесть пиццу"));
+                Assert.True(Shows("[E] съесть пиццу"));
                 run.Press(KeyCode.E);
                 Assert.True(pizza.Taken);
                 run.Seconds(0.8f);
@@ -165,7 +166,7 @@ namespace SelvoVio.Tests
                 run.Press(KeyCode.G);
                 Assert.True(GuideWisp.IsActive);
                 Assert.True(GuideWisp.PlayerActivated);
-                Assert.True(Shown("Проводник показывает путь к автобусу"));
+                Assert.True(Shows("Проводник показывает путь к автобусу"));
                 Assert.Equal(0.0, Booked(run, LightReason.Guide, false));
                 Assert.InRange(GuideWisp.CooldownLeft, GameConfig.GuideCooldown - 0.1f, GameConfig.GuideCooldown);
 
@@ -179,11 +180,11 @@ namespace SelvoVio.Tests
                 // Asked again while it leads, or while it rests after going out, it says so and costs nothing.
                 run.Seconds(4.6f);
                 run.Press(KeyCode.G);
-                Assert.True(Shown("Проводник уже ведёт тебя"));
+                Assert.True(Shows("Проводник уже ведёт тебя"));
                 GuideWisp.CancelActive();
                 run.Frames(1);
                 run.Press(KeyCode.G);
-                Assert.True(Shown("Проводник отдыхает: "));
+                Assert.True(Shows("Проводник отдыхает: "));
                 Assert.False(GuideWisp.IsActive);
                 Assert.Equal(0.0, Booked(run, LightReason.Guide, false));
 
@@ -191,7 +192,7 @@ namespace SelvoVio.Tests
                 run.Seconds(GuideWisp.CooldownLeft + 0.1f);
                 gm.Hero.SetLife(GameConfig.GuideCost + 2f, LightReason.Debug);
                 run.Press(KeyCode.G);
-                Assert.True(Shown("Мало света для Проводника"));
+                Assert.True(Shows("Мало света для Проводника"));
                 Assert.False(GuideWisp.IsActive);
                 Assert.Equal(0f, GuideWisp.CooldownLeft);
                 gm.Hero.SetLife(50f, LightReason.Debug);
@@ -226,13 +227,13 @@ namespace SelvoVio.Tests
                 Approach(run, gen.FocusPoint, 2.2f);
                 Assert.Equal(FocusKind.Generator, gm.Player.FocusType);
                 run.Hold(KeyCode.F, 1f);
-                Assert.True(Shown("[F] выдох: запустить генератор (держать)"));
+                Assert.True(Shows("[F] выдох: запустить генератор (держать)"));
                 Assert.False(gen.Running);
                 Assert.InRange(gen.Charge, 11.8f, 12.2f);
                 run.Hold(KeyCode.F, 1.5f);
                 Assert.True(gen.Running);
                 Assert.InRange(Booked(run, LightReason.FeedGenerator, false), Generator.Need - 0.01, Generator.Need + 0.25);
-                Assert.True(Shown("Генератор запущен: вокруг зажглись огни (" + near.Count + ")"));
+                Assert.True(Shows("Генератор запущен: вокруг зажглись огни (" + near.Count + ")"));
                 foreach (Lamp l in near) Assert.False(l.Dead);
                 foreach (Lamp l in far) Assert.True(l.Dead);
 
@@ -280,7 +281,7 @@ namespace SelvoVio.Tests
                 // Behind the hero and beyond arm's length, nothing is in focus and nothing is offered.
                 run.Face(at, at + new Vector3(0f, 1.5f, -5f));
                 Assert.Equal(FocusKind.None, gm.Player.FocusType);
-                Assert.False(Shown("[E]"));
+                Assert.False(Shows("[E]"));
                 TapE(run);
                 Assert.False(again.Collected);
             }
@@ -314,8 +315,8 @@ namespace SelvoVio.Tests
                 Assert.True(Booked(run, LightReason.Smolder, false) > smolder);
                 Assert.True(hero.InLastBreath);
                 Assert.Equal(0f, hero.Life);
-                Assert.True(Shown("Свет гаснет… последний вздох"));
-                Assert.True(Shown("ПОСЛЕДНИЙ ВЗДОХ"));
+                Assert.True(Shows("Свет гаснет… последний вздох"));
+                Assert.True(Shows("ПОСЛЕДНИЙ ВЗДОХ"));
                 // An orb at hand stays put, and a gain is refused.
                 LightOrb orb = LightOrb.Spawn(gm.Player.transform.position + new Vector3(1f, -0.1f, 0f), 6f);
                 run.Seconds(1f);

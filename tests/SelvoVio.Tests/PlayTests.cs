@@ -1,6 +1,7 @@
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
+using static SelvoVio.Tests.MenuTests;
 
 namespace SelvoVio.Tests
 {
@@ -33,12 +34,6 @@ namespace SelvoVio.Tests
                 if (Free(run, c)) { stand = c; break; }
             }
             run.Face(stand, focus);
-        }
-
-        internal static bool Shown(string text)
-        {
-            foreach (string t in Host.ScreenText) if (t.StartsWith(text)) return true;
-            return false;
         }
 
         internal static Lamp Nearest(Vector3 me, System.Predicate<Lamp> which)
@@ -110,7 +105,7 @@ namespace SelvoVio.Tests
                 Assert.Equal(FocusKind.Lamp, gm.Player.FocusType);
                 float charge = lamp.Charge;
                 run.Hold(KeyCode.E, 0.7f);
-                Assert.True(Shown("[E] вдох (держать)"));
+                Assert.True(Shows("[E] вдох (держать)"));
                 double took = Booked(run, LightReason.Lamp, true);
                 float drawn = (charge - lamp.Charge) * GameConfig.LampCapacity;
                 log.WriteLine("took " + took + " drawn " + drawn + " life " + gm.Hero.Life);
@@ -133,7 +128,7 @@ namespace SelvoVio.Tests
                 run.Hold(KeyCode.E, 0.6f);
                 Assert.True(lamp.Dead);
                 Assert.Equal(0f, lamp.Charge);
-                Assert.True(Shown("Лампа погасла"));
+                Assert.True(Shows("Лампа погасла"));
                 took = Booked(run, LightReason.Lamp, true);
                 Assert.True(took - before <= 0.2f * GameConfig.LampCapacity * eff);
                 run.Hold(KeyCode.E, 0.3f);
@@ -143,7 +138,7 @@ namespace SelvoVio.Tests
                 Approach(run, hearth.FocusPoint, 2f);
                 Assert.Equal(FocusKind.Lamp, gm.Player.FocusType);
                 run.Hold(KeyCode.E, 0.5f);
-                Assert.True(Shown("Очаг общий: его не выпить"));
+                Assert.True(Shows("Очаг общий: его не выпить"));
                 Assert.Equal(took, Booked(run, LightReason.Lamp, true));
                 Assert.Equal(1f, hearth.Charge);
             }
@@ -161,7 +156,7 @@ namespace SelvoVio.Tests
                 gm.Hero.SetLife(80f, LightReason.Debug);
                 Approach(run, lamp.FocusPoint, 2.1f);
                 Assert.Equal(FocusKind.Lamp, gm.Player.FocusType);
-                Assert.True(Shown("[F] выдох: зажечь лампу (держать)"));
+                Assert.True(Shows("[F] выдох: зажечь лампу (держать)"));
                 run.Hold(KeyCode.F, 1f);
                 double given = Booked(run, LightReason.FeedLamp, false);
                 Assert.InRange(given, 11.5, 12.5);
@@ -188,7 +183,7 @@ namespace SelvoVio.Tests
                 Assert.Equal(FocusKind.Lamp, gm.Player.FocusType);
                 run.Hold(KeyCode.E, 1.6f);
                 Assert.True(decoy.Dead);
-                Assert.True(Shown("Это был Блуждающий огонь!"));
+                Assert.True(Shows("Это был Блуждающий огонь!"));
                 Assert.InRange(Booked(run, LightReason.Decoy, false), 22.0, 27.0);
                 Assert.Equal(0.0, Booked(run, LightReason.Lamp, true));
                 int shades = 0;
@@ -205,7 +200,7 @@ namespace SelvoVio.Tests
                 Host.SetMouseButton(1, false);
                 run.Seconds(0.6f);
                 Assert.True(decoy.Dead);
-                Assert.True(Shown("Блуждающий огонь рассеялся"));
+                Assert.True(Shows("Блуждающий огонь рассеялся"));
                 Assert.Empty(Enemy.All);
 
                 // And so does a shot of the beam at its light, once the flash is over.
@@ -245,7 +240,7 @@ namespace SelvoVio.Tests
                 Assert.True(sv.IsAwake);
                 Assert.Equal(1, gm.SurvivorsWoken);
                 Assert.InRange(Booked(run, LightReason.Wake, false), 11.5, 12.5);
-                Assert.True(Shown("Огонёк разгорелся: ещё один спасённый"));
+                Assert.True(Shows("Огонёк разгорелся: ещё один спасённый"));
 
                 // Hurt, she takes the hero's light at two health a unit.
                 sv.Health = 60f;
