@@ -59,6 +59,7 @@ static class Program
                 Host.SetKey(Key(c[1]), true);
                 Frames(2);
                 Host.SetKey(Key(c[1]), false);
+                Frames(1);
                 break;
             case "down":
             case "up":
