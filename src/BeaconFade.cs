@@ -13,14 +13,16 @@ namespace SelvoVio
         private Renderer rend;
         private Material mat;
         private Color baseColor;
+        private MaterialPropertyBlock block;
 
         private void Start()
         {
             this.rend = GetComponent<Renderer>();
             if (this.rend == null) return;
-            // sharedMaterial is edited directly, so every renderer using this material gets the
-            // alpha set here.
+            // The shared material is only read; each renderer gets its own alpha through the
+            // property block, so beacons sharing a material fade apart.
             this.mat = this.rend.sharedMaterial;
+            this.block = new MaterialPropertyBlock();
             // The colour is read once, and later outside changes to _Color are overwritten each
             // frame.
             if (this.mat != null) this.baseColor = this.mat.GetColor("_Color");
@@ -36,7 +38,8 @@ namespace SelvoVio
             float t = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(this.NearDist, this.FarDist, flat.magnitude));
             var c = this.baseColor;
             c.a *= Mathf.Lerp(this.MinFactor, 1f, t);
-            this.mat.SetColor("_Color", c);
+            this.block.SetColor("_Color", c);
+            this.rend.SetPropertyBlock(this.block);
         }
     }
 }

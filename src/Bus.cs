@@ -230,6 +230,8 @@ namespace SelvoVio
             this.StandLength = 0f;
             transform.position = this.startPos;
             if (this.engine != null) AudioMix.SetVolume(this.engine, 0f);
+            // The drive-off and the cinematic hide the door ring; a new game shows it again.
+            if (this.ring != null) this.ring.gameObject.SetActive(true);
         }
 
         private void Update()

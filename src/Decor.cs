@@ -437,8 +437,8 @@ namespace SelvoVio
             // a bike locked to the first rail: two wheels, frame, seat
             var bike = Col(110, 56, 36);
             // Wheel radius equals the axle height, so the tyres touch the ground.
-            LP(b, p, yaw, new Vector3(-0.7f, 0.33f, 0.2f), Vector3.forward, 0.33f, 0.03f, 10, Col(20, 20, 22), false);
-            LP(b, p, yaw, new Vector3(-0.7f, 0.33f, -0.3f), Vector3.forward, 0.33f, 0.03f, 10, Col(20, 20, 22), false);
+            LP(b, p, yaw, new Vector3(-0.7f, 0.33f, 0.2f), Vector3.right, 0.33f, 0.03f, 10, Col(20, 20, 22), false);
+            LP(b, p, yaw, new Vector3(-0.7f, 0.33f, -0.3f), Vector3.right, 0.33f, 0.03f, 10, Col(20, 20, 22), false);
             LRod(b, p, yaw, new Vector3(-0.7f, 0.33f, -0.3f), new Vector3(-0.7f, 0.7f, -0.05f), 0.02f, bike);
             LRod(b, p, yaw, new Vector3(-0.7f, 0.7f, -0.05f), new Vector3(-0.7f, 0.33f, 0.2f), 0.02f, bike);
             LRod(b, p, yaw, new Vector3(-0.7f, 0.7f, -0.05f), new Vector3(-0.7f, 0.76f, 0.15f), 0.02f, bike);
@@ -464,7 +464,7 @@ namespace SelvoVio
             LB(b, p, yaw, new Vector3(0, 1.05f, 0.90f), new Vector3(1.5f, 0.06f, 0.4f), Dim(body, 0.55f));
             Color32[] ts = { Col(160, 50, 44), Col(50, 90, 140), Col(200, 170, 50), Col(60, 120, 70), Col(200, 200, 190) };
             for (int i = 0; i < 6; i++)
-                LB(b, p, yaw, new Vector3(-0.6f + i * 0.24f, 1.12f, 0.92f), new Vector3(0.2f, 0.04f + 0.01f * i % 3f, 0.26f), ts[rng.Next(ts.Length)]);
+                LB(b, p, yaw, new Vector3(-0.6f + i * 0.24f, 1.12f, 0.92f), new Vector3(0.2f, 0.04f + 0.01f * (i % 3), 0.26f), ts[rng.Next(ts.Length)]);
             LB(b, p, yaw, new Vector3(0, 2.05f, 0.82f), new Vector3(1.4f, 0.5f, 0.06f), Dim(body, 0.8f));
         }
         // Vending machine.

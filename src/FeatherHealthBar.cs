@@ -169,8 +169,9 @@ namespace SelvoVio
 
             // The material and the grain sprite must exist before any MakeSprite call, because
             // every sprite shares them.
-            additiveMat = Gfx.Unlit(Color.white, null, true, false, 0f);
-            grain = MakeGrainSprite();
+            additiveMat = OwnedResources.Keep(gameObject, Gfx.Unlit(Color.white, null, true, false, 0f));
+            grain = OwnedResources.Keep(gameObject, MakeGrainSprite());
+            OwnedResources.Keep(gameObject, grain.texture);
 
             for (int i = 0; i < N; i++)
             {
@@ -180,9 +181,9 @@ namespace SelvoVio
                 GameObject go = new GameObject("Feather" + i);
                 go.transform.SetParent(root, false);
                 go.transform.localPosition = new Vector3(X0 + i * STEP, 0f, 0f);
-                go.AddComponent<MeshFilter>().sharedMesh = Lathe(hh, 0.11f, 6);
+                go.AddComponent<MeshFilter>().sharedMesh = OwnedResources.Keep(gameObject, Lathe(hh, 0.11f, 6));
                 MeshRenderer mr = go.AddComponent<MeshRenderer>();
-                Material m = new Material(featherShader);
+                Material m = OwnedResources.Keep(gameObject, new Material(featherShader));
                 mr.sharedMaterial = m;
                 mr.shadowCastingMode = ShadowCastingMode.Off;
                 mr.receiveShadows = false;

@@ -352,7 +352,7 @@ namespace SelvoVio
                 // below still plays.
                 if (Ending != null) { State = GameState.Ending; if (!Ending.Begin()) State = GameState.Victory; }
             }
-            if (State == GameState.Victory) ProcAudio.OneShot(Player.Sfx, "win", 1f, 1f);
+            if (State == GameState.Victory && !Endless) ProcAudio.OneShot(Player.Sfx, "win", 1f, 1f);
         }
 
         public void FinishEnding()

@@ -110,6 +110,7 @@ namespace SelvoVio
             var upMesh = BuildUpperMesh();
             var foreSkinMesh = BuildForeSkinMesh();
             var foreFabricMesh = BuildForeFabricMesh();
+            handMeshes.AddRange(new[] { upMesh, foreSkinMesh, foreFabricMesh });
             shoulder[0] = new Vector3(-0.25f, 1.37f, 0f);
             shoulder[1] = new Vector3( 0.25f, 1.37f, 0f);
             var phalanx = BuildPhalanxMeshes();
@@ -333,6 +334,8 @@ namespace SelvoVio
             armDisplayMat = Gfx.Unlit(new Color(.9f, .9f, .9f, 1f), null, true, false);
             armDisplayMat.SetFloat("_AlphaOne", 1f);
             armDisplay = Gfx.MeshObject(fore[0], BuildArmDisplayMesh(.0034f, false), armDisplayMat, "HealthDisplay");
+            handMeshes.Add(armInlay.GetComponent<MeshFilter>().sharedMesh);
+            handMeshes.Add(armDisplay.GetComponent<MeshFilter>().sharedMesh);
             armInlay.SetActive(false); armDisplay.SetActive(false);
         }
 
@@ -483,11 +486,11 @@ namespace SelvoVio
                 b.Box(new Vector3(x, .0107f * s + hardness, -0.003f * s), new Vector3(.0032f, .003f, .066f) * s,
                       SkinKnuckle);
             }
-            Dome(b, new Vector3(side * .024f * s, .0098f * s + .00056f * s, -.038f * s), n, fwd, 0.0055f * s, 0.0055f * s,
+            Dome(b, new Vector3(-side * .024f * s, .0098f * s + .00056f * s, -.038f * s), n, fwd, 0.0055f * s, 0.0055f * s,
                  0.0048f * s, SkinKnuckle); // thumb carpometacarpal bump
-            Dome(b, new Vector3(-side * .021f * s, -.0102f * s, -.014f * s), palmN, fwd, 0.022f * s, 0.011f * s, 0.0042f * s,
+            Dome(b, new Vector3(side * .021f * s, -.0102f * s, -.014f * s), palmN, fwd, 0.022f * s, 0.011f * s, 0.0042f * s,
                  SkinPalm); // fat pad, ulnar border of the carpus
-            Dome(b, new Vector3(side * .030f * s, -.010f * s, .004f * s), palmN, fwd, 0.018f * s, 0.0065f * s, 0.0032f * s,
+            Dome(b, new Vector3(-side * .030f * s, -.010f * s, .004f * s), palmN, fwd, 0.018f * s, 0.0065f * s, 0.0032f * s,
                  SkinPalm); // thumb-side pad
             b.Box(new Vector3(0f, -.0121f * s, .012f * s), new Vector3(.05f, .0011f, .0022f) * s, SkinCrease);
             b.Box(new Vector3(-side * .010f * s, -.0115f * s, -.012f * s), new Vector3(.03f, .0011f, .0022f) * s, SkinCrease);

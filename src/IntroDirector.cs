@@ -547,11 +547,11 @@ namespace SelvoVio
                 if (x < TLampDies)
                 {
                     // Grip pose while the mug moves. The first entry of KeysL and KeysR (t = 12 =
-                    // TLampDies) uses the same x/z offsets and rotation, so the switch to
-                    // SampleHand does not jump.
+                    // TLampDies) uses the same x/z offsets, rotation and openness, so the switch
+                    // to SampleHand does not jump.
                     hpos = mug + new Vector3(0f, 0.055f, 0f) + new Vector3(h == 0 ? -0.085f : 0.125f, 0f, 0f);
                     hrot = Quaternion.LookRotation(new Vector3(0f, 0.15f, 1f), new Vector3(h == 0 ? -1f : 1f, 0f, 0f));
-                    open = 0.52f;
+                    open = 0.42f;
                 }
                 else SampleHand(h == 0 ? KeysL : KeysR, x, h == 0 ? -1f : 1f, out hpos, out hrot, out open);
                 hp[h] = hpos;

@@ -206,8 +206,8 @@ namespace SelvoVio {
             if (h == null || h.palm == null) {
                 return;
             }
-            Material outer = Gfx.Unlit(Yellow, null, false, true, 0f);
-            Material core = Gfx.Unlit(White, null, false, true, 0f);
+            Material outer = OwnedResources.Keep(gameObject, Gfx.Unlit(Yellow, null, false, true, 0f));
+            Material core = OwnedResources.Keep(gameObject, Gfx.Unlit(White, null, false, true, 0f));
 
             // Луч
             h.beamRoot = new GameObject("Beam").transform;
@@ -545,8 +545,8 @@ namespace SelvoVio {
             Vector3 aLeft = leftHand.palm.TransformPoint(palmOffset);
             Vector3 aRight = rightHand.palm.TransformPoint(palmOffset);
             Vector3 beamMidpoint = (aLeft + aRight) * .5f;
-            ApplyHand(leftHand, aLeft, beamMidpoint, false, reveal, power * bright, jointOpen, orbScale * bright, rate, novaFlash);
-            ApplyHand(rightHand, aRight, beamMidpoint, true, reveal, power * bright, jointOpen, orbScale * bright, rate, novaFlash);
+            ApplyHand(leftHand, aLeft, beamMidpoint, false, reveal, power * bright, orbScale * bright, rate, jointOpen, novaFlash);
+            ApplyHand(rightHand, aRight, beamMidpoint, true, reveal, power * bright, orbScale * bright, rate, jointOpen, novaFlash);
             UpdateExtraBeams(reveal, power * bright);
 
             if (beamLoop != null) {

@@ -626,11 +626,12 @@ namespace SelvoVio
                 // The power of 0.7 moves the envelope's peak earlier, to about 1.26 s of 3.4.
                 float env = Mathf.Sin(Mathf.PI * Mathf.Pow(u, 0.7f));
                 env *= env;
-                // The vibrato moves every partial's frequency by ±0.4%. Each higher partial is
+                // The vibrato moves every partial's frequency by ±0.4%: vib is the integral of
+                // 1 + 0.004·sin(2π·5.5t), the time that the phase runs on. Each higher partial is
                 // weighted 1/(1+0.6k).
-                float vib = 1f + 0.004f * Mathf.Sin(TwoPi * 5.5f * t);   // breathing
+                float vib = t - 0.004f * Mathf.Cos(TwoPi * 5.5f * t) / (TwoPi * 5.5f);   // breathing
                 float swell = 0;
-                for (int k = 0; k < g.Length; k++) swell += Mathf.Sin(TwoPi * g[k] * vib * t) / (1f + k * 0.6f);
+                for (int k = 0; k < g.Length; k++) swell += Mathf.Sin(TwoPi * g[k] * vib) / (1f + k * 0.6f);
                 // a higher note over the top, late
                 float m = t > 1.5f ? Mathf.Sin(TwoPi * 880f * (t - 1.5f))
                         * Mathf.Exp(-(t - 1.5f) * 2.2f) : 0;

@@ -45,10 +45,11 @@ namespace SelvoVio
             for (int k = 0; k < 32; k++)
                 for (int k2 = 0; k2 < 32; k2++)
                     px[k * Size + k2] = new Color32(255, 255, 255, 0);
-            // Packing starts to the right of the white corner, after one gutter.
+            // Packing starts to the right of the white corner, after one gutter; the first row is at
+            // least as tall as the corner, so the next row starts above it.
             cx = 32 + Gutter;
             cy = 0;
-            rowH = 0;
+            rowH = 32;
             cache.Clear();
             open = true;
         }

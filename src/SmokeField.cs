@@ -54,7 +54,7 @@ namespace SelvoVio
             // Вершины задаются в мировых координатах; большой ящик границ, чтобы меш не отсекался.
             mesh.bounds = new Bounds(Vector3.zero, new Vector3(2.0e4f, 2.0e4f, 2.0e4f));
 
-            mat = Gfx.Unlit(Color.white, atlas, alpha: false);
+            mat = Gfx.Unlit(Color.white, atlas, alpha: true);
             mat.renderQueue = renderQueue;
             go = Gfx.MeshObject(parent, mesh, mat, name);
             go.transform.localPosition = Vector3.zero;       // мировые координаты

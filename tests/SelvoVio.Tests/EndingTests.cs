@@ -96,6 +96,23 @@ namespace SelvoVio.Tests
         }
 
         [Fact]
+        public void TheSwellKeepsItsPitchToItsEnd()
+        {
+            // Its tones repeat every 1/110 s; under a vibrato of ±0.4% its last second still does.
+            AudioClip swell = ProcAudio.Get("swell");
+            var d = new float[swell.samples];
+            swell.GetData(d, 0);
+            int period = Mathf.RoundToInt(swell.frequency / 110f);
+            double apart = 0, all = 0;
+            for (int i = swell.samples - swell.frequency; i < swell.samples - period; i++)
+            {
+                apart += (d[i + period] - d[i]) * (d[i + period] - d[i]);
+                all += d[i] * d[i];
+            }
+            Assert.True(apart < 0.1 * all);
+        }
+
+        [Fact]
         public void TheEndingFinishesByItselfAndQuittingLeavesNoEndingBehind()
         {
             using (var run = new GameRun())

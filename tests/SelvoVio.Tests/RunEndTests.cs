@@ -47,6 +47,10 @@ namespace SelvoVio.Tests
                 Bus bus = Bus.Instance;
                 run.Face(LevelBuilder.StationPos, bus.FocusPoint);
                 Assert.Equal(FocusKind.Bus, gm.Player.FocusType);
+                // Beside the bus its beacon fades through its own renderer; the shared material keeps its
+                // colour.
+                Renderer beacon = Object.FindObjectsByType<BeaconFade>()[0].GetComponent<Renderer>();
+                Assert.Equal(0.3f, beacon.sharedMaterial.GetColor("_Color").a, 3);
 
                 // Four light or less is not enough to give.
                 gm.Hero.SetLife(4f, LightReason.Debug);
@@ -228,6 +232,20 @@ namespace SelvoVio.Tests
                 Assert.True(gm.Endless && gm.State == GameState.Playing && !gm.RunOver);
                 Assert.Equal(1, gm.City);
                 Assert.Equal(GameManager.EndlessReturnsStart, gm.ReturnsLeft);
+
+                // The last breath runs out as the bus drives off: R brings back the bus and its door
+                // ring.
+                Transform ring = null;
+                foreach (Transform t in Bus.Instance.transform.parent) if (t.name == "BusRing") ring = t;
+                gm.Hero.Damage(GameConfig.MaxLight, LightReason.Enemy);
+                run.Seconds(GameConfig.LastBreathTime - 2f);
+                ClearCity(run);
+                Assert.Equal(GameState.Dead, gm.State);
+                Assert.False(ring.gameObject.activeSelf);
+                run.Press(KeyCode.R);
+                run.Frames(2);
+                Assert.Equal(Bus.Mode.Idle, Bus.Instance.State);
+                Assert.True(ring.gameObject.activeSelf);
             }
         }
     }

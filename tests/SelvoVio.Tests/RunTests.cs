@@ -59,7 +59,13 @@ namespace SelvoVio.Tests
                 Assert.True(CityMap.Blocked[cells.X0, cells.Z0] && CityMap.Blocked[cells.X1, cells.Z1]);
 
                 run.Face(Around(wall.Center, 8f), wall.Center + Vector3.up * 2f);
-                HoldMouse(run, 0, 3f);
+                Host.SetMouseButton(0, true);
+                run.Seconds(1.5f);
+                // The palm lights of the held beam glow by its rate, under their full intensity.
+                PalmShot palms = gm.Player.Combat;
+                Assert.InRange(palms.leftHand.glow.Intensity, 0.5f * palms.lightIntensity, palms.lightIntensity);
+                run.Seconds(1.5f);
+                Host.SetMouseButton(0, false);
                 run.Seconds(0.3f);
 
                 Assert.True(wall.Dead && !wall.gameObject.activeSelf);

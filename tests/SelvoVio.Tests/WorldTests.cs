@@ -87,6 +87,20 @@ namespace SelvoVio.Tests
         }
 
         [Fact]
+        public void SignsShorterThanTheAtlasWhiteCornerLeaveItWhite()
+        {
+            // Scale-1 signs fill rows under 32 pixels; no sign may take the corner's pixels.
+            SignAtlas.Begin();
+            for (int i = 0; i < 100; i++)
+            {
+                SignAtlas.Sign("Д" + i, new Color32(90, 80, 70, 255), new Color32(250, 240, 220, 255), 1,
+                    out Vector2 uv0, out Vector2 uv1, out float aspect);
+                Assert.False(uv0.x * SignAtlas.Size < 32f && uv0.y * SignAtlas.Size < 32f);
+            }
+            SignAtlas.End();
+        }
+
+        [Fact]
         public void TheNextCityKeepsItsStreetsAndARebuildLeavesNothingBehind()
         {
             using (var run = new GameRun())
