@@ -110,7 +110,7 @@ namespace SelvoVio
         /// The mode factor grows by 3% per extra city. Harsh in City 4 gives 1.15 * 1.09 = 1.2535;
         /// Gentle in City 1 stays at 0.8.
         /// </summary>
-        public static float DrainScale { get { return (float)((Mode==Challenge.Gentle?0.8f:(Mode==Challenge.Harsh?1.15f:1f)) * (1f + 0.03f*Extra)); } }
+        public static float DrainScale { get { return (Mode==Challenge.Gentle?0.8f:(Mode==Challenge.Harsh?1.15f:1f)) * (1f + 0.03f*Extra); } }
         /// <summary>
         /// Orb and resonance scales depend on the mode only, never on the city.
         /// </summary>
@@ -120,7 +120,7 @@ namespace SelvoVio
         /// Same shape as DrainScale but at 15% per extra city. Harsh in City 4 gives 1.2 * 1.45 =
         /// 1.74.
         /// </summary>
-        public static float PressureScale { get { return (float)((Mode==Challenge.Gentle?0.8f:(Mode==Challenge.Harsh?1.2f:1f)) * (1f + 0.15f*Extra)); } }
+        public static float PressureScale { get { return (Mode==Challenge.Gentle?0.8f:(Mode==Challenge.Harsh?1.2f:1f)) * (1f + 0.15f*Extra); } }
         /// <summary>
         /// Integer division gives one shade per two extra cities, so City 2 adds none and City 4
         /// adds one.
