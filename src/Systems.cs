@@ -58,7 +58,7 @@ namespace SelvoVio
                 // The stored integer is clamped into 0..2 before the cast, so an out-of-range
                 // value cannot produce an unknown difficulty.
                 Difficulty = (Challenge)Mathf.Clamp(PlayerPrefs.GetInt("pg_difficulty", 1), 0, 2);
-                Sensitivity = Mathf.Clamp(PlayerPrefs.GetFloat("pg_sens", 2f), 0.5f, 4f);
+                Sensitivity = Mathf.Clamp(PlayerPrefs.GetFloat("pg_sens", 2f), SensitivityMin, SensitivityMax);
                 Brightness = Mathf.Clamp(PlayerPrefs.GetFloat("pg_bright", 1f), BrightnessMin, BrightnessMax);
                 camcorder = PlayerPrefs.GetInt("pg_cam", 1) != 0;
                 Hints = PlayerPrefs.GetInt("pg_hints", 1) != 0;
