@@ -119,10 +119,10 @@ namespace SelvoVio
         {
             int offset = (int)Math.Round(start * Rate);
             int frames = (int)(length * Rate);
-            // Equal-power pan: right² + left² = 1. Pan 0 gives 0.707 to each side, and pan -1 puts
+            // Equal-power pan: left² + right² = 1. Pan 0 gives 0.707 to each side, and pan -1 puts
             // everything in the even (first) samples.
-            double right = Math.Sqrt((1.0 - pan) * 0.5);
-            double left = Math.Sqrt((1.0 + pan) * 0.5);
+            double left = Math.Sqrt((1.0 - pan) * 0.5);
+            double right = Math.Sqrt((1.0 + pan) * 0.5);
             for (int i = 0; i < frames; i++)
             {
                 double t = i / (double)Rate;
@@ -137,8 +137,8 @@ namespace SelvoVio
                 // Tails running past 24 s wrap to the start. Motif's last echo, starting at 23.3 s
                 // and lasting 4.3 s, is one case.
                 int frame = (offset + i) % Frames;
-                data[frame * 2] += (float)(v * right);
-                data[frame * 2 + 1] += (float)(v * left);
+                data[frame * 2] += (float)(v * left);
+                data[frame * 2 + 1] += (float)(v * right);
             }
         }
     }
