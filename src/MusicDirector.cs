@@ -13,9 +13,9 @@ namespace SelvoVio
         // Loaded from Resources at FinalClipPath; when absent only the synthesized layers play.
 
         private GameManager gm;
-        private readonly AudioSource[] sources = new AudioSource[4];
-        private readonly AudioClip[]   clips   = new AudioClip[4];
-        private readonly float[]       gains   = new float[4];
+        private readonly AudioSource[] sources = new AudioSource[SuspenseScore.Layers];
+        private readonly AudioClip[]   clips   = new AudioClip[SuspenseScore.Layers];
+        private readonly float[]       gains   = new float[SuspenseScore.Layers];
         private AudioSource finalSource;
         private AudioClip   finalClip;
         private float       finalLevel;
@@ -51,7 +51,7 @@ namespace SelvoVio
             {
                 // 768000 frames at 32000 Hz make a 24-second loop. All four layers share this
                 // length, which keeps them aligned after the shared scheduled start.
-                clips[i] = AudioClip.Create("Suspense_" + i, 768000, 2, 32000, false);
+                clips[i] = AudioClip.Create("Suspense_" + i, SuspenseScore.Frames, 2, SuspenseScore.Rate, false);
                 clips[i].SetData(SuspenseScore.Render(i), 0);
                 AudioSource src = gameObject.AddComponent<AudioSource>();
                 src.clip         = clips[i];
@@ -98,7 +98,7 @@ namespace SelvoVio
             }
             UpdateFinalTrack(playing, dt);
             // Layer 0 takes baseVol, so g[0] is never read.
-            float[] g = new float[4];
+            float[] g = new float[SuspenseScore.Layers];
             float baseVol = 0f;
 
             if (playing)
@@ -129,13 +129,13 @@ namespace SelvoVio
             else if (gm.State == GameState.Ending && gm.Ending != null)
             {
                 // Cross-fade towards the top layer, then fade everything out.
-                float timeout = 1f - Mathf.InverseLerp(14.2f, 15.4f, gm.Ending.Elapsed);
-                // blend runs from 10 to 14.6 s. timeout holds 1 until 14.2 s and reaches 0 at 15.4
+                float fadeOut = 1f - Mathf.InverseLerp(14.2f, 15.4f, gm.Ending.Elapsed);
+                // blend runs from 10 to 14.6 s. fadeOut holds 1 until 14.2 s and reaches 0 at 15.4
                 // s, so the ending is silent from then on.
                 float blend = Mathf.InverseLerp(10.0f, 14.6f, gm.Ending.Elapsed);
-                baseVol = timeout * Mathf.Lerp(0.30f, 0.18f, blend);
-                g[1] = timeout * 0.22f * (1f - blend);
-                g[3] = timeout * 0.75f * blend;
+                baseVol = fadeOut * Mathf.Lerp(0.30f, 0.18f, blend);
+                g[1] = fadeOut * 0.22f * (1f - blend);
+                g[3] = fadeOut * 0.75f * blend;
             }
             // Pause ducks globally (snapshot-style), it doesn't stop.
             float duck = gm.Paused ? 0.18f : 1f;
@@ -153,10 +153,10 @@ namespace SelvoVio
             Bus bus = Bus.Instance;
             // The source does not loop, so the track is dropped 0.05 s before the clip's end
             // rather than running past it.
-            bool enabled = playing && finalClip != null && bus != null
+            bool shouldPlay = playing && finalClip != null && bus != null
                 && bus.State == Bus.Mode.Running && bus.StandLength > 0.5f
                 && bus.StandElapsed < finalClip.length - 0.05f;
-            if (enabled)
+            if (shouldPlay)
             {
                 float at = bus.StandElapsed;
                 if (!FinalTrackActive)
