@@ -136,8 +136,7 @@ namespace SelvoVio
         /// </summary>
         bool IsOurCamera(Camera c)
         {
-            var t = c.transform;
-            return t.IsChildOf(transform);
+            return c.transform.IsChildOf(transform);
         }
 
         /// <summary>
@@ -445,10 +444,10 @@ namespace SelvoVio
                 {
                     var w = Growth.All[i];
                     if (w.Dead || w.Sealed) continue;
-                    float ddx = w.Center.x - Player.transform.position.x, ddz = w.Center.z - Player.transform.position.z;
+                    float dx = w.Center.x - Player.transform.position.x, dz = w.Center.z - Player.transform.position.z;
                     // Squared distance on the ground plane only; 30² = 900, so no square root is
                     // needed.
-                    if (ddx * ddx + ddz * ddz < 30f * 30f)
+                    if (dx * dx + dz * dz < 30f * 30f)
                         return "Путь закрыла стена Тьмы. Выжги её светом: ЛКМ (держать)";
                 }
 
