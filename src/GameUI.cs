@@ -161,15 +161,15 @@ namespace SelvoVio
             Vector3 fwd = cam.transform.forward;
             for (int i = 0; i < labels.Count; i++)
             {
-                WorldLabel L = labels[i];
-                Vector3 gz = L.Gaze - camPos; float gd = gz.magnitude;
+                WorldLabel label = labels[i];
+                Vector3 gz = label.Gaze - camPos; float gd = gz.magnitude;
                 // Skips points too close to normalise as well as anything past MaxDist.
-                if (gd > L.MaxDist || gd < 0.01f) continue;
+                if (gd > label.MaxDist || gd < 0.01f) continue;
                 // Cosine between the view direction and the direction to the gaze point. A value
                 // of 1 means looking straight at it.
                 float align = Vector3.Dot(fwd, gz / gd);
-                if (align < L.Cone) continue;
-                Vector3 sp = cam.WorldToScreenPoint(L.Pos);
+                if (align < label.Cone) continue;
+                Vector3 sp = cam.WorldToScreenPoint(label.Pos);
                 // z is depth along the view. Points behind the camera or closer than 0.5 are
                 // skipped.
                 if (sp.z <= 0.5f) continue;
@@ -181,13 +181,13 @@ namespace SelvoVio
                 // Fades in over 0.03 of alignment past the cone and over the last 0.8 units of
                 // range. With cone 0.93, align 0.945 and 0.4 units inside MaxDist, this gives 0.5
                 // × 0.5 = 0.25 of the colour's alpha.
-                float fade = Mathf.Clamp01((align - L.Cone) / 0.03f) * Mathf.Clamp01((L.MaxDist - gd) / 0.8f) * L.Col.a;
+                float fade = Mathf.Clamp01((align - label.Cone) / 0.03f) * Mathf.Clamp01((label.MaxDist - gd) / 0.8f) * label.Col.a;
                 // Width is guessed at 0.7 font size per character, at least 360 px. For example,
                 // 20 characters at size 22 guess 308 and get 360.
-                float ww = Mathf.Max(360f, L.Text.Length * tiny.fontSize * 0.7f);
+                float ww = Mathf.Max(360f, label.Text.Length * tiny.fontSize * 0.7f);
                 float wh = Mathf.Max(28f, tiny.lineHeight * 1.25f);
-                Color col = new Color(L.Col.r, L.Col.g, L.Col.b, fade);
-                Text(new Rect(sx - ww * 0.5f, sy - wh * 0.5f, ww, wh), L.Text, tiny, col);
+                Color col = new Color(label.Col.r, label.Col.g, label.Col.b, fade);
+                Text(new Rect(sx - ww * 0.5f, sy - wh * 0.5f, ww, wh), label.Text, tiny, col);
             }
         }
 
@@ -209,11 +209,11 @@ namespace SelvoVio
             Color warm = new Color(1f, 0.92f, 0.75f, 1f);
 
             // Виньетка: чем меньше света, тем она плотнее.
-            float round = 0.1f + (1f - life) * 0.85f;
-            if (hero.InLastBreath) round = 1f;
+            float vignette = 0.1f + (1f - life) * 0.85f;
+            if (hero.InLastBreath) vignette = 1f;
             // During the tide the vignette never drops below a pulse of 0.38 to 0.62.
-            if (gm.Dir != null && gm.Dir.TideActive) round = Mathf.Max(round, 0.5f + 0.12f * Mathf.Sin(Time.unscaledTime * 2f));
-            GUI.color = new Color(1f, 1f, 1f, Mathf.Clamp01(round));
+            if (gm.Dir != null && gm.Dir.TideActive) vignette = Mathf.Max(vignette, 0.5f + 0.12f * Mathf.Sin(Time.unscaledTime * 2f));
+            GUI.color = new Color(1f, 1f, 1f, Mathf.Clamp01(vignette));
             GUI.DrawTexture(full, Gfx.TexVignette, ScaleMode.StretchToFill, true);
             // Up to 20% black at zero life.
             GUI.color = new Color(0f, 0f, 0f, (1f - life) * 0.2f);
@@ -407,7 +407,7 @@ namespace SelvoVio
             if (!gm.RunCounts) return "Рекорд не засчитан: сложность меняли во время забега.";
             if (gm.LastRecord == null) return "";
             if (gm.LastRank == 1) return "НОВЫЙ РЕКОРД! Первое место в таблице.";
-            if (gm.LastRank > 1) return "Таблица рекордов: место " + gm.LastRank + " из " + 10 + ".";
+            if (gm.LastRank > 1) return "Таблица рекордов: место " + gm.LastRank + " из " + RunRecords.Keep + ".";
             // From here on the rank is 0 or less, meaning the run did not enter the table.
             if (gm.Endless && gm.CitiesCleared < 1) return "Ни одного города не пройдено: в таблицу не попало.";
             return "В десятку лучших не вошло.";
