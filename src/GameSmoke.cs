@@ -521,7 +521,7 @@ namespace SelvoVio
             Check(gm.Economy.Amount(LightReason.Flash, false) >= 19.9,
                 "RMB flash uses its own expense category");
 
-            // ---- Darkness vaults (design passes 9 and 12) ----
+            // ---- Darkness vaults ----
             // Each is solved here by rotating mirrors for real and
             // firing the beam for real.
             bool vaultsSolvable = LevelBuilder.Vaults.Count == 3;
@@ -655,7 +655,7 @@ namespace SelvoVio
                         gm.Hero.Life) < .01f,
                 "ledger reconciles with actual hero light");
 
-            // ---- Minute of suspense around the bus (design pass 5) ----
+            // ---- Minute of suspense around the bus ----
             Enemy.ClearAll();
             Bus endsBus = Bus.Instance;
             gm.Hero.SetLife(100f, LightReason.Debug);
@@ -831,7 +831,7 @@ namespace SelvoVio
                 slerpTotal.ToString("0") + " deg, worst step " +
                 slerpWorst.ToString("0.0") + ")");
 
-            // Dawn with the darkness (design pass 8: "рано утром, а там
+            // Dawn with the darkness ("рано утром, а там
             // тьма"): what rises ahead of the bus is the Darkness.
             gm.Ending.DebugSeek(11.9f);
             yield return new WaitForSecondsRealtime(.3f);
@@ -840,7 +840,7 @@ namespace SelvoVio
             Check(gm.Ending.HasDriver,
                 "ending: a driver sits at the wheel of the bus");
 
-            // Who rides (design pass 8): nobody sits right at the driver's
+            // Who rides: nobody sits right at the driver's
             // shoulder.
             Check(gm.Ending.DriverClearance > 1.5f &&
                 gm.Ending.DriverClearance < 8f,
