@@ -611,14 +611,14 @@ namespace SelvoVio
                     outward2.y = 0;
                     gm.Player.TeleportTo(far.Gate + outward2.normalized * 5f +
                         Vector3.up * .1f, 0f);
-                    bool woundNearby = false;
+                    bool wallNearby = false;
                     foreach (Growth growth in Growth.All)
                         if (!growth.Sealed && !growth.Dead &&
                             Vector3.Distance(growth.Center, gm.Player.transform
-                                .position) < 30f) woundNearby = true;
+                                .position) < 30f) wallNearby = true;
                     // If a live, unsealed growth lies within 30 m, the objective may legitimately
                     // name a road wall, so the check is skipped.
-                    if (!woundNearby)
+                    if (!wallNearby)
                         Check(!gm.ObjectiveText().Contains("стена Тьмы"),
                             "a vault seal is not announced as a wall " +
                             "blocking the road");
@@ -657,9 +657,9 @@ namespace SelvoVio
 
             // ---- Minute of suspense around the bus ----
             Enemy.ClearAll();
-            Bus endsBus = Bus.Instance;
+            Bus bus = Bus.Instance;
             gm.Hero.SetLife(100f, LightReason.Debug);
-            Approach(endsBus.FocusPoint, 1.2f);
+            Approach(bus.FocusPoint, 1.2f);
             yield return new WaitForSecondsRealtime(.2f);
             Check(gm.Player.FocusType == FocusKind.Bus,
                 "gaze selects bus door");
@@ -683,18 +683,18 @@ namespace SelvoVio
             input.Key(GKey.F, true);
             yield return new WaitForSecondsRealtime(5.5f);
             input.Key(GKey.F, false);
-            bool stoodFinal = endsBus.State == Bus.Mode.Running &&
-                gm.Dir.FinalStand && endsBus.Charge >= GameConfig.BusNeed &&
+            bool stoodFinal = bus.State == Bus.Mode.Running &&
+                gm.Dir.FinalStand && bus.Charge >= GameConfig.BusNeed &&
                 gm.Economy.Amount(LightReason.FeedBus, false) > 0;
             Check(stoodFinal, "F charges bus and starts final stand; " +
                 "hero contribution=" + gm.Economy.Amount(LightReason.FeedBus, false).ToString("0.0"));
             // FinalLeft between 50 and 60 means the stand started within the last 10 s.
-            Check(Math.Abs(endsBus.StandLength - 60f) < .01f &&
-                endsBus.FinalLeft > 50f && endsBus.FinalLeft < 60f,
+            Check(Math.Abs(bus.StandLength - 60f) < .01f &&
+                bus.FinalLeft > 50f && bus.FinalLeft < 60f,
                 "the final stand lasts a whole minute (" +
-                endsBus.FinalLeft.ToString("0.0") + " s left, length " +
-                endsBus.StandLength.ToString("0") + " s)");
-            Check(gm.Dir.InHearth && gm.Dir.IsInHearth(endsBus.DoorPos),
+                bus.FinalLeft.ToString("0.0") + " s left, length " +
+                bus.StandLength.ToString("0") + " s)");
+            Check(gm.Dir.InHearth && gm.Dir.IsInHearth(bus.DoorPos),
                 "the running bus is the last hearth: light does not " +
                 "smolder at its door");
             yield return new WaitForSecondsRealtime(3f);
@@ -719,10 +719,10 @@ namespace SelvoVio
                 "the track goes on after the pause");
 
             // The bus must stay put while the stand is still running.
-            Check(endsBus.State == Bus.Mode.Running &&
-                endsBus.FinalLeft > 35f && endsBus.FinalLeft < 56f,
+            Check(bus.State == Bus.Mode.Running &&
+                bus.FinalLeft > 35f && bus.FinalLeft < 56f,
                 "the bus does not leave before the minute is up (" +
-                endsBus.FinalLeft.ToString("0") + " s left)");
+                bus.FinalLeft.ToString("0") + " s left)");
 
             gm.Hero.SetLife(30f, LightReason.Debug);
             gm.OnHeroDied();
@@ -878,14 +878,14 @@ namespace SelvoVio
             // Both arms at two moments: palms raised and hands on the lap.
             // The seek only holds the image, so the cutscene itself never
             // knows the check ran.
-            int lapPresses = 0;
-            while (lapPresses < 2)
+            int pose = 0;
+            while (pose < 2)
             {
                 // Seeks to 25.9 s (palms raised) and then 29.9 s (hands on the lap).
                 gm.Ending.DebugSeek(18.4f +
-                    (lapPresses == 0 ? 7.5f : 11.5f));
+                    (pose == 0 ? 7.5f : 11.5f));
                 yield return new WaitForSecondsRealtime(.6f);
-                bool segmentsOk = true, kneeOk = true;
+                bool segmentsOk = true, elbowOk = true;
                 string arms = "";
                 for (int side = 0; side < 2; side++)
                 {
@@ -900,22 +900,22 @@ namespace SelvoVio
                         Mathf.Abs(fore - .30f) < .01f;
                     // The elbow angle must stay between 60 and 150 degrees, bent but never folded
                     // flat.
-                    kneeOk &= bend > 60f && bend < 150f;
+                    elbowOk &= bend > 60f && bend < 150f;
                     arms += (side == 0 ? " L " : " R ") +
                         upper.ToString("0.00") + "+" + fore.ToString("0.00") +
                         " m, " + bend.ToString("0") + " deg;";
                 }
-                Check(segmentsOk && kneeOk,
+                Check(segmentsOk && elbowOk,
                     "ending: the arms bend at the elbow with constant bone " +
-                    "lengths (" + (lapPresses == 0
+                    "lengths (" + (pose == 0
                         ? "palms raised" : "hands on the lap") + "):" + arms);
-                lapPresses++;
+                pose++;
             }
 
             // The sleeping hands meet the mug itself at four moments: while
             // the palms are up, while they are still climbing, and once they
             // sit on the lap. The vessel and the handle are the invariant.
-            float mugCharge = 0f, mugMostPushed = 0f;
+            float mugPenetration = 0f, mugMostPushed = 0f;
             // Seeks to 20.2, 20.6, 21.0 and 22.4 s. The worst penetration must stay under 2 mm and
             // the largest push under 9 cm.
             foreach (float moment in new float[] { 1.8f, 2.2f, 2.6f, 4f })
@@ -924,17 +924,17 @@ namespace SelvoVio
                 yield return new WaitForSecondsRealtime(.45f);
                 for (int side = 0; side < 2; side++)
                 {
-                    mugCharge = Mathf.Max(mugCharge,
+                    mugPenetration = Mathf.Max(mugPenetration,
                         gm.Player.Body.HandPenetration(side));
                     Vector3 pushed = gm.Player.Body.GetHandPush(side);
                     mugMostPushed = Mathf.Max(mugMostPushed,
                         pushed.magnitude);
                 }
             }
-            Check(mugCharge < .002f && mugMostPushed < .09f,
+            Check(mugPenetration < .002f && mugMostPushed < .09f,
                 "ending: hands never go through the mug or its handle " +
                 "(still inside by " +
-                (mugCharge * 1000f).ToString("0.0") + " mm, pushed out by " +
+                (mugPenetration * 1000f).ToString("0.0") + " mm, pushed out by " +
                 "at most " + (mugMostPushed * 100f).ToString("0.0") + " cm)");
 
             // Space skips the quiet minute straight to the result.
@@ -1020,9 +1020,9 @@ namespace SelvoVio
             // The first pass creates anything that is made only once. Only the second pass is
             // measured. The parts count comes from the first spawn of each kind; kinds 0, 1 and 2
             // are reported as shade, snuffer and eater.
-            for (int press = 0; press < 2; press++)
+            for (int pass = 0; pass < 2; pass++)
             {
-                if (press == 1)
+                if (pass == 1)
                     foeBefore = Resources.FindObjectsOfTypeAll<Material>()
                         .Length;
                 for (int kind = 0; kind < 3; kind++)
