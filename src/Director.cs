@@ -192,7 +192,7 @@ namespace SelvoVio
             }
 
             if (!eaterSpawned && !FinalStand && HeroProgress > GameConfig.EaterAtProgress &&
-                FindDarkSpot(hp, TideTotal, 40f, out Vector3 e))
+                FindDarkSpot(hp, 28f, 40f, out Vector3 e))
             {
                 eaterSpawned = true;
                 Enemy.Spawn(EnemyKind.Eater, e);

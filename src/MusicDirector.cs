@@ -216,8 +216,8 @@ namespace SelvoVio
                     Enemy e = Enemy.All[i];
                     if (e == null || e.Health <= 0f || !e.gameObject.activeInHierarchy) continue;
                     float d = Vector3.Distance(h, e.transform.position);
-                    // Eaters weigh 0.8, reusing MixGain, and other kinds weigh 0.48.
-                    float weight = e.Kind == EnemyKind.Eater ? MixGain : 0.48f;
+                    // Eaters weigh 0.8 and other kinds weigh 0.48.
+                    float weight = e.Kind == EnemyKind.Eater ? 0.8f : 0.48f;
                     // An enemy counts fully within 4 units and not at all beyond 24. An Eater 14
                     // units away adds 0.4.
                     nearby += Mathf.InverseLerp(24f, 4f, d) * weight;

@@ -103,7 +103,7 @@ namespace SelvoVio
             for (int i = 0; i < Frames; i++)
             {
                 double t = i / (double)Rate;
-                double swell = 0.25 + Beat * Math.Pow(0.5 - 0.5 * Math.Cos(Tau * t / 12.0), 2.0);
+                double swell = 0.25 + 0.75 * Math.Pow(0.5 - 0.5 * Math.Cos(Tau * t / 12.0), 2.0);
                 double flutter = 0.65 + 0.35 * Sin(t * 8.0);
                 double hz = LoopHz(Hz(64));
                 double a = Sin(hz * t + 0.12 * Sin(t / 3.0)) + 0.55 * Sin(LoopHz(Hz(65)) * t) + 0.3 * Sin(LoopHz(Hz(70)) * t);
