@@ -366,12 +366,12 @@ namespace SelvoVio
             {
                 var sv = Survivor.All[i];
                 // The hurt state counts only once health is more than 8 below the maximum.
-                bool SvA = sv.IsAsleep, SvW = sv.IsAwake && sv.Health < GameConfig.SurvivorMaxHealth - 8f;
-                if (!(SvA || SvW)) continue;
+                bool asleep = sv.IsAsleep, wounded = sv.IsAwake && sv.Health < GameConfig.SurvivorMaxHealth - 8f;
+                if (!(asleep || wounded)) continue;
                 float hd = Horiz(sv.transform.position, me);
                 if (hd > 3f) continue;
                 float s = Score(eye, fwd, sv.FocusPoint, hd);
-                Offer(SvA ? FocusKind.Sleeper : FocusKind.Hurt, sv, sv.FocusPoint, s);
+                Offer(asleep ? FocusKind.Sleeper : FocusKind.Hurt, sv, sv.FocusPoint, s);
             }
 
             // --- orbs ---
