@@ -264,9 +264,9 @@ namespace SelvoVio
 
             if (transform.position.y < -8f)
             {
-                var dirs = GameManager.Instance;
-                Vector3 chk = dirs != null && dirs.Dir != null
-                    ? dirs.Dir.CheckpointPos
+                var gm = GameManager.Instance;
+                Vector3 chk = gm != null && gm.Dir != null
+                    ? gm.Dir.CheckpointPos
                     : LevelBuilder.StartPos;
                 TeleportTo(chk, yaw);
                 // Return here so step and bob logic don't run on the teleport jump.
@@ -357,8 +357,8 @@ namespace SelvoVio
                 float s2 = Score(eye, fwd, l.LightPosition, hd);
                 // Take the better of the two points. A rejected point (-1) must not win through
                 // Min.
-                float both = (s < 0f) ? s2 : ((s2 < 0f) ? s : Mathf.Min(s, s2));
-                Offer(FocusKind.Lamp, l, l.FocusPoint, both);
+                float best = (s < 0f) ? s2 : ((s2 < 0f) ? s : Mathf.Min(s, s2));
+                Offer(FocusKind.Lamp, l, l.FocusPoint, best);
             }
 
             // --- survivors: asleep, or awake and hurt ---
@@ -539,9 +539,9 @@ namespace SelvoVio
                     if (wantExhale && Hero.Life > 4f)
                     {
                         Exhaling = true;
-                        float give2 = GameConfig.ExhaleRate * dt;
-                        Hero.Spend(give2, LightReason.FeedGenerator);
-                        fGen.Feed(give2);
+                        float give = GameConfig.ExhaleRate * dt;
+                        Hero.Spend(give, LightReason.FeedGenerator);
+                        fGen.Feed(give);
                     }
                     break;
             }
@@ -663,11 +663,11 @@ namespace SelvoVio
             if (moveAmt > 0.01f)
             {
                 float roll = Mathf.Sin(WalkPhase) * 0.9f * moveAmt;
-                float yaw2 = Mathf.Cos(WalkPhase * 2f) * 0.4f * moveAmt;
+                float nod = Mathf.Cos(WalkPhase * 2f) * 0.4f * moveAmt;
                 // This multiplies onto the pitch rotation UpdateLook wrote this frame. It relies
                 // on that method running first every frame; otherwise the sway would compound
                 // frame after frame.
-                Head.localRotation = Head.localRotation * Quaternion.Euler(yaw2, 0f, roll);
+                Head.localRotation = Head.localRotation * Quaternion.Euler(nod, 0f, roll);
             }
         }
     }
