@@ -276,10 +276,10 @@ namespace SelvoVio
                     InLastBreath = false;
                     FlashPulse = 1f;
                     DamageFlash = 0f;
-                    var gmr = GameManager.Instance;
-                    if (gmr != null)
+                    var gm = GameManager.Instance;
+                    if (gm != null)
                     {
-                        gmr.Notify("Они вернули долг света");
+                        gm.Notify("Они вернули долг света");
                     }
                     ProcAudio.OneShot(sfx, "wake", 0.9f, 1f);
                     TimedFx.Spawn(LightPosition, 2f, 14f, new Color(1f, 0.85f, 0.5f, 0.8f), 0.6f);
@@ -321,9 +321,9 @@ namespace SelvoVio
                     baseL = 0.45f;
                 }
                 // There is a steady 10% flicker, plus up to 12% more as the light empties.
-                var die = 1f - 0.10f * Mathf.PerlinNoise(Time.time * 9f, seed)
+                var flicker = 1f - 0.10f * Mathf.PerlinNoise(Time.time * 9f, seed)
                               - (1f - Life01) * 0.12f * Mathf.PerlinNoise(Time.time * 17f, seed + 5f);
-                return (baseL * die + FlashPulse * 0.8f) * GlowScale;
+                return (baseL * flicker + FlashPulse * 0.8f) * GlowScale;
             }
         }
         public Color LightColor
