@@ -373,8 +373,8 @@ namespace SelvoVio {
             if (pl == null || handsRoot == null) {
                 return;
             }
-            GameManager Instance = GameManager.Instance;
-            if (Instance == null || Instance.Paused || Instance.State != GameState.Playing) {
+            GameManager gm = GameManager.Instance;
+            if (gm == null || gm.Paused || gm.State != GameState.Playing) {
                 // While paused or outside play, dt is 0: timers, merging and draining stand still,
                 // but the pose is still rebuilt from the frozen values.
                 dt = 0;
@@ -519,13 +519,13 @@ namespace SelvoVio {
             // arm divided by 0.65 gives the recoil scale. At flash burst arm is 0.7, so the scale
             // is about 1.08: with the defaults the root moves back about 0.086 and tilts about
             // 6.5°.
-            float recoilDist = arm / 0.65f;
+            float recoilScale = arm / 0.65f;
             // Отдача в ЛОКАЛЬНОМ пространстве корня рук: назад и немного вверх.
             handsRoot.localPosition = handsBasePos +
-                                      new Vector3(0f, 0f, -recoilDist * recoilDistance);
+                                      new Vector3(0f, 0f, -recoilScale * recoilDistance);
             // Offsets are applied to the base pose captured in Init, not to the current pose, so
             // recoil never accumulates between frames.
-            handsRoot.localRotation = handsBaseRot * Quaternion.Euler(-recoilDist * recoilAngle, 0f, 0f);
+            handsRoot.localRotation = handsBaseRot * Quaternion.Euler(-recoilScale * recoilAngle, 0f, 0f);
             if (shake > 0) {
                 Vector3 jitter = new Vector3(UnityEngine.Random.value - .5f, UnityEngine.Random.value - .5f, 0f);
                 // Each jitter axis lies in -0.5..0.5. At burst start shake is 0.22, so the scale
