@@ -382,14 +382,14 @@ namespace SelvoVio {
 
             // 1) Параметры эффектов текущей фазы.
             float arm = 0;          // отдача кулака
-            float flare = 0;        // лучики вспышки
+            float screenFlash = 0;  // вспышка экрана
             float shake = 0;        // тряска экрана
             float jointOpen = 0;
             float power = 0;
             float orbScale = 0;
             float reveal = 0;
             float novaFlash = 0;
-            float rate = 0;
+            float glow = 0;
 
             if (mode == Mode.Shot) {
                 ft += dt;
@@ -406,7 +406,7 @@ namespace SelvoVio {
                         jointOpen = 0.6f * r;
                         arm = TickInterval * r;
                         orbScale = r;
-                        rate = 0.4f * r;
+                        glow = 0.4f * r;
                     } else {
                         // Charge ends in this same Tick. The Beam block below is a separate if, so
                         // it runs in this call and no frame is left without effects.
@@ -431,7 +431,7 @@ namespace SelvoVio {
                         arm = TickInterval + 0.3f * Mathf.Exp(-bt * 12f) + 0.02f * Mathf.Sin(ft * 70f);
                         orbScale = 2.2f + mergeT;
                         shake = 0.04f + 0.02f * mergeT;
-                        rate = 0.6f + 0.2f * mergeT;
+                        glow = 0.6f + 0.2f * mergeT;
                         // started makes the single shot damage and the sound happen once per shot,
                         // on the first Beam frame.
                         if (!started) {
@@ -474,7 +474,7 @@ namespace SelvoVio {
                         jointOpen = 0.8f * (1f - f);
                         arm = TickInterval * (1f - f);
                         orbScale = (2.2f + mergeT) * (1f - f);
-                        rate = (0.6f + 0.2f * mergeT) * (1f - f);
+                        glow = (0.6f + 0.2f * mergeT) * (1f - f);
                     }
                 }
             } else if (mode == Mode.Flash) {
@@ -486,16 +486,16 @@ namespace SelvoVio {
                     jointOpen = 1.6f * u;
                     arm = 0.2f * u;
                     orbScale = 2f * u;
-                    rate = 0.5f * u;
+                    glow = 0.5f * u;
                 } else if (ft < 0.55f) {
                     float f = ft - 0.25f;
                     jointOpen = 1.2f + 1.3f * Mathf.Max(0f, 1f - f / TickInterval);  // рывок назад
                     arm = 0.2f + 0.5f * Mathf.Exp(-f * 10f);
                     orbScale = 3f + 6f * Mathf.Max(0f, 1f - f / 0.2f);
                     shake = 0.08f + 0.14f * Mathf.Max(0f, 1f - f / 0.25f);
-                    rate = 1;
+                    glow = 1;
                     novaFlash = Mathf.Max(0f, 1f - f / 0.2f);
-                    flare = 0.9f * Mathf.Max(0f, 1f - f / 0.3f);
+                    screenFlash = 0.9f * Mathf.Max(0f, 1f - f / 0.3f);
                     // started makes DoFlash run once, on the first frame of the burst window.
                     if (!started) {
                         started = true;
@@ -506,13 +506,13 @@ namespace SelvoVio {
                     jointOpen = 1.2f * (1f - f);
                     arm = 0.2f * (1f - f);
                     orbScale = 3f * (1f - f);
-                    rate = 1f - f;
+                    glow = 1f - f;
                 } else {
                     mode = Mode.None;
                 }
             }
 
-            ScreenFlash = flare;
+            ScreenFlash = screenFlash;
             // Eases at 9 per second, about 0.11 s from 0 to 1.
             PoseWeight = Mathf.MoveTowards(PoseWeight, mode != Mode.None ? 1f : 0f, dt * 9f);
 
@@ -545,8 +545,8 @@ namespace SelvoVio {
             Vector3 aLeft = leftHand.palm.TransformPoint(palmOffset);
             Vector3 aRight = rightHand.palm.TransformPoint(palmOffset);
             Vector3 beamMidpoint = (aLeft + aRight) * .5f;
-            ApplyHand(leftHand, aLeft, beamMidpoint, false, reveal, power * bright, orbScale * bright, rate, jointOpen, novaFlash);
-            ApplyHand(rightHand, aRight, beamMidpoint, true, reveal, power * bright, orbScale * bright, rate, jointOpen, novaFlash);
+            ApplyHand(leftHand, aLeft, beamMidpoint, false, reveal, power * bright, orbScale * bright, glow, jointOpen, novaFlash);
+            ApplyHand(rightHand, aRight, beamMidpoint, true, reveal, power * bright, orbScale * bright, glow, jointOpen, novaFlash);
             UpdateExtraBeams(reveal, power * bright);
 
             if (beamLoop != null) {
