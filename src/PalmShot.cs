@@ -78,7 +78,7 @@ namespace SelvoVio {
         private bool started;            // разовая логика фазы уже выполнена
 
         private Vector3 aimPoint;        // точка прицела (центр экрана)
-        private float aimDist = 30f;
+        private float aimDist = GameConfig.CombatRange;
         private Vector3 handsBasePos;
         private Quaternion handsBaseRot = Quaternion.identity;
         private float lowHint;
