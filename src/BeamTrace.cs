@@ -79,18 +79,18 @@ namespace SelvoVio
                     Add(o, d, blockedD, reflected, focus);
                     if (!reflected) FirstLeg += blockedD;
                     if (blocker == null) break;             // open air: the beam escapes
-                    Vector3 near = blocker.PlaneNormal;
+                    Vector3 planeNormal = blocker.PlaneNormal;
                     // A hit off the panel plane, a grazing incidence, or no bounces left: the
                     // beam ends in this mirror.
-                    if (Mathf.Abs(Vector3.Dot(hit.normal, near)) < 0.9f
-                        || Mathf.Abs(Vector3.Dot(d, near)) < 0.05f
+                    if (Mathf.Abs(Vector3.Dot(hit.normal, planeNormal)) < 0.9f
+                        || Mathf.Abs(Vector3.Dot(d, planeNormal)) < 0.05f
                         || Bounces >= MaxBounces)
                     {
                         LastMirror = blocker;
                         return;
                     }
                     if (touch) blocker.Touch();
-                    d -= 2f * Vector3.Dot(d, near) * near;
+                    d -= 2f * Vector3.Dot(d, planeNormal) * planeNormal;
                     d.Normalize();
                     // The new leg starts 0.03 units off the panel, so the next raycast does not
                     // hit the panel again at zero distance.
