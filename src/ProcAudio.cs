@@ -619,7 +619,7 @@ namespace SelvoVio
         {
             // a slow swell of four stacked tones with a gentle vibrato.
             float dur = 3.4f; var d = Buf(dur);
-            float[] g = { 220f, 330f, 440f, 660f };
+            float[] tones = { 220f, 330f, 440f, 660f };
             for (int i = 0; i < d.Length; i++)
             {
                 float t = i / (float)Rate, u = t / dur;
@@ -631,7 +631,7 @@ namespace SelvoVio
                 // weighted 1/(1+0.6k).
                 float vib = t - 0.004f * Mathf.Cos(TwoPi * 5.5f * t) / (TwoPi * 5.5f);   // breathing
                 float swell = 0;
-                for (int k = 0; k < g.Length; k++) swell += Mathf.Sin(TwoPi * g[k] * vib) / (1f + k * 0.6f);
+                for (int k = 0; k < tones.Length; k++) swell += Mathf.Sin(TwoPi * tones[k] * vib) / (1f + k * 0.6f);
                 // a higher note over the top, late
                 float m = t > 1.5f ? Mathf.Sin(TwoPi * 880f * (t - 1.5f))
                         * Mathf.Exp(-(t - 1.5f) * 2.2f) : 0;
