@@ -393,10 +393,10 @@ namespace SelvoVio
             float step = Mathf.PI * 2 / sides, half = step * .5f; // chamfer: 22.5° vertices, 45° faces
             for (int i = 0; i < sides; i++)
             {
-                float aa = half + i * step, cc = aa + step;
-                float aca = Mathf.Cos(aa), asa = Mathf.Sin(aa), caa = Mathf.Cos(cc), casa = Mathf.Sin(cc);
-                Vector3 s0 = s + bn * (aca * rx0) + bt * (asa * ry0), s1 = s + bn * (caa * rx0) + bt * (casa * ry0);
-                Vector3 e0 = e + bn * (aca * rx1) + bt * (asa * ry1), e1 = e + bn * (caa * rx1) + bt * (casa * ry1);
+                float a0 = half + i * step, a1 = a0 + step;
+                float cos0 = Mathf.Cos(a0), sin0 = Mathf.Sin(a0), cos1 = Mathf.Cos(a1), sin1 = Mathf.Sin(a1);
+                Vector3 s0 = s + bn * (cos0 * rx0) + bt * (sin0 * ry0), s1 = s + bn * (cos1 * rx0) + bt * (sin1 * ry0);
+                Vector3 e0 = e + bn * (cos0 * rx1) + bt * (sin0 * ry1), e1 = e + bn * (cos1 * rx1) + bt * (sin1 * ry1);
                 b.Quad(s1, e1, e0, s0, col);
                 if (capEnd) b.Tri(e, e0, e1, col);
                 if (capStart) b.Tri(s, s1, s0, col);
@@ -428,21 +428,21 @@ namespace SelvoVio
             float tw = th * .5f, tt = th * .45f;
             // The first 16–20% of the length is the swollen knuckle band. The total length is
             // 1.03×len, so neighbouring phalanges overlap.
-            float retract = len * (distal ? .16f : .20f);
-            var vert = Vector3.forward;
+            float knuckleLen = len * (distal ? .16f : .20f);
+            var axis = Vector3.forward;
             var across = Vector3.right;
-            Taper(b, Vector3.zero, vert, across, tw * swell, tt * swell, tw, tt, retract, 8, SkinKnuckle, true, false);
+            Taper(b, Vector3.zero, axis, across, tw * swell, tt * swell, tw, tt, knuckleLen, 8, SkinKnuckle, true, false);
             if (!distal)
             {
-                Taper(b, vert * retract, vert, across, tw, tt, tw * .88f, tt * .88f, len * 1.03f - retract, 8, White32, false, true);
+                Taper(b, axis * knuckleLen, axis, across, tw, tt, tw * .88f, tt * .88f, len * 1.03f - knuckleLen, 8, White32, false, true);
             }
             else
             {
                 float r1 = len * .62f, r2 = len * .84f, r3 = len * .95f;
-                Taper(b, vert * retract, vert, across, tw, tt, tw * .92f, tt * .92f, r1 - retract, 8, White32, false, false);
-                Taper(b, vert * r1, vert, across, tw * .92f, tt * .92f, tw * .80f, tt * .78f, r2 - r1, 8, White32, false, false);
-                Taper(b, vert * r2, vert, across, tw * .80f, tt * .78f, tw * .56f, tt * .52f, r3 - r2, 8, White32, false, false);
-                Taper(b, vert * r3, vert, across, tw * .56f, tt * .52f, tw * .26f, tt * .24f, len * 1.03f - r3,
+                Taper(b, axis * knuckleLen, axis, across, tw, tt, tw * .92f, tt * .92f, r1 - knuckleLen, 8, White32, false, false);
+                Taper(b, axis * r1, axis, across, tw * .92f, tt * .92f, tw * .80f, tt * .78f, r2 - r1, 8, White32, false, false);
+                Taper(b, axis * r2, axis, across, tw * .80f, tt * .78f, tw * .56f, tt * .52f, r3 - r2, 8, White32, false, false);
+                Taper(b, axis * r3, axis, across, tw * .56f, tt * .52f, tw * .26f, tt * .24f, len * 1.03f - r3,
                       8, SkinPalm, false, true);
             }
             return b.Build(name);
@@ -480,10 +480,10 @@ namespace SelvoVio
                 float x = side * (-.027f + .018f * i) * s;
                 // Ridges rise toward the middle fingers, from .0014·s at x = 0 down to 0 at |x| =
                 // .04·s. The outer ridges at .027·s get about .00046·s.
-                float hardness = .0014f * (1f - Mathf.Abs(x) / (.04f * s)) * s;
-                Dome(b, new Vector3(x, .012f * s + hardness, .039f * s), n, fwd, 0.0066f * s, 0.0072f * s, 0.0052f * s,
+                float rise = .0014f * (1f - Mathf.Abs(x) / (.04f * s)) * s;
+                Dome(b, new Vector3(x, .012f * s + rise, .039f * s), n, fwd, 0.0066f * s, 0.0072f * s, 0.0052f * s,
                      SkinKnuckle);
-                b.Box(new Vector3(x, .0107f * s + hardness, -0.003f * s), new Vector3(.0032f, .003f, .066f) * s,
+                b.Box(new Vector3(x, .0107f * s + rise, -0.003f * s), new Vector3(.0032f, .003f, .066f) * s,
                       SkinKnuckle);
             }
             Dome(b, new Vector3(-side * .024f * s, .0098f * s + .00056f * s, -.038f * s), n, fwd, 0.0055f * s, 0.0055f * s,
@@ -700,20 +700,20 @@ namespace SelvoVio
             bool posed = DebugPose != 0 || p.Inhaling || p.Exhaling || p.Hero.Covered;
             // The raise target ramps from 0 at 24° down-pitch to 1 at 48°. A scripted pose, a
             // dominant override or a hidden body forces it to 0.
-            float rot = (HideBody || OverrideW > .5f || posed) ? 0f : Mathf.InverseLerp(24f, 48f, pitch);
+            float raiseTarget = (HideBody || OverrideW > .5f || posed) ? 0f : Mathf.InverseLerp(24f, 48f, pitch);
             // At attackW of 2/3 or more the target is zero.
-            rot *= 1f - Mathf.Clamp01(attackW * 1.5f); // no raise during the attack
+            raiseTarget *= 1f - Mathf.Clamp01(attackW * 1.5f); // no raise during the attack
             // Exponential approach at 9/s, independent of frame rate. Tiny values snap to 0 so the
             // "> .001f" gates below switch off.
-            armRaise = Mathf.Lerp(armRaise, rot, 1f - Mathf.Exp(-9f * dt));
+            armRaise = Mathf.Lerp(armRaise, raiseTarget, 1f - Mathf.Exp(-9f * dt));
             if (armRaise < .001f) armRaise = 0f;
             // Narrate when the hero holds the display up.
             if (armRaise > .85f && GameManager.Instance != null)
                 GameManager.Instance.Think("arm", "На руке — мой свет. Пока он горит, я жив.");
             float move = p.MoveAmount;
             float ph = p.WalkPhase;
-            float elbowS = Mathf.SmoothStep(0f, 1f, armRaise);
-            var elbowForecheck = Vector3.zero; // elbow of the check pose
+            float checkW = Mathf.SmoothStep(0f, 1f, armRaise);
+            var checkElbow = Vector3.zero; // elbow of the check pose
             for (int i = 0; i < 2; i++)
             {
                 var h = Hands[i];
@@ -721,10 +721,10 @@ namespace SelvoVio
                 ComputePose(sx, ld, attackW, out Vector3 pos, out Quaternion rotL, out float open);
                 if (i == 0 && armRaise > .001f)
                 {
-                    CheckPose(pitch, out Vector3 cp, out Quaternion cr, out elbowForecheck);
-                    pos = Vector3.Lerp(pos, cp, elbowS);
-                    rotL = Quaternion.Slerp(rotL, cr, elbowS);
-                    open = Mathf.Lerp(open, .62f, elbowS);
+                    CheckPose(pitch, out Vector3 cp, out Quaternion cr, out checkElbow);
+                    pos = Vector3.Lerp(pos, cp, checkW);
+                    rotL = Quaternion.Slerp(rotL, cr, checkW);
+                    open = Mathf.Lerp(open, .62f, checkW);
                 }
 
                 // ---- pose override
@@ -771,13 +771,13 @@ namespace SelvoVio
                 // Static obstacle field (solid only) during the override: push out of
                 // contact, then re-check once. A shrinking push eases off instead of popping.
                 bool hasObs = HandObstacle != null && OverrideW > .5f;
-                Vector3 reproj = hasObs ? ObstaclePush(h) : Vector3.zero;
+                Vector3 push = hasObs ? ObstaclePush(h) : Vector3.zero;
                 Vector3 prev = handPush[i];
                 // A growing push is applied at once so the hand never rests inside a solid. A
                 // shrinking one decays at 14/s, so at 60 fps about 21% of the remaining gap closes
                 // per frame.
-                Vector3 pe = reproj.sqrMagnitude >= prev.sqrMagnitude
-                    ? reproj : Vector3.Lerp(prev, reproj, 1f - Mathf.Exp(-14f * dt));
+                Vector3 pe = push.sqrMagnitude >= prev.sqrMagnitude
+                    ? push : Vector3.Lerp(prev, push, 1f - Mathf.Exp(-14f * dt));
                 // Pushes under 1e-5 m count as none and are stored as exact zero.
                 if (pe.sqrMagnitude > 1e-10f)
                 {
@@ -825,27 +825,27 @@ namespace SelvoVio
                     // Past 97% of the full arm (0.5917 m), the shoulder is pulled along the chord
                     // by the excess, capped at Protraction (0.14 m), so the IK can reach.
                     float excess = chord.magnitude - (UpperLen + ForeLen) * .97f;
-                    var flex = excess > 0f ? shoulderPos + chord.normalized * Mathf.Min(excess, Protraction) : shoulderPos;
+                    var protracted = excess > 0f ? shoulderPos + chord.normalized * Mathf.Min(excess, Protraction) : shoulderPos;
                     // The pole bends the elbow outward, down and back.
-                    var solved = SolveElbow(flex, wrist, UpperLen, ForeLen, new Vector3(sx * .55f, -1f, -.45f));
+                    var solved = SolveElbow(protracted, wrist, UpperLen, ForeLen, new Vector3(sx * .55f, -1f, -.45f));
                     elbow = Vector3.Lerp(elbow, solved, OverrideW);
-                    shoulderPos = Vector3.Lerp(shoulderPos, flex, OverrideW);
+                    shoulderPos = Vector3.Lerp(shoulderPos, protracted, OverrideW);
                 }
                 // Stored before the left elbow blends toward the check pose, so GetArm returns the
                 // unblended elbow. All three values are body-root coordinates.
                 armShoulder[i] = shoulderPos;
                 armElbow[i] = elbow;
                 armWrist[i] = wrist;
-                if (i == 0 && elbowS > .001f) elbow = Vector3.Lerp(elbow, elbowForecheck, elbowS);
+                if (i == 0 && checkW > .001f) elbow = Vector3.Lerp(elbow, checkElbow, checkW);
                 // The palm root's -Y in body space becomes the forearm's facing. The wrist display
                 // is built around the segment's +Z, so this sets where it faces.
                 Vector3 fwdL = bodyRoot.InverseTransformDirection(h.Root.TransformDirection(Vector3.down));
-                if (i == 0 && elbowS > .001f)
+                if (i == 0 && checkW > .001f)
                 { // reveal: turn the forearm's display toward the eye
                     // Direction from the forearm's midpoint to the eye; blending toward it turns
                     // the display up as the arm rises.
                     Vector3 toEye = (EyeLocal - (elbow + wrist) * .5f).normalized;
-                    fwdL = Vector3.Slerp(fwdL, toEye, elbowS);
+                    fwdL = Vector3.Slerp(fwdL, toEye, checkW);
                 }
                 PlaceSegment(upper[i], shoulderPos, elbow, Vector3.back, ArmScale);
                 PlaceSegment(fore[i], elbow, wrist, fwdL, ArmScale);
