@@ -156,8 +156,7 @@ namespace SelvoVio
                 // relies on the joint order built in BuildHand.
                 if (i == 13 || (i < 12 && i % 3 == 2))   // distal phalange of each digit
                 {
-                    float len2 = FingerLen[i];
-                    AddObs(jt.TransformPoint(new Vector3(0f, 0f, len2 * s)), rr);
+                    AddObs(jt.TransformPoint(new Vector3(0f, 0f, FingerLen[i] * s)), rr);
                 }
             }
         }
@@ -568,8 +567,7 @@ namespace SelvoVio
 
         static void SetFxJoint(HandRig h, int i, Transform jt)
         {
-            Quaternion ident = Quaternion.identity;
-            h.Fx.joints[i] = new PalmShot.FingerJoint { t = jt, openAngle = 0f, baseRot = ident };
+            h.Fx.joints[i] = new PalmShot.FingerJoint { t = jt, openAngle = 0f, baseRot = Quaternion.identity };
         }
 
         static void FinishJoints(HandRig h)
