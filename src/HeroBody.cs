@@ -379,7 +379,7 @@ namespace SelvoVio
 
             public Vector3 Pos;             // рука в eye-local
             public Quaternion Rot = Quaternion.identity;
-            public float Open = .72f;
+            public float Open = ReadyOpen;
         }
 
         static void Taper(MeshBatch b, Vector3 start, Vector3 axis, Vector3 xDir,
@@ -621,7 +621,7 @@ namespace SelvoVio
             var presentL = Quaternion.LookRotation(new Vector3(-sx * .05f, -.6f, 1f), new Vector3(sx * 1f, .2f, 0));
             pos = Vector3.Lerp(new Vector3(sx * .25f, 1.38f, 0.45f), new Vector3(sx * .21f, 1.14f, .30f), ld);
             rot = Quaternion.Slerp(guardL, presentL, ld);
-            open = Mathf.Lerp(.72f, .45f, ld);
+            open = Mathf.Lerp(ReadyOpen, .45f, ld);
 
             // contexts override the guard
             bool cov = DebugPose == 1 || p != null && p.Hero.Covered;
