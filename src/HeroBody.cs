@@ -252,7 +252,7 @@ namespace SelvoVio
         {
             var b = new MeshBatch();
             b.Frustum(new Vector3(0, .50f, 0), Vector3.up, .057f, .050f, 1f, 10, White32, false, true);
-            b.Frustum(new Vector3(0, .93f, 0), Vector3.up, .0535f, .0535f, Protraction, 10, new Color32(212, 212, 212, 255), false, true);
+            b.Frustum(new Vector3(0, .93f, 0), Vector3.up, .0535f, .0535f, .14f, 10, new Color32(212, 212, 212, 255), false, true);
             return b.Build("PG_ArmUpper");
         }
 
@@ -616,7 +616,7 @@ namespace SelvoVio
         // pos eye-local (palm base), rot eye-local, открытость 0..1
         void ComputePose(float sx, float ld, float attackW, out Vector3 pos, out Quaternion rot, out float open)
         {
-            var guardL = Quaternion.LookRotation(new Vector3(sx * Protraction, 1f, ForeLen),
+            var guardL = Quaternion.LookRotation(new Vector3(sx * .14f, 1f, .30f),
                                                  new Vector3(sx * .15f, 0, -1));
             var presentL = Quaternion.LookRotation(new Vector3(-sx * .05f, -.6f, 1f), new Vector3(sx * 1f, .2f, 0));
             pos = Vector3.Lerp(new Vector3(sx * .25f, 1.38f, 0.45f), new Vector3(sx * .21f, 1.14f, .30f), ld);
@@ -635,7 +635,7 @@ namespace SelvoVio
             }
             else if (exh)
             {
-                pos = new Vector3(sx * Protraction, 1.40f, .66f);
+                pos = new Vector3(sx * .14f, 1.40f, .66f);
                 rot = Quaternion.LookRotation(new Vector3(-sx * .1f, .35f, 1f), new Vector3(0, -.7f, -.3f));
                 open = .75f;
             }
