@@ -146,7 +146,7 @@ public partial class Kitchen {
             if (fd < radius && fd > 1e-6f) push = from / fd * (radius - fd);
         }
         // Handle: closest point on its box in mug-root space.
-        Vector3 ip = Vector3.zero;
+        Vector3 handlePush = Vector3.zero;
         Vector3 nearest = new Vector3(
             Mathf.Clamp(p.x, HandleMin.x, HandleMax.x),
             Mathf.Clamp(p.y, HandleMin.y, HandleMax.y),
@@ -155,18 +155,18 @@ public partial class Kitchen {
         float fdH = fromH.magnitude;
         // Zero distance means the clamp left p unchanged, so p lies inside the handle box.
         if (fdH > 1e-6f) {
-            if (fdH < radius) ip = fromH / fdH * (radius - fdH);
+            if (fdH < radius) handlePush = fromH / fdH * (radius - fdH);
         } else {
             // Inside the box: exit through the nearer of the outer side and the top.
             float outX = HandleMax.x - p.x + radius, outY = HandleMax.y - p.y + radius;
             // Only the +x side and the top are used as exits; on a tie the push goes along +x.
-            ip = outX <= outY ? Vector3.right * outX : Vector3.up * outY;
+            handlePush = outX <= outY ? Vector3.right * outX : Vector3.up * outY;
         }
         // The body and handle pushes are not summed; whichever is longer is used alone.
-        Vector3 horiz = push.sqrMagnitude >= ip.sqrMagnitude ? push : ip;
+        Vector3 longer = push.sqrMagnitude >= handlePush.sqrMagnitude ? push : handlePush;
         // TransformVector applies the mug's rotation and scale, so the result is a world-space
         // offset.
-        return horiz.sqrMagnitude > 0f ? Mug.TransformVector(horiz) : Vector3.zero;
+        return longer.sqrMagnitude > 0f ? Mug.TransformVector(longer) : Vector3.zero;
     }
 
     /// <summary>World-space position of a room-space point.</summary>
@@ -399,17 +399,17 @@ public partial class Kitchen {
         float[] hs = { 80f, 110f, 145f };
         Color32[] col = { C(10, 12, 20), C(15, 18, 30), C(21, 26, 42) };
         Color32[] shades = { C(255, 214, 140), C(255, 190, 110), C(255, 226, 170), C(206, 226, 255) };
-        for (int L = 0; L < 3; L++) {
+        for (int layer = 0; layer < 3; layer++) {
             // Each layer fills x from -hs to +hs. Farther layers (larger bz) are wider and taller.
-            float x = -hs[L];
-            while (x < hs[L]) {
+            float x = -hs[layer];
+            while (x < hs[layer]) {
                 float w = 7f + (float)rnd.NextDouble() * 8f;
-                float h = f0[L] + (float)rnd.NextDouble() * (f1[L] - f0[L]);
+                float h = f0[layer] + (float)rnd.NextDouble() * (f1[layer] - f0[layer]);
                 float d = 10f;
-                float cx = x + w * 0.5f, cz = bz[L] + (float)rnd.NextDouble() * 10f;
+                float cx = x + w * 0.5f, cz = bz[layer] + (float)rnd.NextDouble() * 10f;
                 // Box top is at height h and its base 16 below the floor, so no gap shows at the
                 // bottom of the view.
-                b.Box(new Vector3(cx, h * 0.5f - 8f, cz), new Vector3(w, h + 16f, d), col[L]);
+                b.Box(new Vector3(cx, h * 0.5f - 8f, cz), new Vector3(w, h + 16f, d), col[layer]);
                 // Windows sit 0.06 in front of the box's -Z face, the face toward the room, so
                 // they do not z-fight.
                 float fz = cz - d * 0.5f - 0.06f;
