@@ -202,7 +202,7 @@ public partial class Kitchen {
         for (int side = -1; side <= 1; side += 2) {
             b.BoxYaw(new Vector3(side * 0.13f, 0.52f, -0.30f), new Vector3(0.17f, 0.14f, 0.52f), 0f, basin, 63);
             b.BoxYaw(new Vector3(side * 0.13f, 0.27f, -0.06f), new Vector3(0.13f, 0.50f, 0.14f), 0f, basin, 63);
-            b.BoxYaw(new Vector3(side * 0.13f, 0.035f, 0.02f), new Vector3(0.14f, CurtainD, 0.28f), 0f, elbow, 63);   // pipes
+            b.BoxYaw(new Vector3(side * 0.13f, 0.035f, 0.02f), new Vector3(0.14f, 0.07f, 0.28f), 0f, elbow, 63);   // pipes
         }
         b.BoxYaw(new Vector3(0f, 0.5925f, -0.42f), new Vector3(0.36f, 0.006f, 0.34f), 0f, water, 4);   // front divider
         b.BoxYaw(new Vector3(-0.13f, 0.5925f, -0.22f), new Vector3(0.12f, 0.006f, 0.22f), 0f, water, 4);
