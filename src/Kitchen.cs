@@ -61,8 +61,8 @@ public partial class Kitchen {
     struct Win { public float X, Jit, Bright; public Color32 Col; }
 
     public static readonly Vector3 SeatRoot = new Vector3(0f, -0.45f, -0.46f);
-    public static readonly Vector3 MugRest = new Vector3(0.02f, 0.776f, 0.2f);
-    public static readonly Vector3 CandleBase = new Vector3(0.32f, 0.776f, 0.4f);
+    public static readonly Vector3 MugRest = new Vector3(0.02f, TableTop, 0.2f);
+    public static readonly Vector3 CandleBase = new Vector3(0.32f, TableTop, 0.4f);
     public static readonly Vector3 FlamePos = new Vector3(0.32f, 1f, 0.4f);
     public static readonly Vector3 LampPos = new Vector3(0f, 1.9f, 0.4f);
     public static readonly Vector3 ClockCenter = new Vector3(2.165f, 1.98f, 0.25f);
