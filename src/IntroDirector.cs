@@ -247,9 +247,9 @@ namespace SelvoVio
             builtOnce = true;
             for (int h = 0; h < 2; h++)
             {
-                var ho = body.Hands[h];
+                var rig = body.Hands[h];
                 handHaloMat[h] = Gfx.Unlit(new Color(1f, 0.78f, 0.42f, 0f), Gfx.TexHalo, true, false, 0f);
-                var obj = Gfx.Sprite(ho.Root, new Vector3(0f, -0.03f, 0.07f), new Vector2(0.34f, 0.34f), handHaloMat[h]);
+                var obj = Gfx.Sprite(rig.Root, new Vector3(0f, -0.03f, 0.07f), new Vector2(0.34f, 0.34f), handHaloMat[h]);
                 obj.name = "IntroHandGlow";
                 handHalo[h] = obj.transform;
             }
@@ -436,7 +436,7 @@ namespace SelvoVio
         // ---- the frame -----------------------------------------------------------
 
         private float lastTickSec = -1f;
-        private readonly Vector3[] hp = new Vector3[2];
+        private readonly Vector3[] handPos = new Vector3[2];
         private bool cityWasLive;
 
         // Map transport time to kitchen state-machine time: the kitchen holds at
@@ -554,8 +554,8 @@ namespace SelvoVio
                     open = 0.42f;
                 }
                 else SampleHand(h == 0 ? KeysL : KeysR, x, h == 0 ? -1f : 1f, out hpos, out hrot, out open);
-                hp[h] = hpos;
-                // Overrides are relative to SeatRoot. hp keeps the kitchen-local value as a
+                handPos[h] = hpos;
+                // Overrides are relative to SeatRoot. handPos keeps the kitchen-local value as a
                 // fallback for hands with no Root.
                 body.OverridePos[h] = hpos - Kitchen.SeatRoot;
                 body.OverrideRot[h] = hrot;
@@ -624,8 +624,8 @@ namespace SelvoVio
             float glowR = S(19.7f, 22.2f, x);
             float glowL = S(23f, 25.5f, x);
             hero.GlowScale = 0.5f * S(21.2f, 25.1f, x);
-            Vector3 handR = o + hp[1];
-            Vector3 handL = o + hp[0];
+            Vector3 handR = o + handPos[1];
+            Vector3 handL = o + handPos[0];
             if (body.Hands[1].Root != null) handR = body.Hands[1].Root.position;
             if (body.Hands[0].Root != null) handL = body.Hands[0].Root.position;
             Vector3 glowPos = Vector3.Lerp(handR, (handR + handL) * 0.5f, glowL);
