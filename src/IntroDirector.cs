@@ -218,11 +218,11 @@ namespace SelvoVio
             float yaw = Mathf.Lerp(-2.5f, 2f, n) + 0.5f * Mathf.Sin(u * 0.6f + 1f);
             float roll = 0.7f * Mathf.Sin(u * 0.5f);
             pc.Head.position = p; pc.Head.rotation = Quaternion.Euler(pitch, yaw, roll);
-            // Lamp value goes 188 → 40 over u 0.9–6.3. rec rises over 0.9–2, peaks at 0.82, and
+            // Lamp value goes 188 → 40 over u 0.9–6.3. haze rises over 0.9–2, peaks at 0.82, and
             // falls over 6.3–7.4.
             float lamp = Mathf.Lerp(188f, 40f, S(0.9f, 6.3f, u));
-            float rec = 0.82f * S(0.9f, 2f, u) * (1f - S(6.3f, 7.4f, u));
-            street.SetWave(lamp, u, rec);
+            float haze = 0.82f * S(0.9f, 2f, u) * (1f - S(6.3f, 7.4f, u));
+            street.SetWave(lamp, u, haze);
             if (lastU < 0.35f && u >= 0.35f) ProcAudio.OneShot(sfx, "rumble", 0.6f, 0.9f);
             if (lastU < 3.4f && u >= 3.4f) ProcAudio.OneShot(sfx, "swell", 0.45f, 0.8f);
             if (lastU < 6f && u >= 6f) ProcAudio.OneShot(sfx, "powerdown", 0.7f, 0.9f);
