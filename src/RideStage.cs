@@ -218,13 +218,13 @@ namespace SelvoVio
             // a crossbar, a spoke and a hub.
             Vector3 dir = new Vector3(0, 0.5f, -0.87f).normalized;
             Vector3 rs = new Vector3(1, 0, 0);
-            var wtf = new GameObject("WheelBase").transform;
-            wtf.SetParent(interior, false);
+            var wheelBase = new GameObject("WheelBase").transform;
+            wheelBase.SetParent(interior, false);
             // The wheel sits on the top of the steering column (wp) with its face tilted up toward
             // the driver.
-            wtf.localPosition = wp; wtf.localRotation = Quaternion.LookRotation(dir, Vector3.Cross(dir, rs));
+            wheelBase.localPosition = wp; wheelBase.localRotation = Quaternion.LookRotation(dir, Vector3.Cross(dir, rs));
             wheelTurn = new GameObject("WheelTurn").transform;
-            wheelTurn.SetParent(wtf, false);
+            wheelTurn.SetParent(wheelBase, false);
             var wb = new MeshBatch(); var wmat = C(0x46, 0x44, 0x4c);
             Vector3 prev = new Vector3(WheelR, 0, 0);
             // Fourteen segments; i = 14 lands back on angle 0, closing the ring.
@@ -318,12 +318,12 @@ namespace SelvoVio
         // his body leans, and his hands follow the rim.
         void PoseDriver(Passenger p, float time)
         {
-            // p_ runs 0 to 1 between t = 1 and t = 6.2, so the swing peaks at +11 degrees at t =
+            // swingT runs 0 to 1 between t = 1 and t = 6.2, so the swing peaks at +11 degrees at t =
             // 2.3, reaches -11 at t = 4.9 and is back to 0 at 6.2.
-            float p_ = Mathf.Clamp01((time - 1f) / 5.2f);
+            float swingT = Mathf.Clamp01((time - 1f) / 5.2f);
             // one full swing of the wheel plus a small constant wobble
-            float wheelUp = 11f * Mathf.Sin(p_ * Mathf.PI * 2f) + 0.8f * Mathf.Sin(time * 1.3f + 1f);
-            wheelTurn.localRotation = Quaternion.Euler(0f, 0f, wheelUp);
+            float wheelAngle = 11f * Mathf.Sin(swingT * Mathf.PI * 2f) + 0.8f * Mathf.Sin(time * 1.3f + 1f);
+            wheelTurn.localRotation = Quaternion.Euler(0f, 0f, wheelAngle);
 
             float look = Ease(DriverLookT, DriverLookYaw, time);
             float bob = Mathf.Sin(time * 1.5f + p.Seed);
@@ -423,10 +423,10 @@ namespace SelvoVio
             // centre markings, lane lines, and street lamps on both sides.
             var b = new MeshBatch();
             float z0 = CityEdgeZ, z1 = gateZ + 120f, len = (z1 - z0), mid = (z0 + z1) * 0.5f;
-            var asphalt = C(0x22, 0x22, 0x26); var asphGrad = C(0x16, 0x16, 0x16); var dash = C(0xb4, 0xac, 0x8c);
+            var asphalt = C(0x22, 0x22, 0x26); var shoulder = C(0x16, 0x16, 0x16); var dash = C(0xb4, 0xac, 0x8c);
             b.Box(new Vector3(RoadX, -0.03f, mid), new Vector3(12f, 0.06f, len), asphalt);
-            b.Box(new Vector3(RoadX - 12f, -0.04f, mid), new Vector3(12f, 0.06f, len), asphGrad);
-            b.Box(new Vector3(RoadX + 12f, -0.04f, mid), new Vector3(12f, 0.06f, len), asphGrad);
+            b.Box(new Vector3(RoadX - 12f, -0.04f, mid), new Vector3(12f, 0.06f, len), shoulder);
+            b.Box(new Vector3(RoadX + 12f, -0.04f, mid), new Vector3(12f, 0.06f, len), shoulder);
             // 3.2-long dashes every 8 units, starting 6 past the city edge.
             for (float z = z0 + 6f; z < z1; z += 8f)
                 b.Box(new Vector3(RoadX, 0f, z), new Vector3(0.25f, 0.05f, 3.2f), dash);
@@ -582,13 +582,13 @@ namespace SelvoVio
             // from high on the wall down toward the road in front of it
             for (int i = 0; i < 6; i++)
             {
-                // Here sz is the side sign, -1 or 1, not a size.
-                float sz = i % 2 == 0 ? -1f : 1f;
-                Vector3 a = new Vector3(sz * Rd(rnd, FrontDepth, Advance), Rd(rnd, 12f, 24f), Rd(rnd, -4f, 6f));
-                Vector3 e = new Vector3(sz * Rd(rnd, 0.5f, 7f), Rd(rnd, 3f, 8f), Rd(rnd, -34f, -22f));
+                // Here side is the side sign, -1 or 1, not a size.
+                float side = i % 2 == 0 ? -1f : 1f;
+                Vector3 a = new Vector3(side * Rd(rnd, FrontDepth, Advance), Rd(rnd, 12f, 24f), Rd(rnd, -4f, 6f));
+                Vector3 e = new Vector3(side * Rd(rnd, 0.5f, 7f), Rd(rnd, 3f, 8f), Rd(rnd, -34f, -22f));
                 // The curve passes through a and e only; m is the control point that bows it
                 // upward, at least 22 high.
-                var m = new Vector3(sz * Mathf.Abs(a.x) * 0.75f, Mathf.Max(a.y, 20f) + Rd(rnd, 2f, 6f), (a.z + e.z) * 0.5f);
+                var m = new Vector3(side * Mathf.Abs(a.x) * 0.75f, Mathf.Max(a.y, 20f) + Rd(rnd, 2f, 6f), (a.z + e.z) * 0.5f);
                 // Tongues start 1.1 s after Appear and 0.28 s apart: 11.5, 11.78 and so on up to
                 // 12.9.
                 float ap = Appear + 1.1f + 0.28f * i;
@@ -623,8 +623,8 @@ namespace SelvoVio
             eyeSize = new float[eyeCount];
             for (int i = 0; i < eyeCount; i++)
             {
-                float sz = rnd.Next(2) == 0 ? -1f : 1f;
-                var p = new Vector3(sz * Rd(rnd, 3f, 40f), Rd(rnd, 3f, Advance), Rd(rnd, -10, 8));
+                float side = rnd.Next(2) == 0 ? -1f : 1f;
+                var p = new Vector3(side * Rd(rnd, 3f, 40f), Rd(rnd, 3f, Advance), Rd(rnd, -10, 8));
                 eyePos[i] = p; eyeSize[i] = Rd(rnd, 1.4f, 3.4f);
                 eyes[i] = Gfx.Sprite(gate, p, new Vector2(eyeSize[i], eyeSize[i]), eyeMat, false).transform;
                 // Zero scale hides each eye until SetDarkness sizes it.
@@ -642,10 +642,10 @@ namespace SelvoVio
             for (int i = 0; i < 28; i++)
             {
                 var d = new CabinDef { };
-                float sz = i % 2 == 0 ? -1f : 1f;
+                float side = i % 2 == 0 ? -1f : 1f;
                 float z = Rd(rnd, -5f, 5.2f);
-                d.A = new Vector3(sz * Rd(rnd, 1.1f, 1.4f), Rd(rnd, 1.3f, 2.9f), z);
-                d.B = new Vector3(sz * Rd(rnd, 0.3f, 0.9f), d.A.y + Rd(rnd, -0.5f, 0.2f), z + Rd(rnd, -0.6f, 0.2f));
+                d.A = new Vector3(side * Rd(rnd, 1.1f, 1.4f), Rd(rnd, 1.3f, 2.9f), z);
+                d.B = new Vector3(side * Rd(rnd, 0.3f, 0.9f), d.A.y + Rd(rnd, -0.5f, 0.2f), z + Rd(rnd, -0.6f, 0.2f));
                 d.Size = Rd(rnd, 0.9f, 1.8f);
                 // Front puffs (z = 5.2) start at 14.15, rear ones (z = -5) about 0.85 s later.
                 d.Appear = 14.15f + (5.2f - z) / 12f + Rd(rnd, 0f, 0.4f);
@@ -710,7 +710,7 @@ namespace SelvoVio
                 float gr = S(d.Appear, d.Appear + d.Grow, t);
                 var p = new SmokeField.Puff { Tile = d.Tile, Roll = d.Roll + d.Spin * t };
                 Vector3 lp;
-                float apha; Color col;
+                float alpha; Color col;
                 if (d.K == Kind.Tongue)
                 {
                     // At gr = 0 every puff of a tongue sits on its root; as gr grows each slides
@@ -722,7 +722,7 @@ namespace SelvoVio
                     // The root grows first: full size at gr = 1/3 for S0 = 0, while the tip (S0 =
                     // 1) needs gr = 1; at gr = 0.5 only puffs with S0 up to 0.25 are at full size.
                     p.Size = d.Size * Mathf.Clamp01(gr * 3f - d.S0 * 2f);   // the root grows before the tip
-                    apha = 0.92f; col = new Color(0.14f, 0.055f, 0.22f, 1);
+                    alpha = 0.92f; col = new Color(0.14f, 0.055f, 0.22f, 1);
                 }
                 else
                 {
@@ -735,32 +735,32 @@ namespace SelvoVio
                         // past 28 from the centre line (full at 56).
                         float tall = Mathf.Clamp01((d.B.y - FrontDepth) / 22f) * 0.6f + Mathf.Clamp01((Mathf.Abs(d.B.x) - 28f) / 28f) * 0.4f;
                         col = Color.Lerp(new Color(0.26f, 0.1f, 0.4f, 1f), new Color(0.5f, 0.2f, 0.7f, 1f), tall);
-                        apha = 0.96f;
+                        alpha = 0.96f;
                     }
                     else if (d.K == Kind.Billow)
                     {
                         // higher billows are a little brighter
                         float tall = Mathf.Clamp01((d.B.y - 12f) / FrontDepth) * 0.5f;
                         col = Color.Lerp(new Color(0.1f, 0.04f, 0.16f, 1f), new Color(0.3f, 0.12f, 0.44f, 1f), tall);
-                        apha = 0.94f;
+                        alpha = 0.94f;
                     }
                     else if (d.K == Kind.Core)
                     {
                         col = new Color(0.07f, 0.03f, 0.11f, 1f);   // core swells all near-black
-                        apha = 0.96f;
+                        alpha = 0.96f;
                     }
                     else
                     {
                         col = new Color(0.22f, 0.09f, 0.34f, 1f);   // mist
-                        apha = 0.5f;
+                        alpha = 0.5f;
                     }
                 }
                 p.Pos = wc + lp;
                 // puffs far from the camera fade toward a paler purple
-                float near = Mathf.Clamp01((Vector3.Distance(p.Pos, camPos) - 70f) / 300f) * 0.65f;
-                col = Color.Lerp(col, pale, near);
+                float far = Mathf.Clamp01((Vector3.Distance(p.Pos, camPos) - 70f) / 300f) * 0.65f;
+                col = Color.Lerp(col, pale, far);
                 // a newborn puff fades in rather than popping up
-                col.a = apha * Mathf.Clamp01(gr * 2f);
+                col.a = alpha * Mathf.Clamp01(gr * 2f);
                 p.Tint = col;
                 smoke.P[i] = p;
             }
@@ -768,9 +768,9 @@ namespace SelvoVio
             {
                 // Eye i opens while f goes from 0.25 + 0.004i to 0.7 + 0.004i, so the eyes come in
                 // one after another; eyes past index 75 are not at full size even at f = 1.
-                float wind = S(0.25f + i * 0.004f, 0.7f + i * 0.004f, f);
+                float open = S(0.25f + i * 0.004f, 0.7f + i * 0.004f, f);
                 float breathe = 0.5f + 0.5f * Mathf.Sin(t * 0.9f + i * 2.3f);
-                float e = eyeSize[i] * wind * (0.55f + 0.45f * breathe);
+                float e = eyeSize[i] * open * (0.55f + 0.45f * breathe);
                 // Local to gate, so the eyes ride with the wall as it advances.
                 eyes[i].localPosition = eyePos[i];
                 eyes[i].localScale = new Vector3(e, e, 1);
