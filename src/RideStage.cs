@@ -548,9 +548,9 @@ namespace SelvoVio
                 // billows: the first ten form a tall band on either side, the rest spread wide
                 var d = new Def { K = Kind.Billow };
                 bool tall = i < 10;
-                float bx = tall ? Rd(rnd, 3f, FrontDepth) * (rnd.Next(2) == 0 ? -1f : 1f) : Rd(rnd, -34, 34);
-                d.B = new Vector3(bx, tall ? Rd(rnd, 2f, FrontDepth) : Rd(rnd, 3, 24), Rd(rnd, -14, 3));
-                d.Size = tall ? Rd(rnd, 8, FrontDepth) : Rd(rnd, 9, 19);
+                float bx = tall ? Rd(rnd, 3f, 14f) * (rnd.Next(2) == 0 ? -1f : 1f) : Rd(rnd, -34, 34);
+                d.B = new Vector3(bx, tall ? Rd(rnd, 2f, 14f) : Rd(rnd, 3, 24), Rd(rnd, -14, 3));
+                d.Size = tall ? Rd(rnd, 8, 14) : Rd(rnd, 9, 19);
                 d.Appear = Appear + Rd(rnd, 0f, 1.8f);
                 d.Grow = Rd(rnd, 1.6f, 2.4f);
                 defs.Add(d);
@@ -584,7 +584,7 @@ namespace SelvoVio
             {
                 // Here side is the side sign, -1 or 1, not a size.
                 float side = i % 2 == 0 ? -1f : 1f;
-                Vector3 a = new Vector3(side * Rd(rnd, FrontDepth, Advance), Rd(rnd, 12f, 24f), Rd(rnd, -4f, 6f));
+                Vector3 a = new Vector3(side * Rd(rnd, 14f, 30f), Rd(rnd, 12f, 24f), Rd(rnd, -4f, 6f));
                 Vector3 e = new Vector3(side * Rd(rnd, 0.5f, 7f), Rd(rnd, 3f, 8f), Rd(rnd, -34f, -22f));
                 // The curve passes through a and e only; m is the control point that bows it
                 // upward, at least 22 high.
@@ -624,7 +624,7 @@ namespace SelvoVio
             for (int i = 0; i < eyeCount; i++)
             {
                 float side = rnd.Next(2) == 0 ? -1f : 1f;
-                var p = new Vector3(side * Rd(rnd, 3f, 40f), Rd(rnd, 3f, Advance), Rd(rnd, -10, 8));
+                var p = new Vector3(side * Rd(rnd, 3f, 40f), Rd(rnd, 3f, 30f), Rd(rnd, -10, 8));
                 eyePos[i] = p; eyeSize[i] = Rd(rnd, 1.4f, 3.4f);
                 eyes[i] = Gfx.Sprite(gate, p, new Vector2(eyeSize[i], eyeSize[i]), eyeMat, false).transform;
                 // Zero scale hides each eye until SetDarkness sizes it.
@@ -733,14 +733,14 @@ namespace SelvoVio
                     {
                         // Wall puffs brighten with height above 14 (full at 36) and with distance
                         // past 28 from the centre line (full at 56).
-                        float tall = Mathf.Clamp01((d.B.y - FrontDepth) / 22f) * 0.6f + Mathf.Clamp01((Mathf.Abs(d.B.x) - 28f) / 28f) * 0.4f;
+                        float tall = Mathf.Clamp01((d.B.y - 14f) / 22f) * 0.6f + Mathf.Clamp01((Mathf.Abs(d.B.x) - 28f) / 28f) * 0.4f;
                         col = Color.Lerp(new Color(0.26f, 0.1f, 0.4f, 1f), new Color(0.5f, 0.2f, 0.7f, 1f), tall);
                         alpha = 0.96f;
                     }
                     else if (d.K == Kind.Billow)
                     {
                         // higher billows are a little brighter
-                        float tall = Mathf.Clamp01((d.B.y - 12f) / FrontDepth) * 0.5f;
+                        float tall = Mathf.Clamp01((d.B.y - 12f) / 14f) * 0.5f;
                         col = Color.Lerp(new Color(0.1f, 0.04f, 0.16f, 1f), new Color(0.3f, 0.12f, 0.44f, 1f), tall);
                         alpha = 0.94f;
                     }
