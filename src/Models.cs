@@ -13,7 +13,7 @@ namespace SelvoVio
         /// difference between the two helpers. Swapping one helper for the other changes that
         /// argument for the box.
         /// </summary>
-        const int NB = 55;
+        const int NoBottom = 55;
         /// <summary>
         /// Height of the neck box and the head's pivot. HumanBody part 2 shifts the head down by
         /// the literal 1.50 rather than this constant. Keep the two equal, and pass this value as
@@ -45,7 +45,7 @@ namespace SelvoVio
 
         // local-space primitives for rotated models (yaw 0 = along +Z)
         static void LBox(MeshBatch b, Vector3 o, float yaw, Vector3 local, Vector3 size, Color32 col)
-            => b.BoxYaw(o + RotY(local, yaw), size, yaw, col, NB);
+            => b.BoxYaw(o + RotY(local, yaw), size, yaw, col, NoBottom);
         static void LBoxAll(MeshBatch b, Vector3 o, float yaw, Vector3 local, Vector3 size, Color32 col)
             => b.BoxYaw(o + RotY(local, yaw), size, yaw, col, 63);
         /// <summary>
@@ -119,7 +119,7 @@ namespace SelvoVio
             var steel = Col(36, 36, 40);
             var dark = Col(22, 22, 26);
             // base + base ring
-            b.BoxYaw(p + new Vector3(0, 0.06f, 0), new Vector3(0.56f, 0.12f, 0.56f), 0f, dark, NB);
+            b.BoxYaw(p + new Vector3(0, 0.06f, 0), new Vector3(0.56f, 0.12f, 0.56f), 0f, dark, NoBottom);
             b.Frustum(p + new Vector3(0, 0.42f, 0), Vector3.up, 0.21f, 0.12f, 0.62f, 8, steel, false, false);
             b.Prism(p + new Vector3(0, 0.76f, 0), Vector3.up, 0.155f, 0.07f, 8, dark, true);
             // mast taper + collar
@@ -135,8 +135,8 @@ namespace SelvoVio
             b.Rod(a2, a3, 0.042f, 6, steel);
             // lamp head at the arm end, turned along the arm
             Vector3 head = p + armDir * 1.2f + new Vector3(0, 4.42f, 0);
-            b.BoxYaw(head, new Vector3(0.36f, 0.12f, 0.74f), yaw, steel, NB);
-            b.BoxYaw(head + new Vector3(0, 0.09f, 0), new Vector3(0.30f, 0.05f, 0.64f), yaw, dark, NB);
+            b.BoxYaw(head, new Vector3(0.36f, 0.12f, 0.74f), yaw, steel, NoBottom);
+            b.BoxYaw(head + new Vector3(0, 0.09f, 0), new Vector3(0.30f, 0.05f, 0.64f), yaw, dark, NoBottom);
             b.BoxYaw(head + new Vector3(0, -0.075f, 0), new Vector3(0.28f, 0.03f, 0.6f), yaw, dark, 63);
             // light position relative to the post base
             return armDir * 1.2f + new Vector3(0, 4.30f, 0);
@@ -157,7 +157,7 @@ namespace SelvoVio
             b.Rod(p + new Vector3(-0.30f, 1.05f, -0.12f), p + new Vector3(0.30f, 1.10f, 0.10f), 0.06f, 5, glow);
             b.Rod(p + new Vector3(-0.12f, 1.05f, 0.30f), p + new Vector3(0.10f, 1.10f, -0.30f), 0.06f, 5, glow);
             b.Rod(p + new Vector3(-0.28f, 1.08f, 0.20f), p + new Vector3(0.30f, 1.08f, -0.16f), 0.05f, 5, glow);
-            b.BoxYaw(p + new Vector3(0, 0.04f, 0), new Vector3(0.9f, 0.08f, 0.9f), 0f, scrap, NB);
+            b.BoxYaw(p + new Vector3(0, 0.04f, 0), new Vector3(0.9f, 0.08f, 0.9f), 0f, scrap, NoBottom);
         }
 
         public static void TrashCan(MeshBatch b, Vector3 p, Color32 col)
@@ -268,7 +268,7 @@ namespace SelvoVio
         public static void Cone(MeshBatch b, Vector3 p)
         {
             var org = Col(190, 84, 24);
-            b.BoxYaw(p + new Vector3(0, 0.025f, 0), new Vector3(0.46f, 0.05f, 0.46f), 0, Dim(org, 0.5f), NB);
+            b.BoxYaw(p + new Vector3(0, 0.025f, 0), new Vector3(0.46f, 0.05f, 0.46f), 0, Dim(org, 0.5f), NoBottom);
             b.Frustum(p + new Vector3(0, 0.40f, 0), Vector3.up, 0.18f, 0.05f, 0.7f, 6, org, false, true);
             b.Prism(p + new Vector3(0, 0.36f, 0), Vector3.up, 0.12f, 0.10f, 6, Col(190, 190, 180), false);
         }
@@ -296,20 +296,20 @@ namespace SelvoVio
                 // Box height is 0.7 * sx and its centre is at 0.35 * sx, so every piece rests on
                 // the ground. The largest piece (sx 0.95) is 0.665 tall with its centre at 0.3325.
                 // Yaw is tied to the x offset, and depth ranges from 0.7 to 1.3 times sx.
-                b.BoxYaw(c + new Vector3((ox - 0.5f) * 3.6f, sx * 0.35f, (oz - 0.5f) * 3.6f), new Vector3(sx, sx * 0.7f, sx * (0.7f + tint * 0.6f)), ox * 180f, col, NB);
+                b.BoxYaw(c + new Vector3((ox - 0.5f) * 3.6f, sx * 0.35f, (oz - 0.5f) * 3.6f), new Vector3(sx, sx * 0.7f, sx * (0.7f + tint * 0.6f)), ox * 180f, col, NoBottom);
             }
         }
 
         // Pizza box: cardboard tray with four low walls and an open lid hinged at the back.
         public static void PizzaBox(MeshBatch b)
         {
-            Color32 base_ = Col(138, 100, 62);
+            Color32 tray = Col(138, 100, 62);
             Color32 lid = Col(168, 126, 80);
-            b.BoxYaw(new Vector3(0, 0.025f, 0), new Vector3(0.50f, 0.05f, 0.50f), 0, base_, NB);
-            b.BoxYaw(new Vector3(0, 0.07f, 0.245f), new Vector3(0.50f, 0.04f, 0.012f), 0, Dim(base_, 1.08f), NB);
-            b.BoxYaw(new Vector3(0, 0.07f, -0.245f), new Vector3(0.50f, 0.04f, 0.012f), 0, Dim(base_, 0.95f), NB);
-            b.BoxYaw(new Vector3(0.245f, 0.07f, 0), new Vector3(0.012f, 0.04f, 0.48f), 0, Dim(base_, 1.0f), NB);
-            b.BoxYaw(new Vector3(-0.245f, 0.07f, 0), new Vector3(0.012f, 0.04f, 0.48f), 0, Dim(base_, 1.0f), NB);
+            b.BoxYaw(new Vector3(0, 0.025f, 0), new Vector3(0.50f, 0.05f, 0.50f), 0, tray, NoBottom);
+            b.BoxYaw(new Vector3(0, 0.07f, 0.245f), new Vector3(0.50f, 0.04f, 0.012f), 0, Dim(tray, 1.08f), NoBottom);
+            b.BoxYaw(new Vector3(0, 0.07f, -0.245f), new Vector3(0.50f, 0.04f, 0.012f), 0, Dim(tray, 0.95f), NoBottom);
+            b.BoxYaw(new Vector3(0.245f, 0.07f, 0), new Vector3(0.012f, 0.04f, 0.48f), 0, Dim(tray, 1.0f), NoBottom);
+            b.BoxYaw(new Vector3(-0.245f, 0.07f, 0), new Vector3(0.012f, 0.04f, 0.48f), 0, Dim(tray, 1.0f), NoBottom);
             // The lid is opened 100 degrees from lying forward, that is 10 degrees past upright
             // toward the back. fwd is (0, 0.492, -0.087), and its 0.5 length matches the tray
             // depth.
@@ -321,7 +321,7 @@ namespace SelvoVio
             b.Quad(bl, br, br + fwd, bl + fwd, lid);
             // The same four corners in reverse order give the lid a second face pointing the other
             // way. That face uses a darker tray colour for the lid's inside.
-            b.Quad(bl, bl + fwd, br + fwd, br, Dim(base_, 0.85f));
+            b.Quad(bl, bl + fwd, br + fwd, br, Dim(tray, 0.85f));
             // An inset panel covers 35% to 57% of the lid's height, with 0.06 taken off each side.
             // The 0.004 z offset keeps it off the lid's own plane.
             Vector3 sbl = bl + fwd * 0.35f + new Vector3(0.06f, 0f, 0.004f);
@@ -344,11 +344,11 @@ namespace SelvoVio
                 // Each pizza is six slices of 60 degrees. Groups 0..2 cover the whole circle, and
                 // group 0 holds slices 0 and 1. Group 3 would start at 360 degrees, on top of
                 // slice 0.
-                int v = group * 2 + s;
+                int slice = group * 2 + s;
                 // Each slice loses 1.5 degrees at each edge, leaving a 3 degree gap between
                 // neighbouring slices. Group 0 spans 1.5..58.5 and 61.5..118.5 degrees.
-                float a0 = (v * 60f + 1.5f) * Mathf.Deg2Rad;
-                float a1 = (v * 60f + 58.5f) * Mathf.Deg2Rad;
+                float a0 = (slice * 60f + 1.5f) * Mathf.Deg2Rad;
+                float a1 = (slice * 60f + 58.5f) * Mathf.Deg2Rad;
                 // The 57 degree slice is cut into three 19 degree wedges, so the crust arc is
                 // three straight segments. These wedges build the cheese top (y 0.072, r 0..0.19),
                 // the raised crust top (0.088, r 0.19..0.225), the outer rim wall and the inner
@@ -457,15 +457,15 @@ namespace SelvoVio
             for (int f = 0; f < folds; f++)
             {
                 Color32 fc = (f & 1) == 0 ? awning : canvasLight;
-                float z0 = -1.75f + f * fw, z1 = z0 + fw;
-                Vector3 a0 = p + RotY(new Vector3(z0, 2.85f, -1.25f), yaw), a1 = p + RotY(new Vector3(z0, 2.56f, 1.3f), yaw);
-                Vector3 a2 = p + RotY(new Vector3(z1, 2.56f, 1.3f), yaw), a3 = p + RotY(new Vector3(z1, 2.85f, -1.25f), yaw);
+                float x0 = -1.75f + f * fw, x1 = x0 + fw;
+                Vector3 a0 = p + RotY(new Vector3(x0, 2.85f, -1.25f), yaw), a1 = p + RotY(new Vector3(x0, 2.56f, 1.3f), yaw);
+                Vector3 a2 = p + RotY(new Vector3(x1, 2.56f, 1.3f), yaw), a3 = p + RotY(new Vector3(x1, 2.85f, -1.25f), yaw);
                 b.Quad(a0, a1, a2, a3, fc);
                 var drop = Vector3.down * 0.04f;
                 // The underside is the same strip 0.04 lower with the corners in reverse order, so
                 // it faces the other way.
                 b.Quad(a0 + drop, a3 + drop, a2 + drop, a1 + drop, Dim(fc, 0.7f));
-                LBoxAll(b, p, yaw, new Vector3((z0 + z1) * 0.5f, 2.44f, 1.3f), new Vector3(fw - 0.02f, 0.24f, 0.03f), fc);
+                LBoxAll(b, p, yaw, new Vector3((x0 + x1) * 0.5f, 2.44f, 1.3f), new Vector3(fw - 0.02f, 0.24f, 0.03f), fc);
             }
             // End pieces close the awning's sides at x ±1.75. The corner order is flipped for the
             // -1 side so the two ends mirror each other.
@@ -625,68 +625,68 @@ namespace SelvoVio
             var hs = LookOf(index);
             // Only part 2 is shifted. A head built this way has its pivot at the neck, so the neck
             // box centre at y 1.50 becomes the origin.
-            Vector3 legDrop = part == 2 ? new Vector3(0f, -1.50f, 0f) : Vector3.zero;
+            Vector3 shift = part == 2 ? new Vector3(0f, -1.50f, 0f) : Vector3.zero;
             // The neck, scarf and backpack belong to the torso side. Part 1 still gets them, and
             // part 2 never does. Any part value other than 1 or 2 builds the whole figure, like 0.
             if (part != 2)
             {
                 // torso
-                LBoxAll(b, legDrop, 0f, new Vector3(0, 0.88f, 0), new Vector3(0.50f, 0.32f, 0.29f), hs.coatLow);
-                LBoxAll(b, legDrop, 0f, new Vector3(0, 1.20f, 0), new Vector3(0.46f, 0.34f, 0.26f), hs.coat);
-                LBoxAll(b, legDrop, 0f, new Vector3(0, 1.40f, 0), new Vector3(0.56f, 0.10f, 0.28f), Dim(hs.coat, 1.10f)); // shoulders
-                LBoxAll(b, legDrop, 0f, new Vector3(0, 1.0f, 0.148f), new Vector3(0.025f, 0.62f, 0.012f), Dim(hs.coat, 0.55f)); // placket line
+                LBoxAll(b, shift, 0f, new Vector3(0, 0.88f, 0), new Vector3(0.50f, 0.32f, 0.29f), hs.coatLow);
+                LBoxAll(b, shift, 0f, new Vector3(0, 1.20f, 0), new Vector3(0.46f, 0.34f, 0.26f), hs.coat);
+                LBoxAll(b, shift, 0f, new Vector3(0, 1.40f, 0), new Vector3(0.56f, 0.10f, 0.28f), Dim(hs.coat, 1.10f)); // shoulders
+                LBoxAll(b, shift, 0f, new Vector3(0, 1.0f, 0.148f), new Vector3(0.025f, 0.62f, 0.012f), Dim(hs.coat, 0.55f)); // placket line
                 for (int i = 0; i < 3; i++)
-                    LBoxAll(b, legDrop, 0f, new Vector3(0.035f, 0.82f + i * 0.17f, 0.152f), new Vector3(0.03f, 0.03f, 0.012f), Col(150, 138, 96)); // buttons
+                    LBoxAll(b, shift, 0f, new Vector3(0.035f, 0.82f + i * 0.17f, 0.152f), new Vector3(0.03f, 0.03f, 0.012f), Col(150, 138, 96)); // buttons
                 // neck
-                LBoxAll(b, legDrop, 0f, new Vector3(0, 1.50f, 0), new Vector3(0.12f, 0.08f, 0.12f), hs.skinDark);
+                LBoxAll(b, shift, 0f, new Vector3(0, 1.50f, 0), new Vector3(0.12f, 0.08f, 0.12f), hs.skinDark);
                 if (index == DriverLook)
                 {
                     // light shirt collar
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.468f, 0.070f), new Vector3(0.20f, 0.05f, 0.12f), Col(176, 174, 166));
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.468f, 0.070f), new Vector3(0.20f, 0.05f, 0.12f), Col(176, 174, 166));
                 }
             }
             // The head, face and hair are built for parts 0 and 2 only.
             if (part != 1)
             {
-                LBoxAll(b, legDrop, 0f, new Vector3(0, 1.63f, 0), new Vector3(0.24f, 0.26f, 0.24f), hs.skin);
-                LBoxAll(b, legDrop, 0f, new Vector3(-0.125f, 1.62f, 0), new Vector3(0.020f, 0.06f, 0.04f), hs.skinDark); // ears
-                LBoxAll(b, legDrop, 0f, new Vector3(0.125f, 1.62f, 0), new Vector3(0.020f, 0.06f, 0.04f), hs.skinDark);
+                LBoxAll(b, shift, 0f, new Vector3(0, 1.63f, 0), new Vector3(0.24f, 0.26f, 0.24f), hs.skin);
+                LBoxAll(b, shift, 0f, new Vector3(-0.125f, 1.62f, 0), new Vector3(0.020f, 0.06f, 0.04f), hs.skinDark); // ears
+                LBoxAll(b, shift, 0f, new Vector3(0.125f, 1.62f, 0), new Vector3(0.020f, 0.06f, 0.04f), hs.skinDark);
                 // face: nose, mouth and brows; eyes are built by HumanEyes
-                LBoxAll(b, legDrop, 0f, new Vector3(0, 1.615f, 0.130f), new Vector3(0.035f, 0.055f, 0.030f), Dim(hs.skin, 0.88f));   // nose
-                LBoxAll(b, legDrop, 0f, new Vector3(0, 1.567f, 0.123f), new Vector3(0.075f, 0.014f, 0.012f), Col(112, 52, 50));   // mouth
-                LBoxAll(b, legDrop, 0f, new Vector3(-0.055f, 1.69f, 0.123f), new Vector3(0.06f, 0.014f, 0.012f), Dim(hs.hair, 0.80f)); // brows
-                LBoxAll(b, legDrop, 0f, new Vector3(0.055f, 1.69f, 0.123f), new Vector3(0.06f, 0.014f, 0.012f), Dim(hs.hair, 0.80f));
+                LBoxAll(b, shift, 0f, new Vector3(0, 1.615f, 0.130f), new Vector3(0.035f, 0.055f, 0.030f), Dim(hs.skin, 0.88f));   // nose
+                LBoxAll(b, shift, 0f, new Vector3(0, 1.567f, 0.123f), new Vector3(0.075f, 0.014f, 0.012f), Col(112, 52, 50));   // mouth
+                LBoxAll(b, shift, 0f, new Vector3(-0.055f, 1.69f, 0.123f), new Vector3(0.06f, 0.014f, 0.012f), Dim(hs.hair, 0.80f)); // brows
+                LBoxAll(b, shift, 0f, new Vector3(0.055f, 1.69f, 0.123f), new Vector3(0.06f, 0.014f, 0.012f), Dim(hs.hair, 0.80f));
                 // hair
                 if (hs.style == 0)
                 {
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.755f, -0.010f), new Vector3(0.26f, 0.09f, 0.26f), hs.hair);
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.66f, -0.115f), new Vector3(0.25f, 0.23f, 0.05f), hs.hair);
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.728f, 0.125f), new Vector3(0.245f, 0.045f, 0.03f), hs.hair);
-                    LBoxAll(b, legDrop, 0f, new Vector3(-0.128f, 1.670f, -0.02f), new Vector3(0.02f, 0.17f, 0.200f), hs.hair);
-                    LBoxAll(b, legDrop, 0f, new Vector3(0.128f, 1.670f, -0.02f), new Vector3(0.02f, 0.17f, 0.200f), hs.hair);
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.755f, -0.010f), new Vector3(0.26f, 0.09f, 0.26f), hs.hair);
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.66f, -0.115f), new Vector3(0.25f, 0.23f, 0.05f), hs.hair);
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.728f, 0.125f), new Vector3(0.245f, 0.045f, 0.03f), hs.hair);
+                    LBoxAll(b, shift, 0f, new Vector3(-0.128f, 1.670f, -0.02f), new Vector3(0.02f, 0.17f, 0.200f), hs.hair);
+                    LBoxAll(b, shift, 0f, new Vector3(0.128f, 1.670f, -0.02f), new Vector3(0.02f, 0.17f, 0.200f), hs.hair);
                 }
                 else if (hs.style == 1)
                 {
                     var beanie = Dim(hs.coat, 0.85f);
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.785f, -0.015f), new Vector3(0.31f, 0.07f, 0.32f), beanie);
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.65f, -0.150f), new Vector3(0.31f, 0.30f, 0.06f), beanie);
-                    LBoxAll(b, legDrop, 0f, new Vector3(-0.150f, 1.650f, -0.02f), new Vector3(0.05f, 0.30f, 0.30f), beanie);
-                    LBoxAll(b, legDrop, 0f, new Vector3(0.150f, 1.650f, -0.02f), new Vector3(0.05f, 0.30f, 0.30f), beanie);
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.748f, 0.145f), new Vector3(0.25f, 0.035f, 0.05f), Dim(beanie, 0.9f)); // brim edge
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.715f, 0.123f), new Vector3(0.20f, 0.03f, 0.012f), Dim(hs.hair, 1.10f));
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.785f, -0.015f), new Vector3(0.31f, 0.07f, 0.32f), beanie);
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.65f, -0.150f), new Vector3(0.31f, 0.30f, 0.06f), beanie);
+                    LBoxAll(b, shift, 0f, new Vector3(-0.150f, 1.650f, -0.02f), new Vector3(0.05f, 0.30f, 0.30f), beanie);
+                    LBoxAll(b, shift, 0f, new Vector3(0.150f, 1.650f, -0.02f), new Vector3(0.05f, 0.30f, 0.30f), beanie);
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.748f, 0.145f), new Vector3(0.25f, 0.035f, 0.05f), Dim(beanie, 0.9f)); // brim edge
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.715f, 0.123f), new Vector3(0.20f, 0.03f, 0.012f), Dim(hs.hair, 1.10f));
                 }
                 else
                 {
                     // short side-part cut
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.775f, 0), new Vector3(0.27f, 0.07f, 0.27f), Dim(hs.coat, 0.6f));
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.735f, 0.140f), new Vector3(0.27f, 0.025f, 0.12f), Dim(hs.coat, 0.5f));
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.670f, -0.115f), new Vector3(0.245f, 0.17f, 0.05f), hs.hair);
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.775f, 0), new Vector3(0.27f, 0.07f, 0.27f), Dim(hs.coat, 0.6f));
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.735f, 0.140f), new Vector3(0.27f, 0.025f, 0.12f), Dim(hs.coat, 0.5f));
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.670f, -0.115f), new Vector3(0.245f, 0.17f, 0.05f), hs.hair);
                     if (index == DriverLook)
                     {
                         // hair clip and sideburns
-                        LBoxAll(b, legDrop, 0f, new Vector3(0, 1.78f, 0.138f), new Vector3(0.055f, 0.035f, 0.012f), Col(190, 160, 70));
-                        LBoxAll(b, legDrop, 0f, new Vector3(-0.126f, 1.700f, 0f), new Vector3(0.02f, 0.10f, 0.20f), Dim(hs.hair, 0.9f));
-                        LBoxAll(b, legDrop, 0f, new Vector3(0.126f, 1.700f, 0f), new Vector3(0.02f, 0.10f, 0.20f), Dim(hs.hair, 0.9f));
+                        LBoxAll(b, shift, 0f, new Vector3(0, 1.78f, 0.138f), new Vector3(0.055f, 0.035f, 0.012f), Col(190, 160, 70));
+                        LBoxAll(b, shift, 0f, new Vector3(-0.126f, 1.700f, 0f), new Vector3(0.02f, 0.10f, 0.20f), Dim(hs.hair, 0.9f));
+                        LBoxAll(b, shift, 0f, new Vector3(0.126f, 1.700f, 0f), new Vector3(0.02f, 0.10f, 0.20f), Dim(hs.hair, 0.9f));
                     }
                 }
             }
@@ -694,11 +694,11 @@ namespace SelvoVio
             if (part != 2)
             {
                 if (hs.scarf)
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.455f, 0.01f), new Vector3(0.30f, 0.10f, 0.30f), Col(120, 40, 36));
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.455f, 0.01f), new Vector3(0.30f, 0.10f, 0.30f), Col(120, 40, 36));
                 if (hs.pack)
                 {
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.15f, -0.20f), new Vector3(0.34f, 0.40f, 0.14f), Col(48, 58, 44));
-                    LBoxAll(b, legDrop, 0f, new Vector3(0, 1.04f, -0.275f), new Vector3(0.26f, 0.16f, 0.02f), Col(38, 46, 36));
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.15f, -0.20f), new Vector3(0.34f, 0.40f, 0.14f), Col(48, 58, 44));
+                    LBoxAll(b, shift, 0f, new Vector3(0, 1.04f, -0.275f), new Vector3(0.26f, 0.16f, 0.02f), Col(38, 46, 36));
                 }
             }
         }
