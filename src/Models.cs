@@ -16,8 +16,7 @@ namespace SelvoVio
         const int NoBottom = 55;
         /// <summary>
         /// Height of the neck box and the head's pivot. HumanBody part 2 shifts the head down by
-        /// the literal 1.50 rather than this constant. Keep the two equal, and pass this value as
-        /// pivotY to HumanEyes so the eyes land on that head.
+        /// this constant. Pass this value as pivotY to HumanEyes so the eyes land on that head.
         /// </summary>
         public const float HeadPivotY = 1.5f;
 
@@ -625,7 +624,7 @@ namespace SelvoVio
             var hs = LookOf(index);
             // Only part 2 is shifted. A head built this way has its pivot at the neck, so the neck
             // box centre at y 1.50 becomes the origin.
-            Vector3 shift = part == 2 ? new Vector3(0f, -1.50f, 0f) : Vector3.zero;
+            Vector3 shift = part == 2 ? new Vector3(0f, -HeadPivotY, 0f) : Vector3.zero;
             // The neck, scarf and backpack belong to the torso side. Part 1 still gets them, and
             // part 2 never does. Any part value other than 1 or 2 builds the whole figure, like 0.
             if (part != 2)
