@@ -22,7 +22,7 @@ namespace SelvoVio
         /// <summary>
         /// With a &gt; b the result still lies between b and a.
         /// </summary>
-        static float Rng(System.Random rng, float a, float b) { return a + (float)rng.NextDouble() * (b - a); }
+        static float RndRange(System.Random rng, float a, float b) { return a + (float)rng.NextDouble() * (b - a); }
         static Color32 Jit(Color32 c, System.Random rng, float amt)
         {
             // k is spread evenly over 1 ± amt. With amt 0.1 that is 0.9–1.1. Costs one draw.
@@ -133,7 +133,7 @@ namespace SelvoVio
                     // Lean grows with height, from 0.25·lean for the lowest clump to 1.0·lean for
                     // the top one.
                     Vector3 off = lean * (0.25f + 0.25f * k);
-                    Blob(b, p + off + new Vector3(Rng(rng, -0.12f, 0.12f) * s, y, Rng(rng, -0.12f, 0.12f) * s),
+                    Blob(b, p + off + new Vector3(RndRange(rng, -0.12f, 0.12f) * s, y, RndRange(rng, -0.12f, 0.12f) * s),
                          r, 1.25f * s, r, Jit(leaf, rng, 0.14f), rng, 7, 4, 0.14f);
                 }
                 return;
@@ -166,14 +166,14 @@ namespace SelvoVio
                 Vector3 dir = new Vector3(Mathf.Cos(a) * rad, (Rnd(rng) - 0.35f) * 0.8f * s, Mathf.Sin(a) * rad);
                 // spread scales clump size only halfway: spread 1 gives factor 1, spread 0 gives
                 // 0.5.
-                float height = (1.25f + Rnd(rng) * 0.45f) * s * (0.5f + 0.5f * spread);
+                float size = (1.25f + Rnd(rng) * 0.45f) * s * (0.5f + 0.5f * spread);
                 // Clumps hang off the full lean, while the fork uses 0.7 of it, so branches slant
                 // outward with the lean.
                 Vector3 center = p + lean + new Vector3(0, trunkH, 0) + dir;
-                Blob(b, center, height, height * 0.85f, height, Jit(leaf, rng, 0.16f), rng, 8, 4, 0.14f);
-                // Each branch rod stops 0.4 × height short of its clump centre, so its end is
+                Blob(b, center, size, size * 0.85f, size, Jit(leaf, rng, 0.16f), rng, 8, 4, 0.14f);
+                // Each branch rod stops 0.4 × size short of its clump centre, so its end is
                 // buried in the foliage.
-                b.Rod(fork, center - (center - fork).normalized * height * 0.4f, 0.06f * s, 5, tr);
+                b.Rod(fork, center - (center - fork).normalized * size * 0.4f, 0.06f * s, 5, tr);
             }
             Blob(b, p + lean + new Vector3(0, trunkH + 0.9f * s, 0), 1.35f * s * (0.5f + 0.5f * spread), 1.1f * s, 1.35f * s * (0.5f + 0.5f * spread), Jit(leaf, rng, 0.12f), rng, 8, 4, 0.14f);
         }
@@ -184,8 +184,8 @@ namespace SelvoVio
             int n = 2 + rng.Next(2);
             for (int i = 0; i < n; i++)
             {
-                Vector3 o = new Vector3(Rng(rng, -0.6f, 0.6f) * r, 0, Rng(rng, -0.6f, 0.6f) * r);
-                float rr = r * Rng(rng, 0.7f, 1.0f);
+                Vector3 o = new Vector3(RndRange(rng, -0.6f, 0.6f) * r, 0, RndRange(rng, -0.6f, 0.6f) * r);
+                float rr = r * RndRange(rng, 0.7f, 1.0f);
                 // The centre is raised 0.55·rr with a vertical radius of 0.72·rr, so the bottom
                 // sits 0.17·rr below p and the pad does not float.
                 Blob(b, p + o + new Vector3(0, rr * 0.55f, 0), rr, rr * 0.72f, rr, Jit(col, rng, 0.14f), rng, 7, 3, 0.16f);
@@ -223,9 +223,9 @@ namespace SelvoVio
             for (int i = 0; i < n; i++)
             {
                 // The 0.14 inset keeps blossoms off the border. In a bed narrower than 0.28 the
-                // range reverses, and Rng still returns a value between the bounds.
-                Vector3 o = new Vector3(Rng(rng, -w * 0.5f + 0.14f, w * 0.5f - 0.14f), 0.24f, Rng(rng, -d * 0.5f + 0.14f, d * 0.5f - 0.14f));
-                float rr = Rng(rng, 0.09f, 0.14f);
+                // range reverses, and RndRange still returns a value between the bounds.
+                Vector3 o = new Vector3(RndRange(rng, -w * 0.5f + 0.14f, w * 0.5f - 0.14f), 0.24f, RndRange(rng, -d * 0.5f + 0.14f, d * 0.5f - 0.14f));
+                float rr = RndRange(rng, 0.09f, 0.14f);
                 // Every fourth clump (i = 0, 4, 8, …) is foliage green, not a blossom.
                 Color32 c = (i % 4 == 0) ? Col(44, 78, 38) : pal[rng.Next(pal.Length)];
                 Blob(b, p + Models.RotY(o, yaw), rr, rr * 0.9f, rr, c, rng, 5, 3, 0.10f);
@@ -368,7 +368,7 @@ namespace SelvoVio
             {
                 // The chairs sit on roughly opposite sides, 0.6 and 3.4 rad, each swung by up to
                 // ±0.4.
-                float a = (i == 0 ? 0.6f : 3.4f) + Rng(rng, -0.4f, 0.4f);
+                float a = (i == 0 ? 0.6f : 3.4f) + RndRange(rng, -0.4f, 0.4f);
                 Vector3 c = new Vector3(Mathf.Cos(a) * 0.72f, 0, Mathf.Sin(a) * 0.72f);
                 LB(b, p, yaw, c + new Vector3(0, 0.45f, 0), new Vector3(0.42f, 0.04f, 0.42f), Dim(seat, 0.9f));
                 LB(b, p, yaw, c + new Vector3(0.18f * Mathf.Cos(a), 0.72f, 0.18f * Mathf.Sin(a)), new Vector3(0.36f, 0.4f, 0.04f), Dim(seat, 0.8f));
@@ -520,7 +520,7 @@ namespace SelvoVio
                 // 0.72 equals 4 × 0.18, the sag passed to Wire above, so each item's peg point
                 // lies on the drawn wire; change both together.
                 q.y -= 0.72f * t * (1f - t);
-                float w = Rng(rng, 0.4f, 0.7f), h = Rng(rng, 0.45f, 0.9f);
+                float w = RndRange(rng, 0.4f, 0.7f), h = RndRange(rng, 0.45f, 0.9f);
                 float yaw = Mathf.Atan2(n.x, n.z) * Mathf.Rad2Deg;
                 // The box is thin across the wire. yaw + 90 turns its w extent to run along the
                 // wire, from the heading Atan2(x, z) of the wire direction.
@@ -557,32 +557,32 @@ namespace SelvoVio
             int strands = 2 + rng.Next(3);
             for (int s = 0; s < strands; s++)
             {
-                float x = Rng(rng, -1.7f, 1.7f);
-                float reach = height * Rng(rng, 0.5f, 1f);
+                float x = RndRange(rng, -1.7f, 1.7f);
+                float reach = height * RndRange(rng, 0.5f, 1f);
                 // Stems sit 35 mm off the wall so they do not share the wall's plane.
                 Vector3 prev = wallPoint + vr * x + n * 0.035f;
-                float present = 0f;
-                while (present < reach)
+                float climbed = 0f;
+                while (climbed < reach)
                 {
                     // Each step climbs 0.35–0.6, so the last segment can overshoot reach by up to
                     // 0.6.
-                    present += Rng(rng, 0.35f, 0.6f);
-                    x += Rng(rng, -0.14f, 0.14f);              // a little wander
-                    Vector3 q = wallPoint + vr * x + Vector3.up * present + n * 0.035f;
+                    climbed += RndRange(rng, 0.35f, 0.6f);
+                    x += RndRange(rng, -0.14f, 0.14f);         // a little wander
+                    Vector3 q = wallPoint + vr * x + Vector3.up * climbed + n * 0.035f;
                     float half = 0.016f;                       // 32mm stem: visible, still slim
                     b.Quad(prev - vr * half, q - vr * half, q + vr * half, prev + vr * half, stem);
                     int count = 3 + rng.Next(3);
                     // Max guards the division. When reach is at or below zero the loop never runs
                     // anyway.
-                    float fill = 1f - 0.5f * (present / Mathf.Max(reach, 0.1f)); // thinner toward the top
+                    float fill = 1f - 0.5f * (climbed / Mathf.Max(reach, 0.1f)); // thinner toward the top
                     for (int k = 0; k < count; k++)
                     {
                         // The skip test runs against fill + 0.25. At the base that is 1.25, so no
                         // leaf is skipped. At the top it is 0.75, so about a quarter are dropped.
                         // A skipped leaf makes none of its position, size or colour draws.
                         if (Rnd(rng) > fill + 0.25f) continue;
-                        Vector3 at = Vector3.Lerp(prev, q, (k + 0.5f) / count) + vr * Rng(rng, -0.17f, 0.17f) + n * Rng(rng, 0.005f, 0.04f);
-                        Leaf(b, at, vr, Rng(rng, 0.08f, 0.15f), Jit(leaves[rng.Next(leaves.Length)], rng, 0.18f), rng);
+                        Vector3 at = Vector3.Lerp(prev, q, (k + 0.5f) / count) + vr * RndRange(rng, -0.17f, 0.17f) + n * RndRange(rng, 0.005f, 0.04f);
+                        Leaf(b, at, vr, RndRange(rng, 0.08f, 0.15f), Jit(leaves[rng.Next(leaves.Length)], rng, 0.18f), rng);
                     }
                     prev = q;
                 }
@@ -750,7 +750,7 @@ namespace SelvoVio
                     Color32[] fp = { Col(170, 50, 40), Col(200, 120, 30), Col(70, 130, 50), Col(190, 170, 50) };
                     Color32 oneColour = fp[rng.Next(fp.Length)];                // one shade per bunch so the shelf breaks up
                     for (int j = 0; j < 5; j++)
-                        Blob(b, o + Models.RotY(at + new Vector3(Rng(rng, -0.14f, 0.14f), 0.14f, Rng(rng, -0.08f, 0.08f)), yaw), 0.07f, 0.07f, 0.07f, oneColour, rng, 5, 3, 0.08f);
+                        Blob(b, o + Models.RotY(at + new Vector3(RndRange(rng, -0.14f, 0.14f), 0.14f, RndRange(rng, -0.08f, 0.08f)), yaw), 0.07f, 0.07f, 0.07f, oneColour, rng, 5, 3, 0.08f);
                     return 0.46f;
                 }
                 case 4:                                                    // 4 a flat box with a smaller one on top
@@ -779,12 +779,12 @@ namespace SelvoVio
                     Color32[] blossom = { Col(176, 52, 48), Col(190, 158, 44), Col(128, 70, 148), Col(206, 200, 186), Col(196, 104, 132) };
                     LP(b, o, yaw, at + new Vector3(0, 0.09f, 0), Vector3.up, 0.07f, 0.18f, 7, Col(100, 110, 120), true);
                     for (int j = 0; j < 4; j++)
-                        Blob(b, o + Models.RotY(at + new Vector3(Rng(rng, -0.07f, 0.07f), 0.24f + Rnd(rng) * 0.1f, Rng(rng, -0.05f, 0.05f)), yaw), 0.07f, 0.06f, 0.07f, blossom[rng.Next(blossom.Length)], rng, 5, 3, 0.08f);
+                        Blob(b, o + Models.RotY(at + new Vector3(RndRange(rng, -0.07f, 0.07f), 0.24f + Rnd(rng) * 0.1f, RndRange(rng, -0.05f, 0.05f)), yaw), 0.07f, 0.06f, 0.07f, blossom[rng.Next(blossom.Length)], rng, 5, 3, 0.08f);
                     return 0.22f;
                 }
                 case 8:                                                    // 8 spines standing side by side
                 {
-                    float wr = Rng(rng, 0.035f, 0.07f), wh = Rng(rng, 0.2f, 0.3f);
+                    float wr = RndRange(rng, 0.035f, 0.07f), wh = RndRange(rng, 0.2f, 0.3f);
                     LB(b, o, yaw, at + new Vector3(0, wh * 0.5f, 0), new Vector3(wr, wh, 0.18f), c);
                     // Spines pack with only 6 mm of gap between them.
                     return wr + 0.006f;
