@@ -175,10 +175,10 @@ namespace SelvoVio
                     return Mul(Mix(CloakDark, CloakLight, i / 6f), vShade);
                 });
             // Collar spikes around the neck and shoulder spikes pointing out and down.
-            const int PA = 11;
-            for (int s = 0; s < PA; s++)
+            const int collarN = 11;
+            for (int s = 0; s < collarN; s++)
             {
-                float a = s * Mathf.PI * 2f / PA;
+                float a = s * Mathf.PI * 2f / collarN;
                 // Collar spikes ring the top of the cloak, centred at z = 0.30 like the top ring,
                 // and splay up and outward.
                 var p = new Vector3(Mathf.Cos(a) * 0.23f, 2.08f, 0.30f + Mathf.Sin(a) * 0.21f);
@@ -439,8 +439,8 @@ namespace SelvoVio
                 float y = 0.9f + 3.0f * Rnd(i, 1, 111);
                 // Mathf.Lerp clamps t; with y in 0.9..3.9 the radius peaks at 2.2 * 0.93 = 2.046
                 // at y = 2.2.
-                float pinch = Mathf.Lerp(1.8f, 2.2f, 1f - Mathf.Abs(y - 2.2f) / 2f) * 0.93f;
-                var p = new Vector3(Mathf.Cos(a) * pinch, y, Mathf.Sin(a) * pinch * 0.88f);
+                float radius = Mathf.Lerp(1.8f, 2.2f, 1f - Mathf.Abs(y - 2.2f) / 2f) * 0.93f;
+                var p = new Vector3(Mathf.Cos(a) * radius, y, Mathf.Sin(a) * radius * 0.88f);
                 // The mouth spans roughly y 0.90-2.34 on the front, so knobs there are skipped.
                 if (p.z > 0.9f && y > 0.9f && y < 2.9f) continue; // keep the mouth area clear
                 Ball(b, p, new Vector3(0.22f, 0.20f, 0.22f), 6, 3,
@@ -500,13 +500,13 @@ namespace SelvoVio
         /// <summary>Throat: a white disc with a darker inner disc, set in the mouth.</summary>
         public static Mesh EaterThroat() => Get("EaterThroat", b =>
         {
-            const float hH = 1.62f, zF = 1.98f;
+            const float mouthY = 1.62f, mouthZ = 1.98f;
             // 1.20 x 0.68 sits just inside the lip ring's 1.3 x 0.72.
-            Ball(b, new Vector3(0f, hH, zF - 0.04f), new Vector3(1.20f, 0.68f, 0.16f), 16, 4,
+            Ball(b, new Vector3(0f, mouthY, mouthZ - 0.04f), new Vector3(1.20f, 0.68f, 0.16f), 16, 4,
                  C(255, 255, 255), null);
             // Front surface at z 2.15 versus the white disc's 2.10, so the dark disc shows in
             // front.
-            Ball(b, new Vector3(0f, hH - 0.02f, zF + 0.05f), new Vector3(0.92f, 0.46f, 0.12f),
+            Ball(b, new Vector3(0f, mouthY - 0.02f, mouthZ + 0.05f), new Vector3(0.92f, 0.46f, 0.12f),
                  14, 4, C(150, 120, 120), null);
         });
 
@@ -530,11 +530,11 @@ namespace SelvoVio
                 var e0 = new Vector3(Mathf.Cos(a0) * 1.22f, -Mathf.Sin(a0) * 0.62f - 0.02f, 0.92f);
                 var e1 = new Vector3(Mathf.Cos(a1) * 1.22f, -Mathf.Sin(a1) * 0.62f - 0.02f, 0.92f);
                 // Inner edge is pulled in 20%, down 0.3 and back to z 0.3, giving the band depth.
-                var z0 = new Vector3(e0.x * 0.8f, e0.y - 0.3f, 0.3f);
-                var z1 = new Vector3(e1.x * 0.8f, e1.y - 0.3f, 0.3f);
-                b.Quad(e0, z0, z1, e1, Mix(gum, lip, 0.3f));
+                var inner0 = new Vector3(e0.x * 0.8f, e0.y - 0.3f, 0.3f);
+                var inner1 = new Vector3(e1.x * 0.8f, e1.y - 0.3f, 0.3f);
+                b.Quad(e0, inner0, inner1, e1, Mix(gum, lip, 0.3f));
                 // Back face of the band, in plain lip colour.
-                b.Quad(e1, z1, z0, e0, lip);
+                b.Quad(e1, inner1, inner0, e0, lip);
                 b.Box((e0 + e1) * 0.5f + new Vector3(0f, -0.06f, 0.04f), new Vector3(0.34f, 0.18f, 0.2f),
                     Mul(lip, 0.9f + 0.2f * Rnd(i, 3, 131)));
             }
