@@ -260,12 +260,12 @@ namespace SelvoVio
                 // At full reach the walk and flutter are blended out and the arm is held at -78°,
                 // pointing forward.
                 float raiseX = Mathf.Lerp(-8f + 16f * stride * move + 5f * flutter, -78f, reach);
-                float raiseZ = Mathf.Lerp(
+                float bend = Mathf.Lerp(
                     -22f + 10f * Mathf.Sin(phase + 1f + i) * move + 6f * flutter,
                     -34f + 8f * Mathf.Sin(t * 14f + i), reach);
                 float splay = (i == 0 ? 1f : -1f) * Mathf.Lerp(12f, 5f, reach);
                 upper[i].localRotation = Quaternion.Euler(raiseX, 0f, splay);
-                fore[i].localRotation = Quaternion.Euler(raiseZ, 0f, (i == 0 ? -1f : 1f) * 4f);
+                fore[i].localRotation = Quaternion.Euler(bend, 0f, (i == 0 ? -1f : 1f) * 4f);
             }
 
             for (int k = 0; k < 3; k++)
@@ -482,11 +482,11 @@ namespace SelvoVio
                 // Bases lie on an ellipse, radius 1.55 across and 1.35 front to back. An angle of
                 // 0 points to the front (+z).
                 var basePos = new Vector3(Mathf.Sin(rad) * 1.55f, 0.9f, Mathf.Cos(rad) * 1.35f);
-                var root2 = Pivot(body, "Tentacle" + t, basePos);
+                var tentacleRoot = Pivot(body, "Tentacle" + t, basePos);
                 // The yaw turns each tentacle's +z outward, which is the axis its links extend
                 // along.
-                root2.localRotation = Quaternion.Euler(0f, angles[t], 0f);
-                Transform prev = root2;
+                tentacleRoot.localRotation = Quaternion.Euler(0f, angles[t], 0f);
+                Transform prev = tentacleRoot;
                 for (int k = 0; k < Links; k++)
                 {
                     // Each link starts at the end of the previous one: 0.95, 0.85, then 0.75 along
@@ -546,8 +546,8 @@ namespace SelvoVio
             open = Smooth(open, target, 10f, dt);
             // Bite = 1 shuts the jaw to its 8° rest pose whatever open is. With open 0.5 and Bite
             // 0 the jaw sits at 25°.
-            float angle = Mathf.Max(0f, open) * (1f - s.Bite);
-            jaw.localRotation = Quaternion.Euler(8f + angle * 34f, 0f, 0f);
+            float gape = Mathf.Max(0f, open) * (1f - s.Bite);
+            jaw.localRotation = Quaternion.Euler(8f + gape * 34f, 0f, 0f);
 
             for (int t2 = 0; t2 < Tentacles; t2++)
             {
@@ -557,18 +557,18 @@ namespace SelvoVio
                 {
                     float wave = phase * 1.7f + lag + k * 0.9f;
                     // Swing grows toward the tip: 4°, 9°, 14° and 19° for links 0..3.
-                    float up = 4f + 5f * k;
+                    float swing = 4f + 5f * k;
                     float tilt = k == 0 ? 2f : (k == 1 ? 12f : (k == 2 ? 16f : 12f));
                     chain[t2, k].localRotation = Quaternion.Euler(
-                        tilt + up * Mathf.Sin(wave) * slow,
-                        up * 0.9f * Mathf.Sin(wave * 0.8f + 1.3f) * slow, 0f);
+                        tilt + swing * Mathf.Sin(wave) * slow,
+                        swing * 0.9f * Mathf.Sin(wave * 0.8f + 1.3f) * slow, 0f);
                 }
             }
 
             float glow = 0.82f + 0.18f * Mathf.Sin(t * 3f) + 0.5f * s.Hit;
             eyeMat.SetColor("_Color", new Color(0.95f * glow, 0.93f * glow, 0.62f * glow, 1f));
             // The throat brightens as the jaw opens wider.
-            float throat = 0.7f + 0.3f * Mathf.Sin(t * 2.4f) + 0.5f * angle;
+            float throat = 0.7f + 0.3f * Mathf.Sin(t * 2.4f) + 0.5f * gape;
             throatMat.SetColor("_Color", new Color(0.42f * throat, 0.05f * throat, 0.09f * throat, 1f));
 
             for (int i = 0; i < 2; i++)
