@@ -276,10 +276,10 @@ namespace SelvoVio
                 if (CityMap.NearestRoad(pos.x, pos.z, out int c2, out int r2))
                 {
                     Pt ce = CityMap.CenterOf(c2, r2);
-                    Vector3 nd = new Vector3(ce.X - pos.x, 0f, ce.Z - pos.z);
-                    float nl = nd.magnitude;
-                    if (nl > 0.01f)
-                        transform.position = pos + nd / nl * Mathf.Min(nl, delta.magnitude + 0.05f);
+                    Vector3 toRoad = new Vector3(ce.X - pos.x, 0f, ce.Z - pos.z);
+                    float roadDist = toRoad.magnitude;
+                    if (roadDist > 0.01f)
+                        transform.position = pos + toRoad / roadDist * Mathf.Min(roadDist, delta.magnitude + 0.05f);
                 }
             }
         }
@@ -316,10 +316,10 @@ namespace SelvoVio
                 }
                 if (path == null || path.Count < 2) return false; // пути нет: ждать
                 if (pathIdx >= path.Count) pathIdx = path.Count - 1;
-                Vector3 nW = new Vector3(path[pathIdx].X, 0f, path[pathIdx].Z) - pos;
-                nW.y = 0f;
+                Vector3 toWp = new Vector3(path[pathIdx].X, 0f, path[pathIdx].Z) - pos;
+                toWp.y = 0f;
                 // Advance to the next waypoint within 1.4 m, never past the last one.
-                if (nW.magnitude < 1.4f && pathIdx < path.Count - 1) pathIdx++;
+                if (toWp.magnitude < 1.4f && pathIdx < path.Count - 1) pathIdx++;
                 step = new Vector3(path[pathIdx].X, 0f, path[pathIdx].Z);
             }
             Vector3 delta = step - pos;
@@ -521,13 +521,13 @@ namespace SelvoVio
                 float best = 60f;
                 for (int i = 0; i < Lamp.All.Count; i++)
                 {
-                    Lamp L = Lamp.All[i];
-                    if (L.Dead || L.IsDecoy) continue;   // приманку обходит стороной
+                    Lamp lamp = Lamp.All[i];
+                    if (lamp.Dead || lamp.IsDecoy) continue;   // приманку обходит стороной
                     // Charge adds 10 m per unit. For example, a lamp 5 m away with charge 1 scores
                     // 15 and loses to an empty lamp 12 m away. Survivors below must beat this
                     // penalised score with their raw distance.
-                    float d = Horizontal(pos, L.BasePos) + L.Charge * 10f;   // заряженная — как дальше
-                    if (d < best) { best = d; targetLamp = L; targetSurvivor = null; }
+                    float d = Horizontal(pos, lamp.BasePos) + lamp.Charge * 10f;   // заряженная — как дальше
+                    if (d < best) { best = d; targetLamp = lamp; targetSurvivor = null; }
                 }
                 for (int i = 0; i < Survivor.All.Count; i++)
                 {
@@ -591,9 +591,9 @@ namespace SelvoVio
             }
             Vector3 target = victim != null ? victim.transform.position : pl.transform.position;
 
-            Vector3 d2 = target - pos;
-            d2.y = 0f;
-            if (d2.magnitude > 2f || !CityMap.LineClear(pos.x, pos.z, target.x, target.z))
+            Vector3 toTarget = target - pos;
+            toTarget.y = 0f;
+            if (toTarget.magnitude > 2f || !CityMap.LineClear(pos.x, pos.z, target.x, target.z))
             {
                 MoveToward(target, speed, dt, 1.8f);
             }
