@@ -369,10 +369,10 @@ namespace SelvoVio
 					{
 						if (pathIdx >= path.Count) pathIdx = path.Count - 1;
 						Vector3 wp = new Vector3(path[pathIdx].X, 0f, path[pathIdx].Z);
-						Vector3 dq = wp - pos;
-						dq.y = 0f;
+						Vector3 toWp = wp - pos;
+						toWp.y = 0f;
 						// Advances within 1.3 units of a waypoint but never past the last one.
-						if (dq.magnitude < 1.3f && pathIdx < path.Count - 1) pathIdx++;
+						if (toWp.magnitude < 1.3f && pathIdx < path.Count - 1) pathIdx++;
 						target = new Vector3(path[pathIdx].X, 0f, path[pathIdx].Z);
 					}
 				}
@@ -397,7 +397,7 @@ namespace SelvoVio
 
 			// light feedback: an awake survivor close to the player feeds the player's light,
 			// a little more for every other survivor awake at the same time
-			float invest = Mathf.Clamp01(Health / GameConfig.SurvivorMaxHealth);
+			float healthFrac = Mathf.Clamp01(Health / GameConfig.SurvivorMaxHealth);
 			// Feeds within the player's light radius, but never less than 4 units.
 			if (distP < Mathf.Max(4f, player.Hero.LightRadius))
 			{
@@ -406,7 +406,7 @@ namespace SelvoVio
 					if (All[i].IsAwake) n++;
 				// The count includes herself. With 4 awake the bonus is 1 + 0.08*3 = 1.24.
 				float crowd = 1f + 0.08f * Mathf.Max(0, n - 1);
-				player.Hero.Gain(GameConfig.ResonancePerSec * GameDifficulty.ResonanceScale * dt * invest * crowd, LightReason.Resonance);
+				player.Hero.Gain(GameConfig.ResonancePerSec * GameDifficulty.ResonanceScale * dt * healthFrac * crowd, LightReason.Resonance);
 			}
 
 			// location awareness: healed at the hearth, hurt in the dark, slowly recovering elsewhere
@@ -441,7 +441,7 @@ namespace SelvoVio
 
 		void UpdateVisual()
 		{
-			float inv = Mathf.Clamp01(Health / GameConfig.SurvivorMaxHealth);
+			float healthFrac = Mathf.Clamp01(Health / GameConfig.SurvivorMaxHealth);
 			if (State == Mode.Asleep)
 			{
 				// a dim, slowly pulsing ember while asleep
@@ -459,14 +459,14 @@ namespace SelvoVio
 			{
 				float flick = 0.9f + 0.1f * Mathf.PerlinNoise(Time.time * 8f + seed, seed);
 				if (hurtFlash > 0f) flick *= 0.5f;
-				var color = Color.Lerp(new Color(0.8f, 0.2f, 0.06f, 1f), new Color(1f, 0.82f, 0.48f, 1f), inv);
+				var color = Color.Lerp(new Color(0.8f, 0.2f, 0.06f, 1f), new Color(1f, 0.82f, 0.48f, 1f), healthFrac);
 				color = color * flick;
 				color.a = 1f;
 				coreMat.SetColor("_Color", color);
 				// The core grows from 0.09 at zero health to 0.19 at full health.
-				float r = 0.09f + 0.1f * inv;
+				float r = 0.09f + 0.1f * healthFrac;
 				coreT.localScale = new Vector3(r, r, r);
-				haloMat.SetColor("_Color", new Color(color.r, color.g, color.b, 0.15f + 0.4f * inv));
+				haloMat.SetColor("_Color", new Color(color.r, color.g, color.b, 0.15f + 0.4f * healthFrac));
 			}
 		}
 
@@ -488,9 +488,9 @@ namespace SelvoVio
 			{
 				if (State == Mode.Dead || State == Mode.Boarded) return 0f;
 				if (State == Mode.Asleep) return 0.12f;
-				float inv = Mathf.Clamp01(Health / GameConfig.SurvivorMaxHealth);
+				float healthFrac = Mathf.Clamp01(Health / GameConfig.SurvivorMaxHealth);
 				// From 0.2 at zero health to 0.65 at full health.
-				return 0.2f + 0.45f * inv;
+				return 0.2f + 0.45f * healthFrac;
 			}
 		}
 		public Color LightColor
