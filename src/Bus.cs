@@ -212,8 +212,8 @@ namespace SelvoVio
         {
             // Passing true includes inactive children. The ring is not a child, so it is switched
             // off separately above.
-            foreach (var rendererValue in GetComponentsInChildren<Renderer>(true))
-                rendererValue.enabled = visible;
+            foreach (var rend in GetComponentsInChildren<Renderer>(true))
+                rend.enabled = visible;
         }
 
         // новая партия начинается с нуля: автобус снова стоит на месте, не заведён и пуст
