@@ -96,8 +96,8 @@ namespace SelvoVio
             float haloSize;
             MeshBatch models = LevelBuilder.PropBatchAt(pos);
             // With no shared prop batch at this spot, the lamp builds its own metal mesh below.
-            bool packed = models == null;
-            if (packed) models = new MeshBatch();
+            bool ownMesh = models == null;
+            if (ownMesh) models = new MeshBatch();
             fxRoot = new GameObject("Fx").transform;
             fxRoot.SetParent(root, false);
             GameObject bulb;
@@ -112,10 +112,10 @@ namespace SelvoVio
             }
             else
             {
-                Vector3 lamp = Models.LampPost(models, pos, armDir);
+                Vector3 bulbLocal = Models.LampPost(models, pos, armDir);
                 bulbMat = OwnedResources.Keep(gameObject, Gfx.Unlit(glow, null, false, false, 0.3f));
-                bulb = Gfx.Prim(PrimitiveType.Sphere, fxRoot, lamp, new Vector3(0.26f, 0.22f, 0.26f), bulbMat, false);
-                lightLocal = lamp;
+                bulb = Gfx.Prim(PrimitiveType.Sphere, fxRoot, bulbLocal, new Vector3(0.26f, 0.22f, 0.26f), bulbMat, false);
+                lightLocal = bulbLocal;
                 haloSize = 4.4f;
                 // Конус света под лампой.
                 coneMat = OwnedResources.Keep(gameObject, Gfx.Unlit(new Color(glow.r, glow.g, glow.b, 0.5f), null, true, false, 0.12f));
@@ -126,7 +126,7 @@ namespace SelvoVio
                 cone.transform.localScale = new Vector3(3.6f, lightLocal.y - 0.05f, 3.6f);
             }
 
-            if (packed)
+            if (ownMesh)
             {
                 var combined = models.Build("PG_LampMetal");
                 LevelBuilder.TrackMesh(combined);
@@ -225,27 +225,27 @@ namespace SelvoVio
                 bool near = fxOn ? d2 < 19600f : d2 < 15625f; // гистерезис 140/125
                 if (near != fxOn) { fxOn = near; fxRoot.gameObject.SetActive(near); }
             }
-            float rk = GameManager.TideFactorSafe;
+            float tide = GameManager.TideFactorSafe;
             float k = IntroK();
             // маска интро, если задана, решает вместо заряда
             bool dark = k >= 0f ? k <= 0.01f : dead;
             float e = Mathf.Clamp(k >= 0f ? k : Charge, 0f, 1.5f) * (k >= 0f ? 1f : flicker);
-            var fc = IsDecoy ? Cold : tint;
+            var glow = IsDecoy ? Cold : tint;
             if (fxOn)
             {
                 if (dark)
                 {
                     bulbMat.SetColor("_Color", new Color(0.06f, 0.06f, 0.07f, 1f));
-                    haloMat.SetColor("_Color", new Color(fc.r, fc.g, fc.b, 0f));
-                    if (coneMat != null) coneMat.SetColor("_Color", new Color(fc.r, fc.g, fc.b, 0f));
+                    haloMat.SetColor("_Color", new Color(glow.r, glow.g, glow.b, 0f));
+                    if (coneMat != null) coneMat.SetColor("_Color", new Color(glow.r, glow.g, glow.b, 0f));
                 }
                 else
                 {
                     // The +0.1 keeps a nearly empty bulb faintly tinted rather than black.
                     float bright = Mathf.Min(1f, e + 0.1f);
-                    bulbMat.SetColor("_Color", new Color(fc.r * bright, fc.g * bright, fc.b * bright, 1f));
-                    haloMat.SetColor("_Color", new Color(fc.r, fc.g, fc.b, Mathf.Clamp01(0.55f * e * rk)));
-                    if (coneMat != null) coneMat.SetColor("_Color", new Color(fc.r, fc.g, fc.b, Mathf.Clamp01(0.5f * e * rk)));
+                    bulbMat.SetColor("_Color", new Color(glow.r * bright, glow.g * bright, glow.b * bright, 1f));
+                    haloMat.SetColor("_Color", new Color(glow.r, glow.g, glow.b, Mathf.Clamp01(0.55f * e * tide)));
+                    if (coneMat != null) coneMat.SetColor("_Color", new Color(glow.r, glow.g, glow.b, Mathf.Clamp01(0.5f * e * tide)));
                 }
             }
             if (hum != null)
@@ -281,10 +281,10 @@ namespace SelvoVio
             if (lowLifeBonus) eff *= GameConfig.LowLifeBonus;
             // The draw is capped by what is left: at Charge 0.25 no more than a quarter of
             // LampCapacity comes out.
-            float cap = Mathf.Min(amount, Charge * GameConfig.LampCapacity);
-            Charge -= cap / GameConfig.LampCapacity;
+            float draw = Mathf.Min(amount, Charge * GameConfig.LampCapacity);
+            Charge -= draw / GameConfig.LampCapacity;
             if (Charge <= 0.001f) { Charge = 0f; Die(); }
-            return cap * eff;
+            return draw * eff;
         }
 
         /// <summary>Подпитка фонаря до LampMaxCharge; погасший оживает.</summary>
@@ -332,8 +332,8 @@ namespace SelvoVio
             if (dead || !IsDecoy) return;
             dead = true;
             Charge = 0f;
-            var gmr = GameManager.Instance;
-            if (gmr != null) gmr.Notify("Блуждающий огонь рассеялся");
+            var gm = GameManager.Instance;
+            if (gm != null) gm.Notify("Блуждающий огонь рассеялся");
             TimedFx.Spawn(lightPos, 1f, 6f, new Color(0.6f, 0.8f, 1f, 0.8f), 0.4f);
         }
 
@@ -342,8 +342,8 @@ namespace SelvoVio
             dead = true;
             Charge = 0f;
             decoyTimer = 0f;
-            var gmr = GameManager.Instance;
-            if (gmr != null) gmr.Notify("Это был Блуждающий огонь!");
+            var gm = GameManager.Instance;
+            if (gm != null) gm.Notify("Это был Блуждающий огонь!");
             TimedFx.Spawn(lightPos, 1f, 9f, new Color(0.6f, 0.8f, 1f, 0.9f), 0.5f);
             for (int i = 0; i < 3; i++)
             {
