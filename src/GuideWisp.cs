@@ -160,7 +160,7 @@ namespace SelvoVio
             gm.Notify("Проводник показывает путь к автобусу: иди за огоньком");
         }
 
-        void Begin(System.Collections.Generic.List<Pt> p, Vector3 hp)
+        void Begin(System.Collections.Generic.List<Pt> p, Vector3 heroPos)
         {
             path = p;
             // cum[i] is the path length up to point i. For example, points (0,0), (3,0), (3,4)
@@ -236,13 +236,13 @@ namespace SelvoVio
 
             float hx = hero.x - pos.x, hz = hero.z - pos.z;
             // This distance is horizontal only; height is ignored.
-            float hd = Mathf.Sqrt(hx * hx + hz * hz);
-            if (hd > 55f)
+            float heroDist = Mathf.Sqrt(hx * hx + hz * hz);
+            if (heroDist > 55f)
             {
                 Stop();
                 return;
             }
-            bool waiting = hd > GameConfig.GuideWaitDist;
+            bool waiting = heroDist > GameConfig.GuideWaitDist;
 
             // стена впереди по пути — ждать, разжечь Светом
             Vector3 ahead = PointAt(Mathf.Min(along + 3.5f, total));
