@@ -213,26 +213,26 @@ namespace SelvoVio
             }
             // The body never shrinks below 15%. At 60 of 120 health the scale is lerp(0.15, 1,
             // 0.5) = 0.575.
-            float hp = Mathf.Lerp(0.15f, 1f, Mathf.Clamp01(Health / MaxHealth));
+            float bodyScale = Mathf.Lerp(0.15f, 1f, Mathf.Clamp01(Health / MaxHealth));
             hitFlash = Mathf.MoveTowards(hitFlash, 0f, Time.deltaTime);
             for (int i = 0; i < blobs.Length; i++)
             {
                 float wob = 1f + 0.05f * Mathf.Sin(Time.time * 1.5f + i * 1.7f) + (hitFlash + rejectFlash * 0.5f) * 0.2f;
-                blobs[i].localScale = blobScale[i] * (hp * wob);
+                blobs[i].localScale = blobScale[i] * (bodyScale * wob);
             }
             for (int i = 0; i < eyes.Length; i++)
             {
                 float pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * 0.9f + i * 2.3f);
-                float s = eyeScale[i].x * hp * (0.6f + 0.4f * pulse);
+                float s = eyeScale[i].x * bodyScale * (0.6f + 0.4f * pulse);
                 eyes[i].localScale = new Vector3(s, s, 1f);
             }
-            hazeMat.SetColor("_Color", new Color(0.55f, 0.25f, 0.9f, 0.22f * hp));
+            hazeMat.SetColor("_Color", new Color(0.55f, 0.25f, 0.9f, 0.22f * bodyScale));
             // A wall's label distance grows with its size: a box 10 wide shows from 16 + 5 = 21. A
             // seal always shows from 12.
             float show = Sealed ? 12f : 16f + Mathf.Max(box.size.x, box.size.z) * 0.5f;
             var labelPos = transform.position + new Vector3(0f, Sealed ? 3.4f : 5.8f, 0f);
-            var eyePos = transform.position + new Vector3(0f, Sealed ? 1.5f : 2.5f, 0f);
-            GameUI.Label(labelPos, Sealed ? "ПЕЧАТЬ ТЬМЫ" : "СТЕНА ТЬМЫ", new Color(0.85f, 0.6f, 1f, 1f), show, eyePos, 0.84f);
+            var gazePos = transform.position + new Vector3(0f, Sealed ? 1.5f : 2.5f, 0f);
+            GameUI.Label(labelPos, Sealed ? "ПЕЧАТЬ ТЬМЫ" : "СТЕНА ТЬМЫ", new Color(0.85f, 0.6f, 1f, 1f), show, gazePos, 0.84f);
             // Losses under one point keep the untouched hint. The percentage rounds up, so 30 of
             // 120 reads 25% and any living wall shows at least 1%.
             string hint;
@@ -245,7 +245,7 @@ namespace SelvoVio
                 hint = Health < MaxHealth - 1f
                      ? "держи ЛКМ — осталось " + Mathf.CeilToInt(Health / MaxHealth * 100f) + "%"
                      : "выжги светом: ЛКМ (держать)";
-            GameUI.Label(labelPos + new Vector3(0f, -1.1f, 0f), hint, new Color(0.95f, 0.85f, 1f, 1f), show, eyePos, 0.84f);
+            GameUI.Label(labelPos + new Vector3(0f, -1.1f, 0f), hint, new Color(0.95f, 0.85f, 1f, 1f), show, gazePos, 0.84f);
         }
     }
 }
