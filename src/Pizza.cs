@@ -118,10 +118,10 @@ namespace SelvoVio
             var cam = pl.Cam.transform;
             var fwd = cam.forward;
             var mouth = cam.position + fwd * 0.72f - cam.up * 0.24f;
-            var sliceFwd = (-fwd * 0.72f + cam.up * 0.69f).normalized;
+            var sliceUp = (-fwd * 0.72f + cam.up * 0.69f).normalized;
             // The slice faces back toward the camera and tilts up. Its forward is cam.up flattened
-            // onto the plane across sliceFwd.
-            var attitude = Quaternion.LookRotation(Vector3.ProjectOnPlane(cam.up, sliceFwd).normalized, sliceFwd);
+            // onto the plane across sliceUp.
+            var attitude = Quaternion.LookRotation(Vector3.ProjectOnPlane(cam.up, sliceUp).normalized, sliceUp);
             float a = Mathf.Clamp01(t / FlyTime);
             // This is a smoothstep ease: a = 0.25 gives 0.156, and a = 0.5 gives 0.5.
             float e = a * a * (3f - 2f * a);
