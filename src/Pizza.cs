@@ -153,7 +153,7 @@ namespace SelvoVio
             if (groups[bitesDone]) groups[bitesDone].SetActive(false);
             bitesDone++;
             bool last = bitesDone >= Bites;
-            pl.Hero.Gain(GameConfig.PizzaLight / 3f, LightReason.Pizza);
+            pl.Hero.Gain(GameConfig.PizzaLight / Bites, LightReason.Pizza);
             // Max keeps a stronger pulse already running from being shortened. The last bite
             // flashes twice as strongly.
             pl.Hero.FlashPulse = Mathf.Max(pl.Hero.FlashPulse, last ? 0.5f : 0.25f);
