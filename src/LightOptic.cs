@@ -126,7 +126,7 @@ namespace SelvoVio
                 var ball = Gfx.Prim(PrimitiveType.Sphere, transform, new Vector3(0, LensHeight, 0), Vector3.one * 0.62f, glowMat, false);
                 ball.name = "LensBall";
                 // два диска-экватора: горизонтальный и вертикальный
-                var diskHi = Gfx.Prim(PrimitiveType.Cylinder, transform, new Vector3(0, LensHeight, 0), new Vector3(LensRadius * 2f, 0.015f, LensRadius * 2f), glowMat, false);
+                var diskFlat = Gfx.Prim(PrimitiveType.Cylinder, transform, new Vector3(0, LensHeight, 0), new Vector3(LensRadius * 2f, 0.015f, LensRadius * 2f), glowMat, false);
                 var diskSide = Gfx.Prim(PrimitiveType.Cylinder, transform, new Vector3(0, LensHeight, 0), new Vector3(LensRadius * 2f, 0.015f, LensRadius * 2f), glowMat, false);
                 // The second disc is tipped 90° about X so that it stands vertical.
                 diskSide.transform.localRotation = Quaternion.Euler(90, 0, 0);
@@ -168,8 +168,8 @@ namespace SelvoVio
                 // stop updating, not just the labels.
                 if (dx * dx + dz * dz > 120f * 120f) return;                     // на другом конце света — без надписи
             }
-            var gmx = GameManager.Instance;
-            bool playing = gmx != null && gmx.State == GameState.Playing;
+            var gm = GameManager.Instance;
+            bool playing = gm != null && gm.State == GameState.Playing;
             // At idle this is about 0.40 ± 0.06; just after a touch it is about 0.85 ± 0.06. The x
             // offset keeps neighbouring optics out of phase.
             float pulseA = 0.40f + 0.45f * (pulse / 0.30f) + 0.06f * Mathf.Sin(Time.time * 2.1f + transform.position.x);
