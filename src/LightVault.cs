@@ -53,10 +53,10 @@ namespace SelvoVio
             // halo.
             if (Halo == null) return;
             var gm = GameManager.Instance;
-            bool playing = gm && gm.State == GameState.Playing && Seal && !Seal.Dead;
+            bool glowing = gm && gm.State == GameState.Playing && Seal && !Seal.Dead;
             phase += Time.deltaTime;
             // While the seal holds, alpha swings between 0.18 and 0.34; otherwise it is 0.
-            Halo.SetColor("_Color", new Color(1f, 0.82f, 0.45f, playing ? 0.26f + 0.08f * Mathf.Sin(phase * 1.7f) : 0f));
+            Halo.SetColor("_Color", new Color(1f, 0.82f, 0.45f, glowing ? 0.26f + 0.08f * Mathf.Sin(phase * 1.7f) : 0f));
         }
     }
 }
