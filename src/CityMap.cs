@@ -392,10 +392,10 @@ namespace SelvoVio
 
         // ---------------------------------------------------------------- поиск пути (мин-куча node, key)
 
-        static readonly float[] pdist = new float[40 * 68];
-        static readonly int[] pprev = new int[40 * 68];
-        static readonly int[] heapNode = new int[40 * 68 * 5];
-        static readonly float[] heapKey = new float[40 * 68 * 5];
+        static readonly float[] pdist = new float[W * H];
+        static readonly int[] pprev = new int[W * H];
+        static readonly int[] heapNode = new int[W * H * 5];
+        static readonly float[] heapKey = new float[W * H * 5];
 
         static void HeapPush(ref int count, int node, float key)
         {
@@ -444,7 +444,7 @@ namespace SelvoVio
 
             // The buffers are shared statics, so calls must not overlap, for example from other
             // threads.
-            for (int i = 0; i < 40 * 68; i++) { pdist[i] = Inf; pprev[i] = -1; }
+            for (int i = 0; i < W * H; i++) { pdist[i] = Inf; pprev[i] = -1; }
             int start = sx * H + sz;
             int goal = ex * H + ez;
             pdist[start] = 0f;
