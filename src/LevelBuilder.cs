@@ -222,7 +222,7 @@ namespace SelvoVio
         static Vector3 CellPoint(CellPos c) { return Centre(c.X, c.Z); }
         static float Dist(Vector3 a, Vector3 b) { float dx = a.x - b.x, dz = a.z - b.z; return Mathf.Sqrt(dx * dx + dz * dz); }
         static float Yaw(Vector3 dir) { return Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg; }
-        static float J(float a) { return ((float)rng.NextDouble() * 2f - 1f) * a; }
+        static float Jitter(float a) { return ((float)rng.NextDouble() * 2f - 1f) * a; }
         static Color32 Pick(Color32[] a) { return a[rng.Next(a.Length)]; }
         static Rect Around(Vector3 p, float r) { return new Rect(p.x - r, p.z - r, r * 2f, r * 2f); }
 
@@ -277,7 +277,7 @@ namespace SelvoVio
             MeshBatch b = Batch(Props, p);
             if (kind < 0) Models.DeadTree(b, p, rng);
             else if (kind == 0 && rng.Next(3) == 0)
-                Decor.Tree(b, p, rng, 0, leaf, s, new Vector3(J(0.9f), 0f, J(0.9f)), 0.8f + 0.4f * (float)rng.NextDouble());
+                Decor.Tree(b, p, rng, 0, leaf, s, new Vector3(Jitter(0.9f), 0f, Jitter(0.9f)), 0.8f + 0.4f * (float)rng.NextDouble());
             else Decor.Tree(b, p, rng, kind, leaf, s);
             float r = kind < 0 ? 0.42f : (kind == 0 ? 0.36f : 0.16f) * s;
             trunks.Add(new Spot(p, r, kind < 0 ? "DeadTree" : "Tree"));
@@ -503,7 +503,7 @@ namespace SelvoVio
         /// </summary>
         static void PlaceLamps()
         {
-            var st = new System.Random(7919 * CitySeed + 3);
+            var stateRng = new System.Random(7919 * CitySeed + 3);
             float wear = (float)GameDifficulty.LampWearBonus;
             for (int z = 0; z < CityMap.H; z++)
                 for (int x = 0; x < CityMap.W; x++)
@@ -519,9 +519,9 @@ namespace SelvoVio
                         for (int i = 0; i < lamps.Count && !near; i++) near = Dist(lamps[i], p) < gap;
                         if (near || Kept(p, 0.8f, kept.Count) || !LampHasRoom(p, -n)) continue;
                         lamps.Add(p);
-                        double r = st.NextDouble();
-                        float charge = 0.82f + 0.2f * (float)st.NextDouble();
-                        Color tint = st.NextDouble() < 0.2 ? Pale : Warm;
+                        double r = stateRng.NextDouble();
+                        float charge = 0.82f + 0.2f * (float)stateRng.NextDouble();
+                        Color tint = stateRng.NextDouble() < 0.2 ? Pale : Warm;
                         bool decoy = CityMap.Progress(p.x, p.z) > 0.3f && r < 0.05 + wear * 0.5f;
                         bool dead = !decoy && r < (Dist(p, generatorSpot) < Generator.Reach ? 0.45 : 0.12) + wear;
                         bool unstable = !decoy && !dead && r < 0.36 + wear;

@@ -154,7 +154,7 @@ namespace SelvoVio
                 if (!LampNear(blade + n, 2.5f)) Decor.BladeSign(pb, sb, blade + up * 3.6f, n, t, name, board, ink, 0.45f);
                 if (rng.Next(3) == 0)
                 {
-                    Vector3 p = c + n * 1.35f + t * J(1.2f);
+                    Vector3 p = c + n * 1.35f + t * Jitter(1.2f);
                     Put("SandwichBoard", p, 0.45f, b => Decor.SandwichBoard(b, Batch(Signs, p), p, yaw + 90f, name, board, ink));
                 }
                 fronts.Add(new Spot(c + n * 0.4f, 2.3f, "ShopWindow"));
@@ -209,7 +209,7 @@ namespace SelvoVio
                     if (h < 6f || !Exposed(x, z)) continue;
                     double r = rng.NextDouble();
                     if (r >= 0.3) continue;
-                    Vector3 p = Centre(x, z) + new Vector3(J(1.1f), h, J(1.1f));
+                    Vector3 p = Centre(x, z) + new Vector3(Jitter(1.1f), h, Jitter(1.1f));
                     MeshBatch b = Batch(Props, p);
                     float yaw = rng.Next(4) * 90f;
                     if (r < 0.11) Models.RoofAC(b, p, yaw);
@@ -296,7 +296,7 @@ namespace SelvoVio
                     {
                         float s = 0.8f + (float)rng.NextDouble() * 0.3f;
                         Models.Crate(b, p, yaw, s, Wood);
-                        if (rng.Next(2) == 0) Models.Crate(b, p + Vector3.up * s, yaw + J(20f), s * 0.8f, Models.Dim(Wood, 1.1f));
+                        if (rng.Next(2) == 0) Models.Crate(b, p + Vector3.up * s, yaw + Jitter(20f), s * 0.8f, Models.Dim(Wood, 1.1f));
                         break;
                     }
                 case Piece.Cone: Models.Cone(b, p); break;
@@ -339,7 +339,7 @@ namespace SelvoVio
         }
 
         // A place with a little seeded wander.
-        static Vector3 At(float x, float z) { return new Vector3(x + J(0.35f), 0f, z + J(0.35f)); }
+        static Vector3 At(float x, float z) { return new Vector3(x + Jitter(0.35f), 0f, z + Jitter(0.35f)); }
 
         /// <summary>Seeded tree tries inside a rectangle; kind -1 in kinds gives a dead tree.</summary>
         static void Trees(float x0, float z0, float x1, float z1, int tries, int[] kinds)
@@ -377,7 +377,7 @@ namespace SelvoVio
                         float low = Mathf.Min(BuildingHeight[x + DX[a], z + DZ[a]], BuildingHeight[x + DX[a + 1], z + DZ[a + 1]]);
                         if (low >= 9f && rng.Next(5) == 0)
                         {
-                            Vector3 n = new Vector3(DX[a], 0f, DZ[a]), t = Vector3.Cross(n, Vector3.up) * J(2f);
+                            Vector3 n = new Vector3(DX[a], 0f, DZ[a]), t = Vector3.Cross(n, Vector3.up) * Jitter(2f);
                             Vector3 p1 = c + n * 3f + t + Vector3.up * 5.9f, p2 = c - n * 3f + t + Vector3.up * 5.9f;
                             if (rng.Next(2) == 0) Decor.Laundry(Batch(Props, c), p1, p2, rng);
                             else Decor.Wire(Batch(Props, c), p1 + Vector3.up, p2 + Vector3.up * 0.7f, 0.4f, Models.Col(22, 22, 24));
@@ -387,7 +387,7 @@ namespace SelvoVio
                     {
                         if (CityMap.IsRoadCell(x + DX[s], z + DZ[s])) continue;
                         Vector3 n = new Vector3(DX[s], 0f, DZ[s]), t = Vector3.Cross(n, Vector3.up);
-                        Vector3 p = c + n * 2.1f + t * J(2f);
+                        Vector3 p = c + n * 2.1f + t * Jitter(2f);
                         float yaw = Yaw(-n);
                         if (k == CityMap.Street && rng.NextDouble() < 0.3)
                         {
@@ -425,11 +425,11 @@ namespace SelvoVio
         static void DressPlazas()
         {
             // Home port: cargo along the south quay, cars and barriers by the east wall.
-            for (int i = 0; i < 7; i++) Place(Piece.Crate, At(14.5f + i * 2.4f, 13.6f), J(10f));
+            for (int i = 0; i < 7; i++) Place(Piece.Crate, At(14.5f + i * 2.4f, 13.6f), Jitter(10f));
             for (int i = 0; i < 5; i++) Place(Piece.Barrel, At(34f + i * 1.05f, 13.2f), 0f);
             Place(Piece.Dumpster, At(46f, 13.4f), 0f);
-            Place(Piece.Car, At(53f, 19f), 90f + J(8f));
-            Place(Piece.Car, At(56.3f, 30f), J(6f));
+            Place(Piece.Car, At(53f, 19f), 90f + Jitter(8f));
+            Place(Piece.Car, At(56.3f, 30f), Jitter(6f));
             for (int i = 0; i < 3; i++) Place(Piece.Barrier, At(58.6f, 38f + i * 3.4f), 0f);
             Place(Piece.Cone, At(57.5f, 49f), 0f);
             Place(Piece.Cone, At(56.5f, 50.5f), 0f);
@@ -443,8 +443,8 @@ namespace SelvoVio
             // the north wall.
             Place(Piece.Kiosk, At(57f, 153f), 0f);
             Place(Piece.PhoneBooth, At(69.5f, 178.6f), 180f);
-            for (int i = 0; i < 3; i++) Place(Piece.Cafe, At(55f + i * 4f, 171f - i * 2.5f), J(40f));
-            Place(Piece.PosterColumn, At(30f, 166f), J(60f));
+            for (int i = 0; i < 3; i++) Place(Piece.Cafe, At(55f + i * 4f, 171f - i * 2.5f), Jitter(40f));
+            Place(Piece.PosterColumn, At(30f, 166f), Jitter(60f));
             Place(Piece.FlowerBed, At(40f, 157f), 0f);
             Place(Piece.FlowerBed, At(58f, 158f), 0f);
             Place(Piece.Bench, At(21f, 166.5f), 180f);
@@ -474,7 +474,7 @@ namespace SelvoVio
 
             // Airport: cars by the north wall, barriers on the apron, the shuttle stop; vault 2 on
             // the east wall.
-            for (int i = 0; i < 3; i++) Place(Piece.Car, At(187.5f + i * 5f, 320f), J(6f));
+            for (int i = 0; i < 3; i++) Place(Piece.Car, At(187.5f + i * 5f, 320f), Jitter(6f));
             for (int i = 0; i < 3; i++) Place(Piece.Barrier, At(200f + i * 3.8f, 316f), 90f);
             Place(Piece.Cone, At(198f, 313.5f), 0f);
             Place(Piece.Cone, At(211f, 313.8f), 0f);
@@ -495,9 +495,9 @@ namespace SelvoVio
                 Place(Piece.Stall, At(79.8f, 317f + i * 4.4f), 270f);
             }
             Place(Piece.Mannequin, At(55.3f, 312.5f), 90f);
-            for (int i = 0; i < 3; i++) Place(Piece.Cafe, At(54f + i * 4.5f, 293f + (i & 1) * 2.5f), J(40f));
+            for (int i = 0; i < 3; i++) Place(Piece.Cafe, At(54f + i * 4.5f, 293f + (i & 1) * 2.5f), Jitter(40f));
             Place(Piece.Kiosk, At(76f, 291f), 0f);
-            Place(Piece.PosterColumn, At(66f, 311f), J(60f));
+            Place(Piece.PosterColumn, At(66f, 311f), Jitter(60f));
             Place(Piece.FlowerBed, At(66f, 321f), 0f);
             Place(Piece.Mailbox, At(48.6f, 322f), 90f);
             Place(Piece.PhoneBooth, At(83.2f, 330f), 270f);
@@ -513,8 +513,8 @@ namespace SelvoVio
             Place(Piece.Kiosk, At(102f, 393.4f), 180f);
             Place(Piece.Bench, At(45f, 361.3f), 0f);
             Place(Piece.Bench, At(92f, 361.3f), 0f);
-            Place(Piece.PosterColumn, At(40f, 378f), J(60f));
-            Place(Piece.PosterColumn, At(92f, 378f), J(60f));
+            Place(Piece.PosterColumn, At(40f, 378f), Jitter(60f));
+            Place(Piece.PosterColumn, At(92f, 378f), Jitter(60f));
             Place(Piece.Topiary, At(24f, 366f), 0f);
             Place(Piece.Topiary, At(24f, 386f), 0f);
             Place(Piece.Topiary, At(108f, 366f), 0f);
@@ -522,8 +522,8 @@ namespace SelvoVio
             Place(Piece.TrafficLight, At(55.6f, 394.6f), 180f);
             Place(Piece.TrafficLight, At(76.4f, 394.6f), 180f);
             Place(Piece.StreetSign, At(74f, 361.6f), 90f);
-            Place(Piece.Car, At(31f, 372f), 90f + J(5f));
-            Place(Piece.Car, At(100f, 372f), 90f + J(5f));
+            Place(Piece.Car, At(31f, 372f), 90f + Jitter(5f));
+            Place(Piece.Car, At(100f, 372f), 90f + Jitter(5f));
             Trees(20f, 362f, 54f, 394f, 4, new[] { 0, 1 });
             Trees(80f, 362f, 112f, 394f, 4, new[] { 0, 1 });
         }
