@@ -100,7 +100,7 @@ namespace SelvoVio
             bool isWindow = lx >= 13 && lx < 51 && ly >= 17 && ly < 53;
             bool isFrame = !isWindow && lx >= 11 && lx < 53 && ly >= 15 && ly < 55;
             bool isSill = lx >= 9 && lx < 55 && ly >= 12 && ly < 15;
-            bool isCorniche = lx >= 9 && lx < 55 && ly >= 8 && ly < 12;
+            bool isCornice = lx >= 9 && lx < 55 && ly >= 8 && ly < 12;
             bool isBase = lx >= 9 && lx < 55 && ly >= 55 && ly < 58;
             float r, g, b;
 
@@ -119,7 +119,7 @@ namespace SelvoVio
                     int by = (y & 7);
                     // There is one hash per brick, so the whole brick shares one shade. Bricks
                     // above 0.93 are darkened to 55%.
-                    float tsmall = Noise.Hash((x + offset) >> 4, courseY, seed);
+                    float brickHash = Noise.Hash((x + offset) >> 4, courseY, seed);
                     if (bx == 0 || by == 0)
                     {
                         float f = 0.9f + 0.2f * Noise.Hash(x, y, seed + 4);
@@ -127,8 +127,8 @@ namespace SelvoVio
                     }
                     else
                     {
-                        float shaded = 0.78f + 0.44f * tsmall;
-                        if (tsmall > 0.93f) shaded *= 0.55f;
+                        float shaded = 0.78f + 0.44f * brickHash;
+                        if (brickHash > 0.93f) shaded *= 0.55f;
                         // The first row and column of a brick are brightened and the last ones
                         // darkened, which gives a bevel.
                         if (bx == 1 || by == 1) shaded *= 1.08f;
@@ -143,8 +143,8 @@ namespace SelvoVio
                     float tex = 0.92f + 0.16f * Noise.Hash(x, y, seed + 4);
                     if (sg > 0.6f)
                     {
-                        float sy = 0.8f + 0.4f * Noise.Hash(x >> 2, y >> 2, seed + 6);
-                        r = 96f * sy; g = 58f * sy; b = 48f * sy;
+                        float patchShade = 0.8f + 0.4f * Noise.Hash(x >> 2, y >> 2, seed + 6);
+                        r = 96f * patchShade; g = 58f * patchShade; b = 48f * patchShade;
                         // Only the thin band 0.6..0.625 is halved, which draws a dark rim around
                         // each patch.
                         if (sg < 0.625f) { r *= 0.5f; g *= 0.5f; b *= 0.5f; }
@@ -163,8 +163,8 @@ namespace SelvoVio
                     {
                         r = 128f; g = 134f; b = 146f;
                     }
-                    float sy = 0.94f + 0.12f * Noise.Hash(x, y, seed + 4);
-                    r *= sy; g *= sy; b *= sy;
+                    float speckle = 0.94f + 0.12f * Noise.Hash(x, y, seed + 4);
+                    r *= speckle; g *= speckle; b *= speckle;
                     break;
                 }
                 default:
@@ -207,7 +207,7 @@ namespace SelvoVio
                 r = fr * mix; g = fg * mix; b = fb * mix;
             }
             else if (isSill) { r = 112f * tone_v; g = 108f * tone_v; b = 100f * tone_v; }
-            else if (isCorniche) { r *= 0.62f; g *= 0.62f; b *= 0.62f; }
+            else if (isCornice) { r *= 0.62f; g *= 0.62f; b *= 0.62f; }
             else if (isBase) { r *= 0.72f; g *= 0.72f; b *= 0.72f; }
 
             return C(r, g, b, 0f);
@@ -301,9 +301,9 @@ namespace SelvoVio
             int seed = 500;
             float[] tone = Noise.Field(64, 3, 3, seed);
             float[] coarse = Noise.Field(64, 4, 4, seed + 1);
-            float[] v3 = Noise.Field(64, 6, 3, seed + 2);
-            float[] v4 = Noise.Field(64, 7, 2, seed + 3);
-            float[] v5 = Noise.Field(64, 15, 2, seed + 4);
+            float[] puddles = Noise.Field(64, 6, 3, seed + 2);
+            float[] crack1 = Noise.Field(64, 7, 2, seed + 3);
+            float[] crack2 = Noise.Field(64, 15, 2, seed + 4);
             Color32[] px = new Color32[256 * 256];
             for (int y = 0; y < 256; y++)
                 for (int x = 0; x < 256; x++)
@@ -328,7 +328,7 @@ namespace SelvoVio
                     }
 
                     // Puddles
-                    float poolMask = Noise.Sample(v3, 64, u, v);
+                    float poolMask = Noise.Sample(puddles, 64, u, v);
                     if (poolMask > 0.68f)
                     {
                         // Puddles blend at most 55% of the way toward near-black.
@@ -337,8 +337,8 @@ namespace SelvoVio
                     }
 
                     // Cracks
-                    float ck1 = Mathf.Abs(Noise.Sample(v4, 64, u, v) - 0.5f);
-                    float ck2 = Mathf.Abs(Noise.Sample(v5, 64, u, v) - 0.5f);
+                    float ck1 = Mathf.Abs(Noise.Sample(crack1, 64, u, v) - 0.5f);
+                    float ck2 = Mathf.Abs(Noise.Sample(crack2, 64, u, v) - 0.5f);
                     // Two crack fields at different scales are used. Pixels near the 0.5 contour
                     // of either one drop to 42%.
                     if (ck1 < 0.01f || ck2 < 0.007f) { r *= 0.42f; g *= 0.42f; b *= 0.42f; }
