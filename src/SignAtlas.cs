@@ -294,9 +294,9 @@ namespace SelvoVio
                 var sub = PosterSub[variant % PosterSub.Length];
                 // Headings longer than 8 characters are drawn at scale 1 to keep the poster
                 // narrow.
-                int s1 = head.Length > 8 ? 1 : 2;
+                int headScale = head.Length > 8 ? 1 : 2;
                 // 14 pixels of margin, 7 on each side of the wider line.
-                int w = Mathf.Max(TextWidth(head, s1), TextWidth(sub, 1)) + 14;
+                int w = Mathf.Max(TextWidth(head, headScale), TextWidth(sub, 1)) + 14;
                 int h = 96;
                 if (!open || !Alloc(w, h, out int x, out int y)) { e = WhiteEntry(); }
                 else
@@ -326,9 +326,9 @@ namespace SelvoVio
                             bool rim = Mathf.Min(Mathf.Min(xx, w - 1 - xx), Mathf.Min(yy, h - 1 - yy)) < 1;
                             Put(x + xx, y + yy, rim ? Mul(board, 0.5f) : Mul(board, pal));
                         }
-                    int x2 = x + (w - TextWidth(head, s1)) / 2;
+                    int x2 = x + (w - TextWidth(head, headScale)) / 2;
                     // The heading sits 6 pixels below the top edge.
-                    DrawText(head, x2, y + h - 7 * s1 - 6, s1, ink);
+                    DrawText(head, x2, y + h - 7 * headScale - 6, headScale, ink);
                     var inkD = Mul(ink, 0.9f);
                     // These locals hide the packing cursor fields cx and cy. Here they are the
                     // ornament centre, 50 pixels above the entry's bottom.
