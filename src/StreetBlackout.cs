@@ -13,7 +13,7 @@ namespace SelvoVio
         /// This is the grid cell edge in world units. Cell (c, r) spans x from c*C to (c+1)*C and z
         /// from r*C to (r+1)*C.
         /// </summary>
-        private const float C = 6f;
+        private const float C = CityMap.Cell;
 
         public Transform Root;
         /// <summary>
@@ -23,9 +23,9 @@ namespace SelvoVio
         public float Front = 9999f;
 
         private float time;
-        private float[] wz;
-        private float[] wbr;
-        private Color32[] wcol;
+        private float[] windowZ;
+        private float[] windowBright;
+        private Color32[] windowColor;
         private int count;
         private Color32[] vcols;
         private Mesh mesh;
@@ -44,7 +44,7 @@ namespace SelvoVio
             return ((m ^ m >> 15) & int.MaxValue) / 2.1474836e+09f;
         }
 
-        private static Color32 K(int r, int g, int b)
+        private static Color32 Rgb(int r, int g, int b)
         {
             return new Color32((byte)r, (byte)g, (byte)b, 255);
         }
@@ -74,15 +74,15 @@ namespace SelvoVio
             List<Vector3> verts = new List<Vector3>();
             List<Vector2> uvs = new List<Vector2>();
             List<int> tris = new List<int>();
-            List<float> wzl = new List<float>();
-            List<float> wbl = new List<float>();
-            List<Color32> wcl = new List<Color32>();
-            Color32[] sodium = { K(255, 196, 112), K(255, 178, 92), K(255, 210, 140), K(255, 188, 104), K(190, 214, 255) };
-            Vector2 MID = new Vector2(0.5f, 0.5f);
-            // DR steps c and DC steps r. Sides 0 and 1 face along x, and sides 2 and 3 face along
+            List<float> zList = new List<float>();
+            List<float> brightList = new List<float>();
+            List<Color32> colorList = new List<Color32>();
+            Color32[] sodium = { Rgb(255, 196, 112), Rgb(255, 178, 92), Rgb(255, 210, 140), Rgb(255, 188, 104), Rgb(190, 214, 255) };
+            Vector2 mid = new Vector2(0.5f, 0.5f);
+            // dx steps c and dz steps r. Sides 0 and 1 face along x, and sides 2 and 3 face along
             // z.
-            int[] DR = { 1, -1, 0, 0 };
-            int[] DC = { 0, 0, 1, -1 };
+            int[] dx = { 1, -1, 0, 0 };
+            int[] dz = { 0, 0, 1, -1 };
             for (int r = 6; r < 34; r++)
             {
                 for (int c = 0; c < 16; c++)
@@ -92,21 +92,21 @@ namespace SelvoVio
                     // floors = floor(bh / 3) and windows start at floor 1. A 6-unit building gets
                     // one row, and a 14-unit one gets rows 1 to 3.
                     if (bh < 6f) continue;
-                    int dist = CityMap.District[c, r];
-                    int salt = 100 + dist * 37;
+                    int district = CityMap.District[c, r];
+                    int salt = 100 + district * 37;
                     int floors = Mathf.FloorToInt(bh / 3f);
                     for (int side = 0; side < 4; side++)
                     {
-                        if (!CityMap.IsRoadCell(c + DR[side], r + DC[side])) continue;
-                        Vector3 o = new Vector3(DR[side], 0f, DC[side]);
-                        Vector3 across = DR[side] != 0 ? Vector3.forward : Vector3.right;
+                        if (!CityMap.IsRoadCell(c + dx[side], r + dz[side])) continue;
+                        Vector3 o = new Vector3(dx[side], 0f, dz[side]);
+                        Vector3 across = dx[side] != 0 ? Vector3.forward : Vector3.right;
                         for (int k = 0; k < 2; k++)
                         {
-                            float along = (DR[side] != 0 ? r : c) * C + k * 3f;
+                            float along = (dx[side] != 0 ? r : c) * C + k * 3f;
                             int phase = Mathf.FloorToInt(along / 3f) & 7;
-                            Vector3 baseP = DR[side] != 0
-                                ? new Vector3(((DR[side] > 0 ? c + 1 : c)) * C, 0f, along)
-                                : new Vector3(along, 0f, ((DC[side] > 0 ? r + 1 : r)) * C);
+                            Vector3 baseP = dx[side] != 0
+                                ? new Vector3(((dx[side] > 0 ? c + 1 : c)) * C, 0f, along)
+                                : new Vector3(along, 0f, ((dz[side] > 0 ? r + 1 : r)) * C);
                             for (int f = 1; f < floors; f++)
                             {
                                 // The gate depends only on column phase, floor and district, so
@@ -115,8 +115,8 @@ namespace SelvoVio
                                 float gate = Noise.Hash(phase, f & 7, salt + 7);
                                 if (gate >= 0.46f && gate < 0.72f) continue;
                                 if (gate >= 0.86f) continue;
-                                int ws = ((c * 977 + r * 313 + side * 53 + k * 17 + f * 7));
-                                if (Hash01(ws, 1, 11) > 0.62f) continue;
+                                int key = ((c * 977 + r * 313 + side * 53 + k * 17 + f * 7));
+                                if (Hash01(key, 1, 11) > 0.62f) continue;
                                 // Centres sit 1.5 units into each 3-unit slot, 0.04 off the wall.
                                 // The bottom edge is at 3f + 0.797, and each quad is 1.782 wide
                                 // and 1.688 tall.
@@ -128,7 +128,7 @@ namespace SelvoVio
                                 verts.Add(pos - across * 0.891f + Vector3.up * 0.844f);
                                 verts.Add(pos + across * 0.891f + Vector3.up * 0.844f);
                                 verts.Add(pos + across * 0.891f - Vector3.up * 0.844f);
-                                for (int v = 0; v < 4; v++) uvs.Add(MID);
+                                for (int v = 0; v < 4; v++) uvs.Add(mid);
                                 tris.Add(vb);
                                 tris.Add(vb + 1);
                                 tris.Add(vb + 2);
@@ -137,19 +137,19 @@ namespace SelvoVio
                                 tris.Add(vb + 3);
                                 // Each window's wave position is jittered by up to ±7 on z, so the
                                 // front does not cut a straight line.
-                                wzl.Add(pos.z + (Hash01(ws, 2, 5) - 0.5f) * 14f);
-                                wbl.Add(0.32f + 0.4f * Hash01(ws, 3, 9));
+                                zList.Add(pos.z + (Hash01(key, 2, 5) - 0.5f) * 14f);
+                                brightList.Add(0.32f + 0.4f * Hash01(key, 3, 9));
                                 // The modulo guards against Hash01 returning exactly 1.
-                                wcl.Add(sodium[Mathf.FloorToInt(Hash01(ws, 4, 13) * sodium.Length) % sodium.Length]);
+                                colorList.Add(sodium[Mathf.FloorToInt(Hash01(key, 4, 13) * sodium.Length) % sodium.Length]);
                             }
                         }
                     }
                 }
             }
-            count = wzl.Count;
-            wz = wzl.ToArray();
-            wbr = wbl.ToArray();
-            wcol = wcl.ToArray();
+            count = zList.Count;
+            windowZ = zList.ToArray();
+            windowBright = brightList.ToArray();
+            windowColor = colorList.ToArray();
             vcols = new Color32[verts.Count];
             for (int i = 0; i < vcols.Length; i++) vcols[i] = new Color32(0, 0, 0, 255);
             // 32-bit indices are used because the window count can push vertices past 65535.
@@ -184,7 +184,7 @@ namespace SelvoVio
             hazeMat.renderQueue = 3200;
             int n = 3 * 3;   // 3 columns * 3 rows of haze
             haze = new Transform[n];
-            GameObject staircase;
+            GameObject edgeQuad;
             for (int i = 0; i < n; i++)
             {
                 GameObject go = Gfx.Sprite(Root, new Vector3(36f, 14f, 100f), new Vector2(22f, 36f), hazeMat, true);
@@ -192,10 +192,10 @@ namespace SelvoVio
                 haze[i] = go.transform;
             }
             edgeMat = OwnedResources.Keep(Root.gameObject, Gfx.Unlit(new Color(0.55f, 0.26f, 0.95f, 0f), Gfx.TexHalo, true, false, 0f));
-            staircase = Gfx.Prim(PrimitiveType.Quad, Root, new Vector3(36f, 0.35f, 100f), new Vector3(30f, 20f, 1f), edgeMat, false);
-            staircase.name = "StreetEdge";
-            staircase.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-            edge = staircase.transform;
+            edgeQuad = Gfx.Prim(PrimitiveType.Quad, Root, new Vector3(36f, 0.35f, 100f), new Vector3(30f, 20f, 1f), edgeMat, false);
+            edgeQuad.name = "StreetEdge";
+            edgeQuad.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+            edge = edgeQuad.transform;
         }
 
         // 0 at and beyond the front, 1 well behind it, flickering within 24 units of it.
@@ -223,7 +223,7 @@ namespace SelvoVio
             time = t;
             for (int i = 0; i < count; i++)
             {
-                float behind = wz[i] - front;
+                float behind = windowZ[i] - front;
                 float lit;
                 if (behind >= 0f) lit = 0f;
                 else if (behind > -22f)
@@ -234,10 +234,10 @@ namespace SelvoVio
                     lit = Mathf.PerlinNoise(i * 0.37f, t * 11f) > 0.8f - 0.64f * s ? 1f : 0.1f;
                 }
                 else lit = 1f;
-                float b = wbr[i] * lit;
-                Color32 c = wcol[i];
+                float b = windowBright[i] * lit;
+                Color32 c = windowColor[i];
                 Color32 v = new Color32((byte)(c.r * b), (byte)(c.g * b), (byte)(c.b * b), 255);
-                // Vertices were added four per window in the same order as wz, so i*4 addresses
+                // Vertices were added four per window in the same order as windowZ, so i*4 addresses
                 // window i's quad.
                 int k = i * 4;
                 vcols[k] = v;
@@ -249,12 +249,12 @@ namespace SelvoVio
             hazeMat.SetColor("_Color", new Color(0.10f, 0.04f, 0.17f, hazeAlpha));
             for (int i = 0; i < haze.Length; i++)
             {
-                int layer = i % 3;   // three columns side by side
+                int column = i % 3;  // three columns side by side
                 int row = i / 3;     // three rows rising one above the other
                 float breath = Mathf.Sin(t * 0.9f + i * 1.9f) * 1.5f;
                 // Haze columns sit at x 27, 36 and 45 and rows at y 10, 19 and 28. Each row is 4
                 // units further past the front and sways ±1.5 on z.
-                haze[i].localPosition = new Vector3(36f + (layer - 1) * 9f, 10f + row * 9f, front + 3f + row * 4f + breath);
+                haze[i].localPosition = new Vector3(36f + (column - 1) * 9f, 10f + row * 9f, front + 3f + row * 4f + breath);
             }
             // Edge opacity pulses between 0.4 and 1.0 of hazeAlpha.
             edgeMat.SetColor("_Color", new Color(0.55f, 0.26f, 0.95f, hazeAlpha * (0.7f + 0.3f * Mathf.Sin(t * 9f))));
