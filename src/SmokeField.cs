@@ -103,13 +103,13 @@ namespace SelvoVio
                 if (a <= 0.002f) continue;
                 float r = p.Roll * Mathf.Deg2Rad;
                 float cr = Mathf.Cos(r), sr = Mathf.Sin(r);
-                Vector3 rr = (rx * cr + ry * sr) * (p.Size * 0.5f);   // размах
-                Vector3 uu = (-rx * sr + ry * cr) * (p.Size * 0.5f);  // крутится квадрат
+                Vector3 halfRight = (rx * cr + ry * sr) * (p.Size * 0.5f);   // размах
+                Vector3 halfUp = (-rx * sr + ry * cr) * (p.Size * 0.5f);     // крутится квадрат
                 int v = k * 4;
-                verts[v] = p.Pos - rr - uu;
-                verts[v + 1] = p.Pos - rr + uu;
-                verts[v + 2] = p.Pos + rr + uu;
-                verts[v + 3] = p.Pos + rr - uu;
+                verts[v] = p.Pos - halfRight - halfUp;
+                verts[v + 1] = p.Pos - halfRight + halfUp;
+                verts[v + 2] = p.Pos + halfRight + halfUp;
+                verts[v + 3] = p.Pos + halfRight - halfUp;
                 // Bit 0 of Tile picks the column and bit 1 the row, e.g. tile 3 starts at (0.5,
                 // 0.5). Higher bits are ignored.
                 float uo = (p.Tile & 1) * 0.5f, vo = ((p.Tile >> 1) & 1) * 0.5f;
@@ -183,14 +183,14 @@ namespace SelvoVio
                         // Pixel centres mapped to -1..1 across the tile.
                         float cu = (s + 0.5f) / G * 2f - 1f, cv = (t + 0.5f) / G * 2f - 1f;
                         float r = Mathf.Sqrt(cu * cu + cv * cv);
-                        float n2 = Fbm(cu * 1.3f + ox + 5.2f, cv * 1.3f + oz + 1.3f) - 0.5f;
-                        float n3 = Fbm(cu * 1.3f + ox + 8.1f, cv * 1.3f + oz + 3.7f) - 0.5f;
-                        // n2 and n3 warp the coordinates of n4, breaking the round shape into
+                        float warpU = Fbm(cu * 1.3f + ox + 5.2f, cv * 1.3f + oz + 1.3f) - 0.5f;
+                        float warpV = Fbm(cu * 1.3f + ox + 8.1f, cv * 1.3f + oz + 3.7f) - 0.5f;
+                        // warpU and warpV warp the coordinates of billow, breaking the round shape into
                         // billows.
-                        float n4 = Fbm(cu * 2.1f + n2 * 1.8f + ox, cv * 2.1f + n3 * 1.8f + oz);
+                        float billow = Fbm(cu * 2.1f + warpU * 1.8f + ox, cv * 2.1f + warpV * 1.8f + oz);
                         // The base dome (0.95 - r) is positive inside radius 0.95. Noise pushes
                         // the outline in and out.
-                        hgt[(t + 1) * (G + 2) + (s + 1)] = (0.95f - r) * 1.25f + (n4 - 0.5f) * 1.4f;
+                        hgt[(t + 1) * (G + 2) + (s + 1)] = (0.95f - r) * 1.25f + (billow - 0.5f) * 1.4f;
                     }
                 for (int t = 0; t < G; t++)
                     for (int s = 0; s < G; s++)
