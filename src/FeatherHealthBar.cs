@@ -93,7 +93,7 @@ namespace SelvoVio
         readonly List<Feather> feathers = new List<Feather>();
         readonly List<Puff> mist = new List<Puff>();
 
-        static Color H(int h)
+        static Color Hex(int h)
         {
             // The int is read as 0xRRGGBB with alpha fixed at 1.
             return new Color(((h >> 16) & 255) / 255f, ((h >> 8) & 255) / 255f, (h & 255) / 255f, 1f);
@@ -104,10 +104,10 @@ namespace SelvoVio
             // Tones are static and built once, then shared by every instance.
             if (tones != null) return;
             tones = new ToneSet[3];
-            tones[(int)Tone.Sun] = new ToneSet { core = H(0xFFF7BE), mid = H(0xFFE26E), edge = H(0xF0B232) };
-            tones[(int)Tone.Pale] = new ToneSet { core = H(0xFFFCE4), mid = H(0xFFF1B0), edge = H(0xECCB69) };
-            tones[(int)Tone.Gold] = new ToneSet { core = H(0xFFEC91), mid = H(0xFFC846), edge = H(0xD78C1E) };
-            dark = H(0x2A2418);
+            tones[(int)Tone.Sun] = new ToneSet { core = Hex(0xFFF7BE), mid = Hex(0xFFE26E), edge = Hex(0xF0B232) };
+            tones[(int)Tone.Pale] = new ToneSet { core = Hex(0xFFFCE4), mid = Hex(0xFFF1B0), edge = Hex(0xECCB69) };
+            tones[(int)Tone.Gold] = new ToneSet { core = Hex(0xFFEC91), mid = Hex(0xFFC846), edge = Hex(0xD78C1E) };
+            dark = Hex(0x2A2418);
         }
 
         void Awake()
@@ -276,16 +276,16 @@ namespace SelvoVio
             List<int> idx = new List<int>();
             // Three bands span the four profile points: hilt to shoulder, shoulder to shoulder,
             // and shoulder to tip.
-            for (int r = 0; r < 3; r++)
+            for (int band = 0; band < 3; band++)
             {
-                for (int r3 = 0; r3 < seg; r3++)
+                for (int i = 0; i < seg; i++)
                 {
-                    Vector3 v5 = LathePoint(profile[r], r3, seg);
-                    Vector3 v6 = LathePoint(profile[r], r3 + 1, seg);
-                    Vector3 v9 = LathePoint(profile[r + 1], r3, seg);
-                    Vector3 v8 = LathePoint(profile[r + 1], r3 + 1, seg);
-                    LatheTri(verts, idx, v5, v6, v9);
-                    LatheTri(verts, idx, v6, v8, v9);
+                    Vector3 lo0 = LathePoint(profile[band], i, seg);
+                    Vector3 lo1 = LathePoint(profile[band], i + 1, seg);
+                    Vector3 hi0 = LathePoint(profile[band + 1], i, seg);
+                    Vector3 hi1 = LathePoint(profile[band + 1], i + 1, seg);
+                    LatheTri(verts, idx, lo0, lo1, hi0);
+                    LatheTri(verts, idx, lo1, hi1, hi0);
                 }
             }
             Mesh m = new Mesh();
@@ -381,38 +381,38 @@ namespace SelvoVio
             // second.
             bool shouldRender = renderT >= 1f / Mathf.Max(1f, renderFps);
 
-            float tt = Mathf.Clamp01(shown / 100f);
-            float aa = 0.1f + 0.9f * tt;
-            float uu = 0.6f + 0.4f * tt;
+            float fill = Mathf.Clamp01(shown / 100f);
+            float strength = 0.1f + 0.9f * fill;
+            float mistScale = 0.6f + 0.4f * fill;
             ToneSet t = tones[(int)tone];
             // The glow pulses with a period of about 1.9 s (2*pi*300 ms), scaled by health.
-            float body = (0.85f + 0.2f * Mathf.Sin(uptime / 300f)) * aa * 1.3f;
+            float body = (0.85f + 0.2f * Mathf.Sin(uptime / 300f)) * strength * 1.3f;
 
             // While displayed health is still falling toward a lower target, the shimmer runs
             // backwards. Each pass takes 1.4 s, and shimT wraps within 0..1 in either direction.
-            float hit = target < shown - 0.01f ? -1f : 1f;
-            shimT += hit * dt / 1.4f;
+            float shimDir = target < shown - 0.01f ? -1f : 1f;
+            shimT += shimDir * dt / 1.4f;
             if (shimT > 1f) shimT = 0f;
             if (shimT < 0f) shimT = 1f;
             // The shimmer only travels across the lit fraction of the row.
-            float jp = X0 + shimT * LEN * tt;
+            float shimX = X0 + shimT * LEN * fill;
 
             for (int i = 0; i < feathers.Count; i++)
             {
                 Feather f = feathers[i];
                 float th = (i + 0.5f) / N;
-                // Feather i lights when health reaches the midpoint of its slot. At 70% (tt 0.7),
+                // Feather i lights when health reaches the midpoint of its slot. At 70% (fill 0.7),
                 // i = 13 needs 0.675, so feathers 0 to 13 are lit, which is 14 feathers.
-                float q = tt >= th ? 1f : 0f;
+                float q = fill >= th ? 1f : 0f;
                 // Lit fades toward 0 or 1 at a rate of 12 per second instead of switching at once.
                 f.lit += (q - f.lit) * Mathf.Min(1f, dt * 12f);
                 Color glow = Color.Lerp(t.mid, t.core, (i / (N - 1f)) * 0.6f);
                 // The frontmost lit feather, within 5% past its threshold, gets whitened so the
                 // edge of the lit part stands out.
-                if (q > 0 && tt < th + 0.05f) glow = Color.Lerp(glow, Color.white, 0.45f);
+                if (q > 0 && fill < th + 0.05f) glow = Color.Lerp(glow, Color.white, 0.45f);
                 // This is a Gaussian bump about 0.4 units wide around the shimmer position. It is
                 // switched off below 5% health.
-                float wash = Mathf.Exp(-Mathf.Pow((f.x - jp) / 0.4f, 2f)) * f.lit * (tt > 0.05f ? 1f : 0f);
+                float wash = Mathf.Exp(-Mathf.Pow((f.x - shimX) / 0.4f, 2f)) * f.lit * (fill > 0.05f ? 1f : 0f);
                 if (wash > 0.02f) glow = Color.Lerp(glow, Color.white, wash * 0.6f);
                 Color col = Color.Lerp(dark, glow, f.lit);
                 float em = f.lit * body * (1f + wash) * 0.72f;
@@ -426,7 +426,7 @@ namespace SelvoVio
                 f.t.localScale = ls;
 
                 // per-feather halo in the feather's glow colour
-                float aureola = 0.2f * f.lit * aa * 1.4f * (0.8f + 0.25f * Mathf.Sin(uptime / 500f + f.ph)) * (1f + wash * 0.6f);
+                float aureola = 0.2f * f.lit * strength * 1.4f * (0.8f + 0.25f * Mathf.Sin(uptime / 500f + f.ph)) * (1f + wash * 0.6f);
                 f.halo.color = new Color(glow.r, glow.g, glow.b, Mathf.Clamp01(aureola));
                 f.haloRot += dt * 0.1f;
             }
@@ -434,38 +434,38 @@ namespace SelvoVio
             for (int i = 0; i < mist.Count; i++)
             {
                 Puff p = mist[i];
-                // Mist fades in over 0.08 of the bar ahead of the health level. At tt 0.5, puffs
+                // Mist fades in over 0.08 of the bar ahead of the health level. At fill 0.5, puffs
                 // with u up to 0.46 are full, and they reach zero at u 0.54.
-                float gg = Mathf.Clamp01((tt * 1.08f - p.u) / 0.08f);
+                float fade = Mathf.Clamp01((fill * 1.08f - p.u) / 0.08f);
                 float x = X0 + p.u * LEN;
-                p.sr.transform.localPosition = new Vector3(x, p.y * uu + 0.07f * Mathf.Sin(uptime / 900f + p.ph), p.z);
-                float sc = uu * (1f + 0.15f * Mathf.Sin(uptime / 700f + p.ph));
+                p.sr.transform.localPosition = new Vector3(x, p.y * mistScale + 0.07f * Mathf.Sin(uptime / 900f + p.ph), p.z);
+                float sc = mistScale * (1f + 0.15f * Mathf.Sin(uptime / 700f + p.ph));
                 p.sr.transform.localScale = new Vector3(p.size * sc, p.size * sc, 1f);
                 p.rot += dt * 0.12f;
-                float fo = p.op * gg * aa * 1.4f * (0.8f + 0.25f * Mathf.Sin(uptime / 500f + p.ph * 2f));
+                float opacity = p.op * fade * strength * 1.4f * (0.8f + 0.25f * Mathf.Sin(uptime / 500f + p.ph * 2f));
                 Color pc = p.edge ? t.edge : t.mid;
-                p.sr.color = new Color(pc.r, pc.g, pc.b, Mathf.Clamp01(fo));
+                p.sr.color = new Color(pc.r, pc.g, pc.b, Mathf.Clamp01(opacity));
             }
 
             // streak follows the shimmer position
-            int si = Mathf.Clamp(Mathf.RoundToInt((jp - X0) / STEP), 0, N - 1);
-            float sho = feathers[si].hh;
-            streak.enabled = tt > 0.05f;
-            streak.transform.localPosition = new Vector3(jp, 0f, -0.15f);
-            streak.transform.localScale = new Vector3(0.4f, 2f * sho * 1.1f, 1f);
-            streak.color = new Color(1, 1, 1, Mathf.Clamp01(0.5f * aa));
+            int si = Mathf.Clamp(Mathf.RoundToInt((shimX - X0) / STEP), 0, N - 1);
+            float hh = feathers[si].hh;
+            streak.enabled = fill > 0.05f;
+            streak.transform.localPosition = new Vector3(shimX, 0f, -0.15f);
+            streak.transform.localScale = new Vector3(0.4f, 2f * hh * 1.1f, 1f);
+            streak.color = new Color(1, 1, 1, Mathf.Clamp01(0.5f * strength));
 
             // lighting for the feather shader: one directional, one point light and ambient
             Vector3 dir = new Vector3(2f, 4f, -5f).normalized;
             Shader.SetGlobalVector("_FB_DirToLight", new Vector4(dir.x, dir.y, dir.z, 0f));
             Shader.SetGlobalVector("_FB_DirColor", new Vector4(0.6f, 0.6f, 0.6f, 0f));
             // The point light sits over the middle of the lit part and dims with health through
-            // aa.
-            Vector3 pp = stage.position + new Vector3(X0 + LEN * tt / 2f, 0f, -1.8f);
+            // strength.
+            Vector3 pp = stage.position + new Vector3(X0 + LEN * fill / 2f, 0f, -1.8f);
             Shader.SetGlobalVector("_FB_PointPos", new Vector4(pp.x, pp.y, pp.z, 12f));
-            float pint = (1f + 0.4f * Mathf.Sin(uptime / 300f)) * aa * 1.6f;
-            Color pc2 = H(0xFFE28A);
-            Shader.SetGlobalVector("_FB_PointColor", new Vector4(pc2.r * pint, pc2.g * pint, pc2.b * pint, 0f));
+            float pointIntensity = (1f + 0.4f * Mathf.Sin(uptime / 300f)) * strength * 1.6f;
+            Color pointCol = Hex(0xFFE28A);
+            Shader.SetGlobalVector("_FB_PointColor", new Vector4(pointCol.r * pointIntensity, pointCol.g * pointIntensity, pointCol.b * pointIntensity, 0f));
             Shader.SetGlobalVector("_FB_Ambient", new Vector4(0.12f, 0.11f, 0.08f, 0f));
 
             // idle sway tied to time (not per frame)
