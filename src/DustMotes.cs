@@ -8,16 +8,16 @@ namespace SelvoVio
         const int Count = 56;
         const float Radius = 9f;
 
-        Transform[] t;
-        Renderer[] r;
+        Transform[] motes;
+        Renderer[] renderers;
         Vector3[] vel;
         float[] phase;
         MaterialPropertyBlock mpb;
 
         public void Init()
         {
-            t = new Transform[Count];
-            r = new Renderer[Count];
+            motes = new Transform[Count];
+            renderers = new Renderer[Count];
             vel = new Vector3[Count];
             phase = new float[Count];
             mpb = new MaterialPropertyBlock();
@@ -31,14 +31,14 @@ namespace SelvoVio
                 float s = Random.Range(0.035f, 0.08f);
                 var go = Gfx.Sprite(transform, Vector3.zero, new Vector2(s, s), mat, false);
                 go.name = "Mote";
-                t[i] = go.transform;
-                r[i] = go.GetComponent<Renderer>();
+                motes[i] = go.transform;
+                renderers[i] = go.GetComponent<Renderer>();
                 vel[i] = new Vector3(Random.Range(-0.05f, 0.05f),
                     Random.Range(-0.04f, 0.06f), Random.Range(-0.05f, 0.05f));
                 phase[i] = Random.value * 6.28f;
                 // Motes spawn around the world origin; the first LateUpdate respawns any mote
                 // farther than 9 m from the camera.
-                t[i].position = RandomAround(Vector3.zero);
+                motes[i].position = RandomAround(Vector3.zero);
             }
         }
 
@@ -50,7 +50,7 @@ namespace SelvoVio
         void LateUpdate()
         {
             Transform cam = Gfx.CamTransform;
-            if (cam == null || t == null) return;
+            if (cam == null || motes == null) return;
             GameManager gm = GameManager.Instance;
             // While paused dt is 0, so drift and sway stop, but brightness still follows the
             // light.
@@ -59,17 +59,17 @@ namespace SelvoVio
             Vector3 c = cam.position;
             for (int i = 0; i < Count; i++)
             {
-                Vector3 p = t[i].position;
+                Vector3 p = motes[i].position;
                 p += vel[i] * dt;
                 // Sideways sway of up to 0.2 m/s.
                 p.x += Mathf.Sin(Time.time * 0.6f + phase[i]) * 0.02f * dt * 10f;
                 if ((p - c).sqrMagnitude > Radius * Radius) p = RandomAround(c);
-                t[i].position = p;
+                motes[i].position = p;
                 // Alpha peaks at 0.55 once the light sample reaches about 0.91.
                 float lit = Mathf.Clamp01(LightField.Sample(p) * 1.1f) * 0.55f;
                 // One block is reused; SetPropertyBlock copies its values into each renderer.
                 mpb.SetColor("_Color", new Color(1f, 0.95f, 0.8f, lit));
-                r[i].SetPropertyBlock(mpb);
+                renderers[i].SetPropertyBlock(mpb);
             }
         }
     }
