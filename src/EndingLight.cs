@@ -3,7 +3,7 @@ using UnityEngine;
 namespace SelvoVio
 {
     /// <summary>
-    /// 終幕演出専用の点光源マーカー。
+    /// A point light marker used only by the ending.
     /// </summary>
     public sealed class EndingLight : ILightSource
     {

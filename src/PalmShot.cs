@@ -399,12 +399,11 @@ namespace SelvoVio {
                             hero.Life > 2f;   // без сил луч сжимается в одиночный выстрел
                 if (phase == ShotPhase.Charge) {
                     // TickInterval also sets the charge length: r ramps 0..1 over the first 0.1 s.
-                    // It is the damage tick period and a 0.1 amplitude in the pose formulas too,
-                    // so changing it changes all of these.
+                    // It is the damage tick period too, so changing it changes both.
                     if (ft < TickInterval) {
                         float r = ft / TickInterval;
                         jointOpen = 0.6f * r;
-                        arm = TickInterval * r;
+                        arm = 0.1f * r;
                         orbScale = r;
                         glow = 0.4f * r;
                     } else {
@@ -424,11 +423,11 @@ namespace SelvoVio {
                         // Один цельный луч: длина раскрывается почти сразу.
                         reveal = Mathf.Min(1f, bt / 0.06f);
                         // Flicker: power swings between 0.9 and 1.1.
-                        power = 1f + TickInterval * Mathf.Sin(ft * 90f);
+                        power = 1f + 0.1f * Mathf.Sin(ft * 90f);
                         jointOpen = 0.8f;
                         // Kick: arm starts at 0.4 when bt is 0 and decays toward 0.1; 0.4 / 0.65
                         // gives a recoil scale of about 0.62.
-                        arm = TickInterval + 0.3f * Mathf.Exp(-bt * 12f) + 0.02f * Mathf.Sin(ft * 70f);
+                        arm = 0.1f + 0.3f * Mathf.Exp(-bt * 12f) + 0.02f * Mathf.Sin(ft * 70f);
                         orbScale = 2.2f + mergeT;
                         shake = 0.04f + 0.02f * mergeT;
                         glow = 0.6f + 0.2f * mergeT;
@@ -472,7 +471,7 @@ namespace SelvoVio {
                         // ApplyHand, so the beam is hidden before mode returns to None.
                         power = Mathf.Max(0.01f, 1f - f);                      // сечение сходит на нет
                         jointOpen = 0.8f * (1f - f);
-                        arm = TickInterval * (1f - f);
+                        arm = 0.1f * (1f - f);
                         orbScale = (2.2f + mergeT) * (1f - f);
                         glow = (0.6f + 0.2f * mergeT) * (1f - f);
                     }
@@ -489,7 +488,7 @@ namespace SelvoVio {
                     glow = 0.5f * u;
                 } else if (ft < 0.55f) {
                     float f = ft - 0.25f;
-                    jointOpen = 1.2f + 1.3f * Mathf.Max(0f, 1f - f / TickInterval);  // рывок назад
+                    jointOpen = 1.2f + 1.3f * Mathf.Max(0f, 1f - f / 0.1f);  // рывок назад
                     arm = 0.2f + 0.5f * Mathf.Exp(-f * 10f);
                     orbScale = 3f + 6f * Mathf.Max(0f, 1f - f / 0.2f);
                     shake = 0.08f + 0.14f * Mathf.Max(0f, 1f - f / 0.25f);

@@ -408,7 +408,7 @@ namespace SelvoVio
                 var o = LightOptic.All[i];
                 if (o.Kind != OpticKind.Mirror) continue;
                 float d = Horiz(o.transform.position, me);
-                if (d > 3.4f) continue;
+                if (d > LightOptic.ReachE) continue;
                 Offer(FocusKind.Optic, o, o.FocusPoint, Score(eye, fwd, o.FocusPoint, d));
             }
 

@@ -610,7 +610,7 @@ namespace SelvoVio
                 defs[i] = d;
             }
             this.defs = defs.ToArray();
-            // One puff slot per def; SetDarkness writes smoke.P[i] by def index, so defs and slots
+            // One puff slot per def; SetDarkness writes smoke.Puffs[i] by def index, so defs and slots
             // must stay the same length.
             smoke = new SmokeField(world, smokeAtlas, this.defs.Length, 3000, "EndingDarkness");
 
@@ -762,7 +762,7 @@ namespace SelvoVio
                 // a newborn puff fades in rather than popping up
                 col.a = alpha * Mathf.Clamp01(gr * 2f);
                 p.Tint = col;
-                smoke.P[i] = p;
+                smoke.Puffs[i] = p;
             }
             for (int i = 0; i < eyes.Length; i++)
             {
@@ -794,7 +794,7 @@ namespace SelvoVio
                 p.Roll = d.Roll + 6f * t * (d.Seed > 10 ? 1 : -1f);
                 p.Tile = d.Tile;
                 p.Tint = new Color(0.22f, 0.09f, 0.34f, d.Alpha * 0.8f * gr);
-                cabin.P[i] = p;
+                cabin.Puffs[i] = p;
             }
         }
 

@@ -10,7 +10,7 @@ namespace SelvoVio
         /// <summary>
         /// Filled by the caller. Its length is fixed by count.
         /// </summary>
-        public readonly Puff[] P;
+        public readonly Puff[] Puffs;
 
         private readonly GameObject go;
         private readonly Mesh mesh;
@@ -28,7 +28,7 @@ namespace SelvoVio
 
         public SmokeField(Transform parent, Texture2D atlas, int count, int renderQueue, string name)
         {
-            P = new Puff[count];
+            Puffs = new Puff[count];
             verts = new Vector3[count * 4];
             uvs = new Vector2[count * 4];
             cols = new Color32[count * 4];
@@ -80,12 +80,12 @@ namespace SelvoVio
         {
             Vector3 rx = camRot * Vector3.right, ry = camRot * Vector3.up;
             int n = 0;
-            for (int i = 0; i < P.Length; i++)
+            for (int i = 0; i < Puffs.Length; i++)
             {
                 // Invisible or tiny cards are left out before sorting.
-                if (P[i].Tint.a <= 0.002f || P[i].Size <= 0.01f) continue;
+                if (Puffs[i].Tint.a <= 0.002f || Puffs[i].Size <= 0.01f) continue;
                 // Negative squared distance, so an ascending sort puts the farthest card first.
-                keys[n] = -(P[i].Pos - camPos).sqrMagnitude;
+                keys[n] = -(Puffs[i].Pos - camPos).sqrMagnitude;
                 order[n] = i;
                 n++;
             }
@@ -95,7 +95,7 @@ namespace SelvoVio
             int k = 0;
             for (int j = 0; j < n; j++)
             {
-                var p = P[order[j]];
+                var p = Puffs[order[j]];
                 // Fade by real distance: with NearA 1.2 and NearB 5.0, a card 3.1 away gets t =
                 // 0.5 and factor 0.5.
                 float s = Smooth(NearA, NearB, Mathf.Sqrt(-keys[j]));
